@@ -1,0 +1,117 @@
+/*
+ * Builds a borderless, image-only button whose layer is rounded into a pill or circle and filled
+ * with a highlight colour while the pointer is over it. Init sets the look, works out the image
+ * size from the frame and an optional padding, and adds a tracking area for enter and exit events.
+ * SetImage resizes a named image to that stored size, so the frame and padding passed at
+ * construction decide how large every image is drawn. SetHighlightColor must be called before the
+ * hover effect has a colour to show.
+ */
+using AppKit;
+using CoreGraphics;
+using Foundation;
+using ObjCRuntime;
+using System.Drawing;
+
+namespace Lorvevo.Mac.CustomViews
+{
+    [Register("ImageButton")]
+    public class ImageButton : NSButton
+    {
+        #region Attributes
+
+        /// <summary>
+        /// Stays null until SetHighlightColor is called.
+        /// </summary>
+        private CGColor _highlightColor;
+        private CGSize _imgSize;
+
+        #endregion
+
+        #region Constructors
+
+        public ImageButton()
+        {
+            Init();
+        }
+		
+		public ImageButton(NativeHandle handle) : base (handle)
+		{
+            Init();
+		}
+		
+		[Export("initWithFrame:")]
+		public ImageButton(CGRect frameRect) : base (frameRect)
+		{
+            Init();
+        }
+
+        public ImageButton(CGRect frameRect, int padding) : base(frameRect)
+        {
+            Init(padding);
+        }
+
+        /// <summary>
+        /// Initialise le bouton
+        /// </summary>
+        private void Init(int padding = 0)
+        {
+            Title = string.Empty;
+            Bordered = false;
+            ImagePosition = NSCellImagePosition.ImageOnly;
+
+            // Padding is removed from both sides, so a 40x40 frame with a padding of 8 gives a
+            // 24x24 image.
+            _imgSize = new CGSize(Frame.Width - padding * 2, Frame.Height - padding * 2);
+
+            // Ajoute un layer pour faire un effet au survol du bouton
+            WantsLayer = true;
+            Layer.BackgroundColor = NSColor.Clear.CGColor;
+            // A radius of half the height makes a square button a circle and a wider one a pill.
+            Layer.CornerRadius = Bounds.Height / 2f;
+
+            // Indique à l'objet qu'il doit être notifié lors de l'entrée et la sortie du curseur de la souris
+            var trackingArea = new NSTrackingArea(Bounds,
+                NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveInKeyWindow, this, null);
+            AddTrackingArea(trackingArea);
+        }
+
+        #endregion
+
+        #region Methods
+        
+        public void SetHighlightColor(NSColor color)
+        {
+            _highlightColor = color.CGColor;
+        }
+
+        /// <summary>
+        /// The image is resized to the size worked out in Init, and a copy of it is assigned to the
+        /// button.
+        /// </summary>
+        public void SetImage(string imageName)
+        {
+            var img = NSImage.ImageNamed(imageName);
+            img.Size = _imgSize;
+            Image = img.Copy() as NSImage;
+        }
+
+        #endregion
+        #region Events
+        public override void MouseEntered(NSEvent theEvent)
+        {
+            base.MouseEntered(theEvent);
+
+            Layer.BackgroundColor = _highlightColor;
+        }
+
+        public override void MouseExited(NSEvent theEvent)
+        {
+            base.MouseExited(theEvent);
+            
+            // Leaving clears only the fill colour; the image and the rounded corners stay as they
+            // are.
+            Layer.BackgroundColor = NSColor.Clear.CGColor;
+        }
+        #endregion
+    }
+}

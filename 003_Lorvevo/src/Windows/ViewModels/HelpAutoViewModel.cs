@@ -1,0 +1,25 @@
+using Lorvevo.Core.Resources;
+using Lorvevo.Windows.Views;
+using Microsoft.Maui.Controls;
+using System;
+
+namespace Lorvevo.Windows.ViewModels {
+    class HelpAutoViewModel : BaseViewModel {
+
+        public Command CloseCommand { get; private set; }
+
+        public HelpAutoViewModel() {
+            CloseCommand = new Command(OnClose);
+            App.Analytics?.LogEvent("HelpAuto");
+        }
+
+        private void OnClose() {
+            try {
+                Navigation.GoBack();
+            }
+            catch(Exception ex) {
+                App.Analytics.LogException("HelpAutoViewModel.Close", ex);
+            }
+        }
+    }
+}

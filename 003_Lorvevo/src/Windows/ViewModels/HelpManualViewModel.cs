@@ -1,0 +1,25 @@
+using Lorvevo.Core.Resources;
+using Lorvevo.Windows.Views;
+using Microsoft.Maui.Controls;
+using System;
+
+namespace Lorvevo.Windows.ViewModels {
+    class HelpManualViewModel : BaseViewModel {
+
+        public Command CloseCommand { get; private set; }
+
+        public HelpManualViewModel() {
+            CloseCommand = new Command(OnClose);
+            App.Analytics?.LogEvent("HelpManual");
+        }
+
+        private void OnClose() {
+            try {
+                Navigation.GoBack();
+            }
+            catch(Exception ex) {
+                App.Analytics.LogException("HelpManualViewModel.Close", ex);
+            }
+        }
+    }
+}

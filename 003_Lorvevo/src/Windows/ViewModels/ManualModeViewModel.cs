@@ -1,0 +1,338 @@
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Helpers;
+using Lorvevo.Desktop.Messages;
+using Lorvevo.Desktop.Resources;
+using Lorvevo.Models;
+using Lorvevo.Models.Database;
+using Lorvevo.Windows.Pages;
+using Microsoft.WindowsAPICodePack.Dialogs;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Command = Microsoft.Maui.Controls.Command;
+
+namespace Lorvevo.Windows.ViewModels
+{
+    internal class ManualModeViewModel : BaseViewModel
+    {
+        private List<ExplorerUploadRequests> _requests;
+        private bool _dontGoBack;
+        private bool _showingPopupNoImages;
+
+        public Command SelectFilesCommand { get; private set; }
+
+        public Command SelectFolderCommand { get; private set; }
+
+        public Command CancelCommand { get; private set; }
+
+        public Command NoImagesPopupCommand { get; private set; }
+
+        public bool ShowingPopupNoImages
+        {
+            get { return _showingPopupNoImages; }
+            set { SetProperty(ref _showingPopupNoImages, value); }
+        }
+
+
+        public static readonly List<String> ImageExtensions = new List<string>() { ".jpg", ".jpeg", ".png", ".gif", ".tiff", ".tif",
+        ".pdf", ".psd", ".eps", ".ai", ".avi", ".mpg", ".mpeg", ".m4v", ".wmv", ".mov", ".mp4", ".raw", ".tif", ".raf", ".crw", ".cr2", ".k25",
+        ".kdc", ".dcs", ".dcr", ".drf", ".mrw", ".nef", ".orf", ".dng", ".ptx", ".pef", ".arw", ".srf", ".sr2", ".x3f", ".erf", ".mes", ".mos",
+        ".cap", ".iiq", ".r3d", ".fff", ".pxn", ".bay", ".rwl", ".rw2", ".3gp", ".mts", ".m2ts", ".flv", ".3fr", ".heic", ".cr3" };
+
+        public ManualModeViewModel()
+        {
+            SelectFilesCommand = new Command(OnSelectFiles);
+
+            CancelCommand = new Command(OnCancel);
+
+            SelectFolderCommand = new Command(OnSelectFolder);
+
+            NoImagesPopupCommand = new Command(OnClosePopup);
+        }
+
+        private void OnClosePopup()
+        {
+            ShowingPopupNoImages = false;
+        }
+
+        public void SetUploadRequests(List<ExplorerUploadRequests> requests)
+        {
+            _requests = requests;
+            if (_requests != null && _requests.Count > 0)
+            {
+                _dontGoBack = true;
+                ///// split and treate files and folders /////
+                var filePaths = _requests.Where(w => !w.IsFolder).GroupBy(g => g.Path).Select(grp => grp.First().Path).ToList();
+                if (filePaths != null && filePaths.Count > 0)
+                {
+                    ChooseDestination(filePaths);
+                }
+                else
+                {
+                    var folderPaths = _requests.Where(w => w.IsFolder).GroupBy(g => g.Path).Select(grp => grp.First().Path).ToList();
+                    if (folderPaths != null && folderPaths.Count > 0)
+                    {
+                        List<FileToTransfer> transfers = new List<FileToTransfer>();
+                        foreach (String folderPath in folderPaths)
+                        {
+                            DirectoryInfo directoryInfo = new DirectoryInfo(folderPath);
+                            CreateTransfersForFolder(directoryInfo, directoryInfo.Name, transfers);
+                        }
+                        ChooseDestination(transfers);
+                    }
+                }
+            }
+        }
+
+        private void OnCancel()
+        {
+            if (IsBusy)
+            {
+                return;
+            }
+
+            IsBusy = true;
+            try
+            {
+                if (!_dontGoBack && Navigation.CanGoBack)
+                {
+                    Navigation.GoBack();
+                }
+                else
+                {
+                    SettingsWindow.Instance.Close();
+                    SettingsWindow.ClearInstance();
+                }
+            }
+            catch (Exception ex)
+            {
+                App.Analytics.LogException("ManualModeViewModel.OnCancel", ex);
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
+        private async void OnSelectFiles()
+        {
+            if (IsBusy)
+            {
+                return;
+            }
+
+            IsBusy = true;
+            try
+            {
+                await App.Database.Lock();
+                OpenFileDialog openFileDialog = new OpenFileDialog();
+                openFileDialog.Multiselect = true;
+                if (openFileDialog.ShowDialog() == DialogResult.OK)
+                {
+                    if (openFileDialog.FileNames != null)
+                    {
+                        List<String> files = openFileDialog.FileNames.ToList();
+                        App.Analytics.LogEvent("ManualSelectFiles");
+                        ChooseDestination(files);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                App.Analytics.LogException("ManualModeViewModel.OnSelectFiles", ex);
+            }
+            finally
+            {
+                App.Database.Unlock();
+                IsBusy = false;
+            }
+        }
+
+        private async void OnSelectFolder()
+        {
+            if (IsBusy)
+            {
+                return;
+            }
+
+            IsBusy = true;
+            try
+            {
+                await App.Database.Lock();
+                CommonOpenFileDialog dialog = new CommonOpenFileDialog();
+                dialog.IsFolderPicker = true;
+                dialog.Multiselect = false;
+                if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
+                {
+                    if (dialog.FileName != null)
+                    {
+                        DirectoryInfo directoryInfo = new DirectoryInfo(dialog.FileName);
+                        List<FileToTransfer> transfers = new List<FileToTransfer>();
+                        CreateTransfersForFolder(directoryInfo, directoryInfo.Name, transfers);
+                        App.Analytics.LogEvent("ManualSelectFolder");
+                        ChooseDestination(transfers);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                App.Analytics.LogException("ManualModeViewModel.OnSelectFolder", ex);
+            }
+            finally
+            {
+                App.Database.Unlock();
+                IsBusy = false;
+            }
+        }
+
+        private void ChooseDestination(List<string> files)
+        {
+            IEnumerable<String> imgFiles = files?.Where(x => x != null && ImageExtensions.Contains(Path.GetExtension(x).ToLowerInvariant()));
+            if (imgFiles == null || imgFiles.Count() == 0)
+            {
+                ShowingPopupNoImages = true;
+                return;
+            }
+
+            AlbumSelectionPage selectPage = new AlbumSelectionPage();
+            AlbumSelectionViewModel viewModel = (AlbumSelectionViewModel)selectPage.DataContext;
+            viewModel.SetStartingFolder().SafeFireAndForget();
+            viewModel.SetNavigation(Navigation);
+
+            if (_dontGoBack)
+            {
+                viewModel.SetDontGoBack();
+            }
+            
+            viewModel.SetShowTitleBar(DesktopStrings.album_selection_select_destination);
+            viewModel.SetSelectedCallback(async (destinationPath, selectedAlbums, selectedFolders) =>
+            {
+                SettingsWindow.Instance.Close();
+                SettingsWindow.ClearInstance();
+                destinationPath += selectedAlbums[0].Label;
+                UserPreferences userPrefs = await App.GetCurrentUserPrefs();
+                int transferTaskId = await App.Database.AddTransferTask(String.Empty, TransferType.Upload, false, -1, userPrefs.UserEmail);
+
+                foreach (String file in imgFiles)
+                {
+                    try
+                    {
+                        FileInfo fileInfo = new FileInfo(file);
+                        FileStream md5Stream = fileInfo.OpenRead();
+                        String md5checksum = Lorvevo.Utils.GetMd5Checksum(md5Stream);
+                        md5Stream.Close();
+                        FileToTransfer transfer = new FileToTransfer()
+                        {
+                            TransferTaskId = transferTaskId,
+                            FileToSyncId = -1,
+                            FolderToSyncId = -1,
+                            User = userPrefs.UserEmail,
+                            FileName = fileInfo.Name,
+                            Checksum = md5checksum,
+                            LocalFolderPath = fileInfo.Directory.FullName,
+                            RemoteFolderPath = null,
+                            RemoteAlbumName = null,
+                            RemoteAlbumId = selectedAlbums[0].Id,
+                            RemoteFileId = null,
+                            DatabasePath = null,
+                            CreatedDate = DateTime.UtcNow
+                        };
+                        await App.Database.AddFileToTransfer(transfer);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+
+                NotifyIconViewModel.Instance?.ShowTransfersCommand.Execute(null);
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+            });
+            Navigation.Navigate(selectPage);
+        }
+
+        private void CreateTransfersForFolder(DirectoryInfo di, string folderRelativePath, List<FileToTransfer> transfers)
+        {
+            if (di.Exists)
+            {
+                foreach (var file in di.GetFiles().Where(x => ImageExtensions.Contains(x.Extension.ToLowerInvariant())))
+                {
+                    FileToTransfer transfer = new FileToTransfer()
+                    {
+                        FileToSyncId = -1,
+                        FolderToSyncId = -1,
+                        FileName = file.Name,
+                        LocalFolderPath = di.FullName,
+                        RemoteFolderPath = folderRelativePath,
+                        RemoteAlbumName = di.Name,
+                        RemoteAlbumId = null,
+                        RemoteFileId = null,
+                        DatabasePath = null,
+                        CreatedDate = DateTime.UtcNow
+                    };
+                    transfers.Add(transfer);
+                }
+                var subf = di.GetDirectories();
+                if (subf != null && subf.Count() > 0)
+                {
+                    foreach (var subdir in subf)
+                    {
+                        CreateTransfersForFolder(subdir, folderRelativePath + "<-|#|->" + subdir.Name, transfers);
+                    }
+                }
+            }
+        }
+
+        private void ChooseDestination(List<FileToTransfer> transfers)
+        {
+            if (transfers.Count() == 0)
+            {
+                ShowingPopupNoImages = true;
+                return;
+            }
+
+            AlbumSelectionPage selectPage = new AlbumSelectionPage();
+            AlbumSelectionViewModel viewModel = (AlbumSelectionViewModel)selectPage.DataContext;
+            viewModel.SetNavigation(Navigation);
+            viewModel.SetShowTitleBar(DesktopStrings.album_selection_select_destination);
+            viewModel.SetOnlyFolders();
+            viewModel.EnableFolderSelection();
+            viewModel.SetStartingFolder().SafeFireAndForget();
+            viewModel.SetSelectedCallback(async (destinationPath, selectedAlbums, selectedFolders) =>
+            {
+                UserPreferences userPrefs = await App.GetCurrentUserPrefs();
+                int transferTaskId = await App.Database.AddTransferTask(String.Empty, TransferType.Upload, false, -1, userPrefs.UserEmail);
+                if (selectedFolders != null && selectedFolders.Count > 0)
+                {
+                    destinationPath += selectedFolders[0].Label;
+                }
+                foreach (FileToTransfer transfer in transfers)
+                {
+                    try
+                    {
+                        FileInfo fileInfo = new FileInfo(Path.Combine(transfer.LocalFolderPath, transfer.FileName));
+                        FileStream md5Stream = fileInfo.OpenRead();
+                        String md5checksum = Lorvevo.Utils.GetMd5Checksum(md5Stream);
+                        transfer.Checksum = md5checksum;
+                        md5Stream.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    transfer.TransferTaskId = transferTaskId;
+                    transfer.User = userPrefs.UserEmail;
+                    transfer.RemoteFolderPath = destinationPath + "<-|#|->" + transfer.RemoteFolderPath;
+                    await App.Database.AddFileToTransfer(transfer);
+                }
+                SettingsWindow.Instance.Close();
+                SettingsWindow.ClearInstance();
+                NotifyIconViewModel.Instance?.ShowTransfersCommand.Execute(null);
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+            });
+            Navigation.Navigate(selectPage);
+        }
+
+
+    }
+}
