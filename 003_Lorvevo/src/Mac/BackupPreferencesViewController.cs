@@ -362,7 +362,7 @@ namespace Lorvevo.Mac
 
             // Opens the user-defaults suite that UpdateSyncFoldersForFinderExtension writes the
             // folder list and user into.
-            _userDefaults = new NSUserDefaults("XXXXXXXXXX.digitalphoto.lorvevo.mac", NSUserDefaultsType.SuiteName);
+            _userDefaults = new NSUserDefaults("S88763S2KV.digitalphoto.lorvevo.mac", NSUserDefaultsType.SuiteName);
 
             lblSwitchTitle.StringValue = DesktopStrings.desktop_preferences_enable_backup;
             lblDestination.StringValue = DesktopStrings.desktop_preferences_destination;

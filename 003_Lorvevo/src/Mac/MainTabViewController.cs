@@ -210,7 +210,7 @@ namespace Lorvevo.Mac
                 // untouched and raises no event.
                 if (ct.IsCancellationRequested)
                     return;
-                if (resp?.Result is not null && resp.StatusCode == 200)
+                if (resp?.Result is not null && (int)resp.StatusCode == 200)
                 {
                     var userinfo = resp.Result;
 

@@ -404,7 +404,7 @@ namespace Lorvevo.Mac
             }
             catch (Exception ex)
             {
-                AppDelegate.Analytics.LogException($"{nameof(TransfersViewModel)}.OnPause", ex);
+                AppDelegate.Analytics.LogException($"{nameof(TaskRow)}.OnPause", ex);
             }
         }
 

@@ -51,6 +51,31 @@ namespace Lorvevo.Mac.CustomViews
         }
 
         /// <summary>
+        /// The small buttons of a transfer row draw their image 5 points inside the frame.
+        /// </summary>
+        public ImageButton(CGRect frameRect, TagImageBtn tag) : base(frameRect)
+        {
+            Init(5);
+        }
+
+        public ImageButton(CGRect frameRect, ImageType type) : base(frameRect)
+        {
+            Init();
+        }
+
+        public enum TagImageBtn
+        {
+            TransferClose,
+            TransferFolder,
+            TransferErrorInfo
+        }
+
+        public enum ImageType
+        {
+            Right
+        }
+
+        /// <summary>
         /// Initialise le bouton
         /// </summary>
         private void Init(int padding = 0)
@@ -113,5 +138,24 @@ namespace Lorvevo.Mac.CustomViews
             Layer.BackgroundColor = NSColor.Clear.CGColor;
         }
         #endregion
+    }
+
+    /// <summary>
+    /// Paddings passed to ImageButton(CGRect, int): a 20x20 close button shows a 12x12 image.
+    /// </summary>
+    public enum CloseButtonSize
+    {
+        Dim12 = 4
+    }
+
+    public enum PlayPauseButtonSize
+    {
+        Dim22x22 = 0
+    }
+
+    public enum ImageButtonOrder
+    {
+        T_Second = 2,
+        T_Fifth = 5
     }
 }
