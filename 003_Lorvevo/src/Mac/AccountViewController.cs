@@ -503,7 +503,7 @@ public partial class AccountViewController : BaseViewController
         try
         {
             var sessionId = AppDelegate.AppSettings.Get("session_id", "");
-            var url = new NSUrl($"https://www.{AppDelegate.RestClient.EnvPrefix}lorvevo.example/user-subscription.php?sessionid={sessionId}");
+            var url = new NSUrl(AppDelegate.RestClient.GetBaseURL("account") + "v2/subscription?sessionid=" + sessionId);
             NSWorkspace.SharedWorkspace.OpenUrl(url);
         }
         catch (Exception ex)
@@ -570,7 +570,7 @@ public partial class AccountViewController : BaseViewController
         try
         {
             var sessionId = AppDelegate.AppSettings.Get("session_id", "");
-            var url = new NSUrl($"http://account.{AppDelegate.RestClient.EnvPrefix}lorvevo.example/v2/profile?sessionid={sessionId}");
+            var url = new NSUrl(AppDelegate.RestClient.GetBaseURL("account") + "v2/profile?sessionid=" + sessionId);
             NSWorkspace.SharedWorkspace.OpenUrl(url);
         }
         catch (Exception ex)

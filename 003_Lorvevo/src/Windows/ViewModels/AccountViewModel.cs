@@ -278,7 +278,7 @@ namespace Lorvevo.Windows.ViewModels
                 }
 
                 this._totalSpace = (double)result.Result.DiskSpace / 1024;
-                unlimited = (result.Result.StorageType == StorageType.UnlimitedStorage || this._totalSpace == 0);
+                unlimited = (result.Result.StorageType == StorageType.Unlimited || this._totalSpace == 0);
             });
 
             this.UnlimitedAccount = unlimited;

@@ -234,7 +234,7 @@ namespace Lorvevo.Windows.ViewModels
 				var pathFolders = startingFolder.Split(new[] { "<-|#|->" }, StringSplitOptions.None);
 
 				var ct = GetCancellationToken();
-				var response = await App.RestClient.GetFolders("", FoldersSorting.label, SortDirection.asc, ct);
+				var response = await App.RestClient.GetFolders("", FoldersSorting.Label, SortDirection.Asc, ct);
 
 				// Cancellation returns without changing FolderStack and without reloading.
 				if (ct.IsCancellationRequested)
@@ -280,7 +280,7 @@ namespace Lorvevo.Windows.ViewModels
 						// subFolder is not null here, because the not-found branch breaks out of
 						// the loop.
 						ct = GetCancellationToken();
-						response = await App.RestClient.GetFolders(subFolder.FolderId, FoldersSorting.label, SortDirection.asc, ct);
+						response = await App.RestClient.GetFolders(subFolder.FolderId, FoldersSorting.Label, SortDirection.Asc, ct);
 
 						if (ct.IsCancellationRequested)
 						{
@@ -440,7 +440,7 @@ namespace Lorvevo.Windows.ViewModels
 				var folderRows = new List<FolderRow>();
 
 				var ct = GetCancellationToken();
-				var response = await App.RestClient.GetFolders(folderId, FoldersSorting.label, SortDirection.asc, ct);
+				var response = await App.RestClient.GetFolders(folderId, FoldersSorting.Label, SortDirection.Asc, ct);
 
 				if (ct.IsCancellationRequested)
 				{
@@ -486,7 +486,7 @@ namespace Lorvevo.Windows.ViewModels
 
 				if (!_onlyFolders)
 				{
-					var albumResponse = await App.RestClient.GetLastAlbums(-1, folderId ?? string.Empty, null, FoldersSorting.label, SortDirection.asc, ct);
+					var albumResponse = await App.RestClient.GetLastAlbums(-1, folderId ?? string.Empty, null, FoldersSorting.Label, SortDirection.Asc, ct);
 
 					if (ct.IsCancellationRequested)
 					{

@@ -1,0 +1,6 @@
+namespace Lorvevo.Models.Rest
+{
+    public class AccessRules
+    {
+    }
+}
