@@ -532,7 +532,7 @@ public partial class AccountViewController : BaseViewController
             var currentUserPrefs = await AppDelegate.GetCurrentUserPrefs();
 
             var transferGroups = await AppDelegate.Database.GetTransferGroups(currentUserPrefs.UserEmail);
-            if (transferGroups != null && transferGroups.FirstOrDefault(x => x.TransferType == TransferType.SpaceDownload && (x.Status == TransferStatus.Paused || x.Status == TransferStatus.Pending || x.Status == TransferStatus.Running)) is not null)
+            if (transferGroups != null && transferGroups.FirstOrDefault(x => x.TransferType == (int)TransferType.DownloadAll && (x.Status == (int)TransferTaskStatus.Paused || x.Status == (int)TransferTaskStatus.Waiting || x.Status == (int)TransferTaskStatus.InProgress)) is not null)
             {
                 SettingsWindowController.ShowInfoPopup(DesktopStrings.error, DesktopStrings.download_all_already_ongoing);
                 return;
@@ -541,7 +541,7 @@ public partial class AccountViewController : BaseViewController
             var localPath = Path.Combine(currentUserPrefs.DefaultDownload, AppDelegate.AppSettings.Get("space_name", ""));
             localPath = UtilsDesktop.GetUniqueFolderPath(localPath);
             
-            var taskId = await AppDelegate.Database.AddTransferTask("", TransferType.SpaceDownload, false, -1, currentUserPrefs.UserEmail, null, null, null, localPath);
+            var taskId = await AppDelegate.Database.AddTransferTask("", TransferType.DownloadAll, false, -1, currentUserPrefs.UserEmail, null, null, null, localPath);
             var action = () => WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             AppDelegate.OpenTransfersWindow();
             IsBusy = false;

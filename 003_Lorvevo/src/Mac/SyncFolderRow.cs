@@ -249,15 +249,15 @@ namespace Lorvevo.Mac
 
                         var syncStatus = string.Empty;
 
-                        // Downloaded and Uploaded both show the transfer icon. Any status not
+                        // Downloaded and Transfer both show the transfer icon. Any status not
                         // listed falls back to the error icon.
                         switch (folderToSync.Status)
                         {
                             case FileToSyncStatus.Error:            syncStatus = "folder_status_error";     break; 
-                            case FileToSyncStatus.ToInitialize:     syncStatus = "folder_status_not_sync";  break;
-                            case FileToSyncStatus.Synchronized:     syncStatus = "folder_status_ok";        break;
+                            case FileToSyncStatus.Excluded:         syncStatus = "folder_status_not_sync";  break;
+                            case FileToSyncStatus.Ok:               syncStatus = "folder_status_ok";        break;
                             case FileToSyncStatus.Downloaded:      
-                            case FileToSyncStatus.Uploaded:         syncStatus = "folder_status_transfer";  break;
+                            case FileToSyncStatus.Transfer:         syncStatus = "folder_status_transfer";  break;
                             default:                                syncStatus = "folder_status_error";     break;
                         }
 

@@ -180,7 +180,7 @@ namespace Lorvevo.Mac
 
             // The two icons use different frames: the upload one is 28 points tall from y 24 and
             // the download one 34 tall from y 20, both centred around y 37 to 38.
-            if (_transferGroup.TransferType == (int)TransferTaskType.Upload)
+            if (_transferGroup.TransferType == (int)TransferType.Upload)
             {
                 iconImageView.Image = NSImage.ImageNamed("upload");
                 iconImageView.Frame = new CoreGraphics.CGRect(15, 24, 35, 28);
@@ -199,7 +199,7 @@ namespace Lorvevo.Mac
             // the generic manual-transfers label.
             if (_transferGroup.Auto)
                 text = DesktopStrings.transfer_folder_folder_prefix + " " + _transferGroup.FolderName;
-            else if (_transferGroup.TransferType == (int)TransferTaskType.DownloadAll)
+            else if (_transferGroup.TransferType == (int)TransferType.DownloadAll)
                 text = DesktopStrings.download_all_task_name + " " + AppDelegate.AppSettings.Get<string>("space_name");
             else if (!String.IsNullOrEmpty(_transferGroup.TaskName))
                 text = _transferGroup.TaskName;
@@ -348,7 +348,7 @@ namespace Lorvevo.Mac
                     stateText = DesktopStrings.transfer_folder_finished;
                     progressIsBright = true;
                     break;
-                case TransferTaskStatus.Error:
+                case TransferTaskStatus.HasError:
                     stateText = DesktopStrings.transfer_window_completed_error;
                     break;
                 default:
@@ -357,7 +357,7 @@ namespace Lorvevo.Mac
             }
 
             _lblState.StringValue = stateText;
-            _imgWarning.Hidden = !(_transferGroup.Status == (int)TransferTaskStatus.Error);
+            _imgWarning.Hidden = !(_transferGroup.Status == (int)TransferTaskStatus.HasError);
             // Pause is offered while waiting or in progress and play only while paused; finished
             // and errored tasks show neither.
             _btnPause.Hidden = !(_transferGroup.Status == (int)TransferTaskStatus.Waiting || _transferGroup.Status == (int)TransferTaskStatus.InProgress);

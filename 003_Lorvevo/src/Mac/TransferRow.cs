@@ -173,7 +173,7 @@ namespace Lorvevo.Mac
             _lblSizeProgress.Alignment = NSTextAlignment.Right;
             // In error status both labels move up 22 instead of 12, leaving room for the error
             // line placed at yPos + 3.
-            _lblSizeProgress.Frame = new CGRect(55, yPos + (_ftt.Status == FileToTransfer.FileToTransferStatus.Error ? 22 : 12), View.Frame.Width - 120, 25);
+            _lblSizeProgress.Frame = new CGRect(55, yPos + (_ftt.Status == (int)Constants.TransferFileStatus.Error ? 22 : 12), View.Frame.Width - 120, 25);
             View.AddSubview(_lblSizeProgress);
 
             // Label filename
@@ -190,7 +190,7 @@ namespace Lorvevo.Mac
             _lblFileName.LineBreakMode = NSLineBreakMode.TruncatingTail;
             // Must come after the progress label is configured, because its width subtracts that
             // label's fitting width.
-            _lblFileName.Frame = new CGRect(55, yPos + (_ftt.Status == FileToTransfer.FileToTransferStatus.Error ? 22 : 12), View.Frame.Width - _lblSizeProgress.FittingSize.Width - 120, 25);
+            _lblFileName.Frame = new CGRect(55, yPos + (_ftt.Status == (int)Constants.TransferFileStatus.Error ? 22 : 12), View.Frame.Width - _lblSizeProgress.FittingSize.Width - 120, 25);
             View.AddSubview(_lblFileName);
 
             // Video image
@@ -207,7 +207,7 @@ namespace Lorvevo.Mac
             }
 
             // Close button
-            if (_ftt.Status == FileToTransfer.FileToTransferStatus.Transferred)
+            if (_ftt.Status == (int)Constants.TransferFileStatus.Transferred)
             {
                 // A finished transfer shows a check mark instead of a close button, so _btnClose
                 // stays null for it.
@@ -229,7 +229,7 @@ namespace Lorvevo.Mac
 
             // The slot 60 from the right edge holds either retry (error status) or
             // reveal-in-folder (any other status), never both.
-            if (_ftt.Status == FileToTransfer.FileToTransferStatus.Error)
+            if (_ftt.Status == (int)Constants.TransferFileStatus.Error)
             {
                 _btnReload = new Mac.CustomViews.ImageButton(new CGRect(View.Frame.Width - 60, yPos + 17, 22, 22), Mac.CustomViews.ImageButton.TagImageBtn.TransferClose);
                 _btnReload.SetImage("reload_dark");
@@ -315,7 +315,7 @@ namespace Lorvevo.Mac
             }
 
             // Error message and icon button
-            if (_ftt.Status == FileToTransfer.FileToTransferStatus.Error)
+            if (_ftt.Status == (int)Constants.TransferFileStatus.Error)
             {
                 // Error message
                 string error = _ftt.ErrorMessage;

@@ -676,7 +676,7 @@ namespace Lorvevo.Mac
 				var fts = await syncDB.GetFileToSync(file.FileToSyncId);
 				if (fts != null)
 				{
-					fts.Status = (int)Constants.FileToSyncStatus.NotToSyncAnymore;
+					fts.Status = (int)FileToSyncStatus.NotToSyncAnymore;
 					await syncDB.UpdateFileToSync(fts);
 
 					await UtilsDesktop.UpdateFolderToSyncStatus(syncDB, fts.FolderToSyncId, _userPrefs?.UserEmail ?? "");

@@ -25,7 +25,7 @@ namespace Lorvevo.Windows.Converters
                     {
                         result = DesktopStrings.transfer_folder_folder_prefix + " " + transferGroup.FolderName;
                     }
-                    else if(transferGroup.TransferType == (int)TransferTaskType.DownloadAll)
+                    else if(transferGroup.TransferType == (int)TransferType.DownloadAll)
                     {
                         result = DesktopStrings.download_all_task_name + " " + App.AppSettings.Get<string>("space_name");                        
                     }

@@ -13,7 +13,7 @@ namespace Lorvevo.Windows.Converters
             if(value != null && value is int)
             {
                 TransferTaskStatus transferStatus = (TransferTaskStatus)value;
-                return ((transferStatus == TransferTaskStatus.InProgress || transferStatus == TransferTaskStatus.Completed) ? Application.Current.Resources["SoftBlackBrush"] : Application.Current.Resources["TextGrayBrush"]) as SolidColorBrush;
+                return ((transferStatus == TransferTaskStatus.InProgress || transferStatus == TransferTaskStatus.Finished) ? Application.Current.Resources["SoftBlackBrush"] : Application.Current.Resources["TextGrayBrush"]) as SolidColorBrush;
             }
 
             return Application.Current.Resources["SoftBlackBrush"] as SolidColorBrush;

@@ -19,11 +19,11 @@ namespace Lorvevo.Windows.Converters
                 {
                     case TransferTaskStatus.InProgress:
                         return DesktopStrings.transfer_folder_in_progress;
-                    case TransferTaskStatus.InPause:
+                    case TransferTaskStatus.Paused:
                         return DesktopStrings.transfer_folder_in_pause;
-                    case TransferTaskStatus.Completed:
+                    case TransferTaskStatus.Finished:
                         return DesktopStrings.transfer_folder_finished;
-                    case TransferTaskStatus.CompletedWithError:
+                    case TransferTaskStatus.HasError:
                         return DesktopStrings.transfer_window_completed_error;
                     default:
                         return DesktopStrings.transfer_folder_waiting;

@@ -329,7 +329,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 UserPreferences userPrefs = await App.GetCurrentUserPrefs();
                 var tasks = await App.Database.GetTransferGroups(userPrefs.UserEmail);
-                if (tasks != null && tasks.FirstOrDefault(x => x.TransferType == (int)TransferType.DOWNLOAD_ALL && (x.Status == (int)TransferState.NOT_STARTED || x.Status == (int)TransferState.PAUSED || x.Status == (int)TransferState.IN_PROGRESS)) != null)
+                if (tasks != null && tasks.FirstOrDefault(x => x.TransferType == (int)TransferType.DownloadAll && (x.Status == (int)TransferTaskStatus.Waiting || x.Status == (int)TransferTaskStatus.Paused || x.Status == (int)TransferTaskStatus.InProgress)) != null)
                 {
                     ShowingAlreadyDownloadingAllPopup = true;
                     return;
@@ -344,7 +344,7 @@ namespace Lorvevo.Windows.ViewModels
                 string destinationPath = System.IO.Path.Combine(userPrefs.DefaultDownload, App.AppSettings.Get<string>("space_name"));
                 destinationPath = UtilsDesktop.GetUniqueFolderPath(destinationPath);
 
-                int taskId = await App.Database.AddTransferTask("", TransferType.DOWNLOAD_ALL, false, -1, userPrefs.UserEmail, null, null, null, destinationPath);
+                int taskId = await App.Database.AddTransferTask("", TransferType.DownloadAll, false, -1, userPrefs.UserEmail, null, null, null, destinationPath);
                 await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, App.AppSettings, App.RestClient, App.Database, App.TransfersService, null,
                     taskId, destinationPath, userPrefs.UserEmail, updateQueueCallback, null, 0);
             }

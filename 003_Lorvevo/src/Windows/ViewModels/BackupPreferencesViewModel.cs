@@ -86,7 +86,7 @@ namespace Lorvevo.Windows.ViewModels
                         return "";
 
                     var queue = App.TransfersService.FilesToTransfer.Where(x => App.TransfersService.TransferGroups?.FirstOrDefault(y => y.TaskId == x.TransferTaskId) != null);
-                    progress = ((queue.Count(x => x.Status == FileToTransferStatus.Uploaded)
+                    progress = ((queue.Count(x => x.Status == (int)Constants.TransferFileStatus.Transferred)
                         + App.TransfersService.CurrentTransferProgress) / queue.Count());
                     if (Math.Sign(progress) < 0)
                         return "";
@@ -122,7 +122,7 @@ namespace Lorvevo.Windows.ViewModels
                     return "";
 
                 var queue = App.TransfersService.FilesToTransfer.Where(x => App.TransfersService.TransferGroups?.FirstOrDefault(y => y.TaskId == x.TransferTaskId) != null);
-                var index = queue.Count(x => x.Status == FileToTransferStatus.Uploaded);
+                var index = queue.Count(x => x.Status == (int)Constants.TransferFileStatus.Transferred);
                 var count = queue.Count();
                 index = index < count ? index + 1 : index;
                 return $"{index} {DesktopStrings.account_of} {count}";

@@ -82,7 +82,7 @@ namespace Lorvevo.Windows.ViewModels {
                     downloadFolder = UtilsDesktop.GetUniqueFolderPath(downloadFolder);
                     downloadFolder = UtilsDesktop.GetUniqueName(uniquePaths, downloadFolder);
                     downloadFolder = UtilsDesktop.GetUniqueFolderPath(downloadFolder);
-                    var transferTaskId = await App.Database.AddTransferTask("", Models.Database.TransferType.AlbumsDownload, false, -1, userPrefs.UserEmail, labelTransfer, selectedFolder.Id, null, downloadFolder);
+                    var transferTaskId = await App.Database.AddTransferTask("", Models.Database.TransferType.Download, false, -1, userPrefs.UserEmail, labelTransfer, selectedFolder.Id, null, downloadFolder);
                     Func<Task<int>> transferTask = () => {
                         return UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(ct, App.AppSettings, App.RestClient, App.Database, App.TransfersService, selectedFolder.Id, transferTaskId, downloadFolder, userPrefs.UserEmail, updateQueueCallback);
                     };
@@ -96,7 +96,7 @@ namespace Lorvevo.Windows.ViewModels {
                     downloadFolder = UtilsDesktop.GetUniqueFolderPath(downloadFolder);
                     downloadFolder = UtilsDesktop.GetUniqueName(uniquePaths, downloadFolder);
                     downloadFolder = UtilsDesktop.GetUniqueFolderPath(downloadFolder);
-                    var transferTaskId = await App.Database.AddTransferTask("", Models.Database.TransferType.AlbumsDownload, false, -1, userPrefs.UserEmail, labelTransfer, null, selectedAlbum.Id, downloadFolder);
+                    var transferTaskId = await App.Database.AddTransferTask("", Models.Database.TransferType.Download, false, -1, userPrefs.UserEmail, labelTransfer, null, selectedAlbum.Id, downloadFolder);
                     Func<Task<int>> transferTask = () => {
                         return UtilsDesktop.CreateTaskToDownloadAlbumFiles(ct, App.RestClient, App.Database, App.TransfersService, selectedAlbum.Id, transferTaskId, downloadFolder, userPrefs.UserEmail);
                     };
