@@ -118,7 +118,7 @@ namespace Lorvevo.Mac
                     _pageIdx = 2;
 
                     // After first launch, onboarding window is not shown again
-                    AppDelegate.AppSettings.Set("onboarding_shown", true);
+                    AppDelegate.AppSettings.Set<string>("onboarding_shown", "true");
                 }
                 else
                 {
