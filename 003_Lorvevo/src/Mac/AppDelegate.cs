@@ -105,7 +105,7 @@ namespace Lorvevo.Mac
 			// Each backed-up folder keeps its own sync database under .lorvevo, whose changes
 			// must not start a new scan.
 			BackupService = new BackupService(AppSettings, Database, new FileSystemChangesDetectorMac("/.lorvevo/"));
-			SyncModeChanged();
+			await BackupService.Start();
 		}
 
 		static void StopBackupServices()
@@ -117,22 +117,11 @@ namespace Lorvevo.Mac
 		}
 
 		/// <summary>
-		/// Runs the backup when the user's sync mode is on, stops it when off.
+		/// The backup starts again from the saved sync mode: it runs when on and stays stopped when off.
 		/// </summary>
-		public static async void SyncModeChanged()
+		public static void SyncModeChanged()
 		{
-			try
-			{
-				var prefs = await GetCurrentUserPrefs();
-				if (prefs?.SyncModeOn == true)
-					BackupService?.Start();
-				else
-					BackupService?.Stop();
-			}
-			catch (Exception ex)
-			{
-				Analytics.LogException("AppDelegate.SyncModeChanged", ex);
-			}
+			BackupService?.Start().SafeFireAndForget();
 		}
 
 		/// <summary>
@@ -140,8 +129,7 @@ namespace Lorvevo.Mac
 		/// </summary>
 		public static void RestartBackupWorker()
 		{
-			BackupService?.Stop();
-			SyncModeChanged();
+			BackupService?.Start().SafeFireAndForget();
 		}
 
 		/// <summary>
@@ -162,7 +150,18 @@ namespace Lorvevo.Mac
 			try
 			{
 				var prefs = await GetCurrentUserPrefs();
-				await UtilsDesktop.ResumeDownloadTasks(AppSettings, RestClient, Database, TransfersService, prefs.UserEmail);
+				if (prefs == null || TransfersService == null)
+					return;
+				foreach (var task in await Database.GetTransferTasks(prefs.UserEmail))
+				{
+					if (task.AnalysisFinished || (task.TransferType != TransferType.Download && task.TransferType != TransferType.DownloadAll))
+						continue;
+					if (!string.IsNullOrEmpty(task.RemoteAlbumId))
+						await UtilsDesktop.CreateTaskToDownloadAlbumFiles(CancellationToken.None, RestClient, Database, TransfersService, task.RemoteAlbumId, task.Id, task.DestinationPath, prefs.UserEmail);
+					else
+						await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(CancellationToken.None, AppSettings, RestClient, Database, TransfersService, task.RemoteFolderId, task.Id, task.DestinationPath, prefs.UserEmail);
+					WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+				}
 			}
 			catch (Exception ex)
 			{
@@ -179,8 +178,8 @@ namespace Lorvevo.Mac
 				int.TryParse(VersionTrackingMac.CurrentBuild, out var build);
 				if (rv.Result != null && Utils.ProcessVersionXml(rv.Result, build))
 				{
-					var window = new ForceUpdateWindow(new CGRect(0, 0, 500, 250), NSWindowStyle.Titled, NSBackingStore.Buffered, false);
-					window.Center();
+					var screen = NSScreen.MainScreen.Frame;
+					var window = new ForceUpdateWindow(new CGRect((screen.Width - 500) / 2, (screen.Height - 250) / 2, 500, 250), NSWindowStyle.Titled, NSBackingStore.Buffered, false);
 					NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Regular;
 					window.MakeKeyAndOrderFront(this);
 					NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
@@ -197,11 +196,14 @@ namespace Lorvevo.Mac
 		#region User
 
 		/// <summary>
-		/// One cached instance per logged-in user: screens change it, then save it.
+		/// One cached instance per logged-in user (screens change it, then save it); null when
+		/// nobody is logged in.
 		/// </summary>
 		public static Task<UserPreferences> GetCurrentUserPrefs()
 		{
 			var email = AppSettings.Get<string>("user_email");
+			if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(AppSettings.Get<string>("session_id")))
+				return Task.FromResult<UserPreferences>(null);
 			if (_userPrefs == null || _userPrefsEmail != email)
 			{
 				_userPrefsEmail = email;
@@ -212,7 +214,9 @@ namespace Lorvevo.Mac
 
 		public static async Task SaveCurrentUserPrefs()
 		{
-			await Database.SaveUserPreferences(await GetCurrentUserPrefs());
+			var prefs = await GetCurrentUserPrefs();
+			if (prefs != null)
+				await Database.SaveUserPreferences(prefs);
 		}
 
 		/// <summary>
