@@ -8,7 +8,6 @@ using Lorvevo.Mac.CustomViews;
 using Lorvevo.Models;
 using Lorvevo.Models.Database;
 using Lorvevo.Models.Rest;
-using Lorvevo.Services.FileImport;
 using ObjCRuntime;
 using System.Net;
 using System.Runtime.CompilerServices;

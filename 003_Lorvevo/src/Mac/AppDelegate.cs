@@ -326,7 +326,8 @@ namespace Lorvevo.Mac
 
 		void CreateStatusItem()
 		{
-			StatusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(NSStatusItemLength.Variable);
+			// -1 is NSVariableStatusItemLength: as wide as the icon.
+			StatusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(-1);
 			StatusItem.Button.Image = NSImage.ImageNamed("status_icon");
 
 			_statusMenu = new NSMenu();

@@ -20,16 +20,12 @@ using Foundation;
 
 using ObjCRuntime;
 
-using Lorvevo.Connector.Api.Rest;
 using Lorvevo.Desktop;
-using Lorvevo.Desktop.DB;
 using Lorvevo.Desktop.Resources;
 using Lorvevo.Mac.CustomViews;
 using Lorvevo.Mac.Views;
 using Lorvevo.Models;
-using Lorvevo.Models.Calendar;
 using Lorvevo.Models.Rest;
-using Lorvevo.Resources;
 using Lorvevo.Services;
 
 namespace Lorvevo.Mac

@@ -3,11 +3,6 @@
  * NSApplication.Main, which runs the Cocoa event loop until the app quits.
  */
 using AppKit;
-using Lorvevo.Desktop.Core;
-using Lorvevo.Desktop.Manager;
-using Lorvevo.Desktop.Singletons;
-using Lorvevo.Desktop.ViewModels;
-using Lorvevo.Desktop.ViewModels.Modal;
 using Lorvevo.Mac;
 
 namespace Lorvevo.Mac

@@ -68,12 +68,12 @@ public class SettingsViewController : BaseViewController, ISettingsChanger
 		cbStatusIcons.CheckedChanged += CbStatusIcons_CheckedChanged;
 
 		lblDefaultUploadTitle.StringValue = DesktopStrings.desktop_default_destination;
-		Utils.SetLineSpacing(lblDefaultUploadTitle, 4, 17, NSTextAlignment.Left);
+		lblDefaultUploadTitle.SetLineSpacing(4, 17, NSTextAlignment.Left);
 		// Left blank until Init fills it once preferences arrive.
 		lblDefaultUpload.StringValue = string.Empty;
 
 		lblDefaultDownloadsTitle.StringValue = DesktopStrings.desktop_default_download;
-		Utils.SetLineSpacing(lblDefaultDownloadsTitle, 4, 17, NSTextAlignment.Left);
+		lblDefaultDownloadsTitle.SetLineSpacing(4, 17, NSTextAlignment.Left);
 		lblDefaultDownload.StringValue = string.Empty;
 
 		// Bind

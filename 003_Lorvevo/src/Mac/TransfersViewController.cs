@@ -11,11 +11,9 @@
 using System;
 using System.Collections.Generic;
 using Lorvevo.Database;
-using Lorvevo.Database.UtilsDatabase;
 using Lorvevo.Models.Database;
 using Lorvevo.Desktop;
 using Lorvevo.Mac.CustomViews;
-using Lorvevo.Models.Enums;
 using Lorvevo.Mac.Windows;
 using Lorvevo.Desktop.Resources;
 using AppKit;

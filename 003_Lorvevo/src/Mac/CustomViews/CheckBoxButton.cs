@@ -9,7 +9,6 @@ using System;
 using AppKit;
 using CoreGraphics;
 using Foundation;
-using Lorvevo.Mac.DataTransfer;
 using Lorvevo.Mac.ViewControllers;
 
 namespace Lorvevo.Mac.CustomViews

@@ -122,7 +122,7 @@ namespace Lorvevo.Mac.CustomViews
             _lblText.StringValue = message;
             // The line spacing is applied again every time the message changes, after the new
             // string is assigned.
-            Utils.SetLineSpacing(_lblText, 4, 21, NSTextAlignment.Center);
+            _lblText.SetLineSpacing(4, 21, NSTextAlignment.Center);
         }
 
         /// <summary>

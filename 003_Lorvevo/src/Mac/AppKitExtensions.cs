@@ -1,12 +1,13 @@
 /*
- * The Mac part of Lorvevo.Utils: AppKit-only helpers the screens call as Utils.X or as extensions.
+ * AppKit helpers of the Mac screens, called as extensions. (They cannot be a part of the core's
+ * Lorvevo.Utils: a partial class does not span the core library and this program.)
  */
 using AppKit;
 using Foundation;
 
-namespace Lorvevo
+namespace Lorvevo.Mac
 {
-	public static partial class Utils
+	public static class AppKitExtensions
 	{
 		/// <summary>
 		/// Redraws the field's current text with the given line spacing, a fixed line height and
