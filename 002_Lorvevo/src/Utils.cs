@@ -15,7 +15,7 @@ using Lorvevo.Core.Resources;
 
 namespace Lorvevo
 {
-    public static class Utils
+    public static partial class Utils
     {
         /// <summary>
         /// Settings of the running app, set by the front end at start-up (read by Links, AppInstallerUrl, IsInternetAvailable, ProcessVersionXml).

@@ -36,11 +36,6 @@ namespace Lorvevo.Windows.ViewModels
         }
 
 
-        public static readonly List<String> ImageExtensions = new List<string>() { ".jpg", ".jpeg", ".png", ".gif", ".tiff", ".tif",
-        ".pdf", ".psd", ".eps", ".ai", ".avi", ".mpg", ".mpeg", ".m4v", ".wmv", ".mov", ".mp4", ".raw", ".tif", ".raf", ".crw", ".cr2", ".k25",
-        ".kdc", ".dcs", ".dcr", ".drf", ".mrw", ".nef", ".orf", ".dng", ".ptx", ".pef", ".arw", ".srf", ".sr2", ".x3f", ".erf", ".mes", ".mos",
-        ".cap", ".iiq", ".r3d", ".fff", ".pxn", ".bay", ".rwl", ".rw2", ".3gp", ".mts", ".m2ts", ".flv", ".3fr", ".heic", ".cr3" };
-
         public ManualModeViewModel()
         {
             SelectFilesCommand = new Command(OnSelectFiles);
@@ -78,7 +73,7 @@ namespace Lorvevo.Windows.ViewModels
                         foreach (String folderPath in folderPaths)
                         {
                             DirectoryInfo directoryInfo = new DirectoryInfo(folderPath);
-                            CreateTransfersForFolder(directoryInfo, directoryInfo.Name, transfers);
+                            Utils.CreateTransfersForFolder(directoryInfo, directoryInfo.Name, transfers);
                         }
                         ChooseDestination(transfers);
                     }
@@ -170,7 +165,7 @@ namespace Lorvevo.Windows.ViewModels
                     {
                         DirectoryInfo directoryInfo = new DirectoryInfo(dialog.FileName);
                         List<FileToTransfer> transfers = new List<FileToTransfer>();
-                        CreateTransfersForFolder(directoryInfo, directoryInfo.Name, transfers);
+                        Utils.CreateTransfersForFolder(directoryInfo, directoryInfo.Name, transfers);
                         App.Analytics.LogEvent("ManualSelectFolder");
                         ChooseDestination(transfers);
                     }
@@ -189,7 +184,7 @@ namespace Lorvevo.Windows.ViewModels
 
         private void ChooseDestination(List<string> files)
         {
-            IEnumerable<String> imgFiles = files?.Where(x => x != null && ImageExtensions.Contains(Path.GetExtension(x).ToLowerInvariant()));
+            IEnumerable<String> imgFiles = files?.Where(x => x != null && Utils.ImageExtensions.Contains(Path.GetExtension(x).ToLowerInvariant()));
             if (imgFiles == null || imgFiles.Count() == 0)
             {
                 ShowingPopupNoImages = true;
@@ -250,38 +245,6 @@ namespace Lorvevo.Windows.ViewModels
                 WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             });
             Navigation.Navigate(selectPage);
-        }
-
-        private void CreateTransfersForFolder(DirectoryInfo di, string folderRelativePath, List<FileToTransfer> transfers)
-        {
-            if (di.Exists)
-            {
-                foreach (var file in di.GetFiles().Where(x => ImageExtensions.Contains(x.Extension.ToLowerInvariant())))
-                {
-                    FileToTransfer transfer = new FileToTransfer()
-                    {
-                        FileToSyncId = -1,
-                        FolderToSyncId = -1,
-                        FileName = file.Name,
-                        LocalFolderPath = di.FullName,
-                        RemoteFolderPath = folderRelativePath,
-                        RemoteAlbumName = di.Name,
-                        RemoteAlbumId = null,
-                        RemoteFileId = null,
-                        DatabasePath = null,
-                        CreatedDate = DateTime.UtcNow
-                    };
-                    transfers.Add(transfer);
-                }
-                var subf = di.GetDirectories();
-                if (subf != null && subf.Count() > 0)
-                {
-                    foreach (var subdir in subf)
-                    {
-                        CreateTransfersForFolder(subdir, folderRelativePath + "<-|#|->" + subdir.Name, transfers);
-                    }
-                }
-            }
         }
 
         private void ChooseDestination(List<FileToTransfer> transfers)
