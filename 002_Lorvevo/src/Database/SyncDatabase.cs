@@ -23,6 +23,12 @@ namespace Lorvevo.Database
             return await db.Table<FolderToSync>().Where(x => x.LocalPath == localPath && x.Name == folderName && x.User == userEmail).FirstOrDefaultAsync();
         }
 
+        public async Task<List<FolderToSync>> GetFoldersToSync(string userEmail)
+        {
+            var db = await Open();
+            return await db.Table<FolderToSync>().Where(x => x.User == userEmail).ToListAsync();
+        }
+
         public async Task<int> SaveFolderToSync(FolderToSync folder)
         {
             var db = await Open();
