@@ -542,7 +542,7 @@ public partial class AccountViewController : BaseViewController
             localPath = UtilsDesktop.GetUniqueFolderPath(localPath);
             
             var taskId = await AppDelegate.Database.AddTransferTask("", TransferType.DownloadAll, false, -1, currentUserPrefs.UserEmail, null, null, null, localPath);
-            var action = () => WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+            Action action = () => WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             AppDelegate.OpenTransfersWindow();
             IsBusy = false;
 
