@@ -31,6 +31,7 @@ namespace Lorvevo.Tests
         private readonly LorvevoCommonDatabase _database;
         private readonly TransfersService _transfers;
         private readonly string _email = $"user{Guid.NewGuid():N}@example.com";
+        private BackupService _backup;
 
         public TransfersTests(ServerFixture server)
         {
@@ -41,6 +42,7 @@ namespace Lorvevo.Tests
 
         public void Dispose()
         {
+            _backup?.Stop();
             _transfers.Stop();
             _database.Close().Wait();
             Directory.Delete(_folder, true);
@@ -221,6 +223,38 @@ namespace Lorvevo.Tests
         }
 
         [Fact]
+        public async Task NewFileInAWatchedFolderIsQueuedByTheBackupAndUploaded()
+        {
+            await LogIn();
+            var local = Path.Combine(_folder, "Pictures");
+            Directory.CreateDirectory(local);
+            var prefs = await _database.GetUserPreferences(_email);
+            prefs.SetSyncModeOn(true);
+            await _database.SaveUserPreferences(prefs);
+            await _database.SaveSyncFolder(new SyncFolder { User = _email, Name = "Pictures", AlbumType = 2, Destination = Separator + "Backup" + Separator + "Pictures", LocalId = local, SyncOn = true });
+            var syncing = new List<SyncFolder>();
+            var added = 0;
+            WeakReferenceMessenger.Default.Register<TransfersAddedAutoMessage>(this, (r, m) => added++);
+            _backup = new BackupService(_settings, _database, new FolderWatcher());
+            _backup.SyncingFolderChanged += (s, folder) => syncing.Add(folder);
+            _transfers.Start();
+            await _backup.Start();
+
+            var photo = NewFile(Path.Combine(local, "Summer"), "beach.jpg", "beach");
+
+            await WaitFor(async () => (await AlbumFiles(Separator + "Backup" + Separator + "Pictures" + Separator + "Summer", "Summer")).Count == 1);
+            WeakReferenceMessenger.Default.Unregister<TransfersAddedAutoMessage>(this);
+            Assert.Equal(1, added);
+            Assert.Equal("Pictures", syncing.First().Name);
+            Assert.Null(syncing.Last());
+            var task = await _database.GetTaskSyncFolder((await _database.GetSyncFolders(_email)).Single().Id, _email);
+            await WaitFor(async () => (await GetTask(task.Id)).Status == (int)TransferTaskStatus.Finished);
+            var syncDatabase = new SyncDatabase(SyncDatabase.PathForFolder(local));
+            Assert.Equal(FileToSyncStatus.Ok, (await syncDatabase.GetFolderToSyncFromPath(local, "Pictures", _email)).Status);
+            await syncDatabase.Close();
+        }
+
+        [Fact]
         public async Task ClearingATaskRemovesItsTransfersOnly()
         {
             await LogIn();
@@ -234,6 +268,25 @@ namespace Lorvevo.Tests
             Assert.Equal(new[] { other }, _transfers.TransferGroups.Select(x => x.TaskId));
             Assert.Equal(new[] { "c.jpg" }, _transfers.FilesToTransfer.Select(x => x.FileName));
             Assert.Equal(new[] { "c.jpg" }, (await _database.GetFilesToTransfer(_email)).Select(x => x.FileName));
+        }
+
+        // The test's own watcher, as the Windows one is built.
+        private class FolderWatcher : IFileSystemChangesDetector
+        {
+            public event EventHandler<string> ChangesDetected;
+
+            public object StartDetectingForFolder(string folder)
+            {
+                var watcher = new FileSystemWatcher(folder) { IncludeSubdirectories = true };
+                watcher.Created += (s, e) => ChangesDetected?.Invoke(this, e.FullPath);
+                watcher.EnableRaisingEvents = true;
+                return watcher;
+            }
+
+            public void StopDetectingForFolder(object watcher)
+            {
+                ((FileSystemWatcher)watcher).Dispose();
+            }
         }
     }
 }
