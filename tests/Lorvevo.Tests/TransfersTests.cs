@@ -181,11 +181,13 @@ namespace Lorvevo.Tests
             _transfers.Start();
 
             await WaitFor(async () => _transfers.State == TransfersService.TransfersState.Paused && _transfers.TransferGroups.Count == 1);
+            await Task.Delay(300);
+            Assert.Empty((await _client.GetAlbumFiles(albumId, _ct)).Result.List);
+
             await _database.SetTransferTaskState(taskId, TransferTaskStatus.Paused, _email);
             _settings.Set("PAUSED", false);
-            WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
-            await WaitFor(async () => _transfers.TransferGroups.Single().Status == (int)TransferTaskStatus.Paused);
-            await Task.Delay(300);
+            WeakReferenceMessenger.Default.Send(new UpdateContextMenuMessage());
+            await WaitFor(async () => _transfers.State == TransfersService.TransfersState.Stopped);
 
             Assert.Empty((await _client.GetAlbumFiles(albumId, _ct)).Result.List);
             Assert.Equal((int)TransferFileStatus.Waiting, (await _database.GetFilesToTransfer(_email)).Single().Status);

@@ -17,8 +17,8 @@ namespace Lorvevo.Services
     /// <summary>
     /// The transfer queue of the logged-in user (setting user_email): the tasks and their files in the main database,
     /// sent or fetched one file at a time through the REST client. Nothing moves while the setting PAUSED is true or
-    /// for a task paused in the transfers window. The queue is read again on every TransfersQueueUpdatedMessage; the
-    /// events may be raised on any thread.
+    /// for a task paused in the transfers window. The queue is read again on every TransfersQueueUpdatedMessage, and
+    /// PAUSED on every UpdateContextMenuMessage (sent when it changed); the events may be raised on any thread.
     /// </summary>
     public class TransfersService
     {
@@ -77,13 +77,14 @@ namespace Lorvevo.Services
             _albumIds.Clear();
             _albumFiles.Clear();
             WeakReferenceMessenger.Default.Register<TransfersQueueUpdatedMessage>(this, (r, m) => ((TransfersService)r).OnQueueUpdated());
+            WeakReferenceMessenger.Default.Register<UpdateContextMenuMessage>(this, (r, m) => ((TransfersService)r).OnQueueUpdated());
             var ct = _cts.Token;
             Task.Run(() => Run(ct));
         }
 
         public void Stop()
         {
-            WeakReferenceMessenger.Default.Unregister<TransfersQueueUpdatedMessage>(this);
+            WeakReferenceMessenger.Default.UnregisterAll(this);
             _cts?.Cancel();
             _cts = null;
             SetState(TransfersState.Stopped);
