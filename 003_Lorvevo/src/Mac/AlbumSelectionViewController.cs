@@ -39,7 +39,7 @@ namespace Lorvevo.Mac
 		/// Hides the base View with a typed cast, which throws if the loaded root view is not an
 		/// AlbumSelectionView.
 		/// </summary>
-		public AlbumSelectionView View { get { return (AlbumSelectionView)base.View; } }
+		public new AlbumSelectionView View { get { return (AlbumSelectionView)base.View; } }
 
         /// <summary>
         /// True only while ReloadData fetches without showing cached rows; its finally block resets

@@ -16,7 +16,7 @@ namespace Lorvevo.Mac
 		#region Constructors
 
 		// Called when created from unmanaged code
-		public CustomTextField(IntPtr handle) : base(handle)
+		public CustomTextField(NativeHandle handle) : base(handle)
         {
         }
 		

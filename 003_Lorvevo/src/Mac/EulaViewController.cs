@@ -106,7 +106,7 @@ namespace Lorvevo.Mac
             this.txtLicense.Selectable = false;
             var url = Foundation.NSBundle.MainBundle.GetUrlForResource($"LicenseAgreement_{eulaFile}", "rtf");
             var opt = new Foundation.NSDictionary();
-            var doc = new Foundation.NSAttributedString(url, ref opt);
+            var doc = new Foundation.NSAttributedString(url, out opt);
             // Append adds to whatever the text storage already holds rather than replacing it.
             this.txtLicense.TextStorage.Append(doc);
         }

@@ -12,7 +12,6 @@ using Foundation;
 
 using Lorvevo.Mac.CustomViews;
 using Lorvevo.Models.Database;
-using Microsoft.Maui.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -384,7 +384,7 @@ namespace Lorvevo.Mac
                 lblErrorDetail.TextColor = NSColor.White;
                 lblErrorDetail.StringValue = DesktopStrings.transfer_window_error_detail;
                 lblErrorDetail.Alignment = NSTextAlignment.Center;
-                lblErrorDetail.LineBreakMode = NSLineBreakMode.WordWrapping;
+                lblErrorDetail.LineBreakMode = NSLineBreakMode.ByWordWrapping;
                 lblErrorDetail.Frame = new CGRect(20, 2, viewError.Frame.Width - 40, 60);
                 viewError.AddSubview(lblErrorDetail);
             }

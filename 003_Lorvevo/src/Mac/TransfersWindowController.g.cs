@@ -66,7 +66,7 @@ namespace Lorvevo.Mac {
 					var x = newFrame.X + newFrame.Width - width;
 					var screenFrame = calibratedStatusBar.Window?.Screen;
 					var y = screenFrame!.Frame.Y + screenFrame!.Frame.Height - _height;
-					Window?.SetFrame (new CoreGraphics.CGRect (x, y, Window.Frame.Width, newHeight), animate: true);
+					Window?.SetFrame (new CoreGraphics.CGRect (x, y, Window.Frame.Width, newHeight), true, true);
 				}
 			}
 			catch (System.Exception ex)

@@ -51,8 +51,8 @@ namespace Lorvevo.Mac.CustomViews
                         // animator proxies; assigning the value the switch already has animates to
                         // where the views already are.
                         context.Duration = 0.35;
-                        _lblThumb.Animator.Frame = new CGRect(value ? 17 : 2, 2, 12, 12);
-                        _lblBackgroundOn.Animator.AlphaValue = value ? 1.0f : 0.0f;
+                        ((NSView)_lblThumb.Animator).Frame = new CGRect(value ? 17 : 2, 2, 12, 12);
+                        ((NSView)_lblBackgroundOn.Animator).AlphaValue = value ? 1.0f : 0.0f;
                     });
             }
         }

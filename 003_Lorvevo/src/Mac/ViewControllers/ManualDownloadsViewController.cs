@@ -70,7 +70,7 @@ namespace Lorvevo.Mac.ViewControllers
         #region Constructors
 
         // Called after the controller's nib is recorded from InterfaceBuilder, and the IBOutlet and other UI attributes have been set.
-        public ManualDownloadsViewController(IntPtr handle) : base(handle)
+        public ManualDownloadsViewController(ObjCRuntime.NativeHandle handle) : base(handle)
         {
             Initialize();
         }

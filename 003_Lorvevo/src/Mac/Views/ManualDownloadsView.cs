@@ -12,7 +12,7 @@ namespace Lorvevo.Mac.Views
 	[Register ("ManualDownloadsView")]
 	public class ManualDownloadsView : NSView
 	{
-		public ManualDownloadsView (nint handle) : base ((NativeHandle) handle)
+		public ManualDownloadsView (NativeHandle handle) : base (handle)
 		{
 			Initialize ();
 		}
