@@ -503,7 +503,7 @@ public partial class AccountViewController : BaseViewController
         try
         {
             var sessionId = AppDelegate.AppSettings.Get("session_id", "");
-            var url = new NSUrl($"https://www.{AppDelegate.RestClient.EnvPrefix}lorvevo.example/user-subscription.php?sessionid={sessionId}");
+            var url = new NSUrl(AppDelegate.RestClient.GetBaseURL("account") + "v2/subscription?sessionid=" + sessionId);
             NSWorkspace.SharedWorkspace.OpenUrl(url);
         }
         catch (Exception ex)
@@ -532,7 +532,7 @@ public partial class AccountViewController : BaseViewController
             var currentUserPrefs = await AppDelegate.GetCurrentUserPrefs();
 
             var transferGroups = await AppDelegate.Database.GetTransferGroups(currentUserPrefs.UserEmail);
-            if (transferGroups != null && transferGroups.FirstOrDefault(x => x.TransferType == TransferType.SpaceDownload && (x.Status == TransferStatus.Paused || x.Status == TransferStatus.Pending || x.Status == TransferStatus.Running)) is not null)
+            if (transferGroups != null && transferGroups.FirstOrDefault(x => x.TransferType == (int)TransferType.DownloadAll && (x.Status == (int)TransferTaskStatus.Paused || x.Status == (int)TransferTaskStatus.Waiting || x.Status == (int)TransferTaskStatus.InProgress)) is not null)
             {
                 SettingsWindowController.ShowInfoPopup(DesktopStrings.error, DesktopStrings.download_all_already_ongoing);
                 return;
@@ -541,7 +541,7 @@ public partial class AccountViewController : BaseViewController
             var localPath = Path.Combine(currentUserPrefs.DefaultDownload, AppDelegate.AppSettings.Get("space_name", ""));
             localPath = UtilsDesktop.GetUniqueFolderPath(localPath);
             
-            var taskId = await AppDelegate.Database.AddTransferTask("", TransferType.SpaceDownload, false, -1, currentUserPrefs.UserEmail, null, null, null, localPath);
+            var taskId = await AppDelegate.Database.AddTransferTask("", TransferType.DownloadAll, false, -1, currentUserPrefs.UserEmail, null, null, null, localPath);
             var action = () => WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             AppDelegate.OpenTransfersWindow();
             IsBusy = false;
@@ -570,7 +570,7 @@ public partial class AccountViewController : BaseViewController
         try
         {
             var sessionId = AppDelegate.AppSettings.Get("session_id", "");
-            var url = new NSUrl($"http://account.{AppDelegate.RestClient.EnvPrefix}lorvevo.example/v2/profile?sessionid={sessionId}");
+            var url = new NSUrl(AppDelegate.RestClient.GetBaseURL("account") + "v2/profile?sessionid=" + sessionId);
             NSWorkspace.SharedWorkspace.OpenUrl(url);
         }
         catch (Exception ex)
