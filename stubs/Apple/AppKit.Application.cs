@@ -130,6 +130,8 @@ namespace AppKit
         public virtual NFloat Length { get; set; }
 
         public virtual NSStatusBarButton Button { get; } = new NSStatusBarButton();
+
+        public virtual NSMenu Menu { get; set; }
     }
 
     public class NSStoryboard : NSObject

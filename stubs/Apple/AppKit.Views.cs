@@ -68,6 +68,8 @@ namespace AppKit
             _frame = frameRect;
         }
 
+        public virtual CoreImage.CIFilter[] ContentFilters { get; set; }
+
         public NSView(NSCoder coder) : base(coder)
         {
             Decode(NibLoader.ElementOf(Handle));

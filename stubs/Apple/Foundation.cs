@@ -334,6 +334,10 @@ namespace Foundation
             Value = str ?? "";
         }
 
+        public NSAttributedString(string str, AppKit.NSStringAttributes attributes) : this(str)
+        {
+        }
+
         /// <summary>
         /// Reads a plain-text or RTF file; the RTF markup is dropped and its text kept.
         /// </summary>

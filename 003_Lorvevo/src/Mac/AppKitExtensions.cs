@@ -3,6 +3,7 @@
  * Lorvevo.Utils: a partial class does not span the core library and this program.)
  */
 using AppKit;
+using CoreImage;
 using Foundation;
 
 namespace Lorvevo.Mac
@@ -28,6 +29,14 @@ namespace Lorvevo.Mac
 				Font = field.Font,
 				ForegroundColor = field.TextColor
 			});
+		}
+
+		/// <summary>
+		/// Draws the spinner in the given colour instead of the system's grey.
+		/// </summary>
+		public static void SetCustomColor(this NSProgressIndicator indicator, NSColor color)
+		{
+			indicator.ContentFilters = new CIFilter[] { new CIColorMonochrome { Color = CIColor.FromCGColor(color.CGColor), Intensity = 1f } };
 		}
 	}
 }
