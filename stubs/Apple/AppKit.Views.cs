@@ -227,6 +227,10 @@ namespace AppKit
             }
             _hidden = (string)element?.Attribute("hidden") == "YES";
             _toolTip = (string)element?.Attribute("toolTip");
+            if ((string)element?.Attribute("wantsLayer") == "YES")
+            {
+                WantsLayer = true;
+            }
         }
 
         private CGPoint OriginInWindow()

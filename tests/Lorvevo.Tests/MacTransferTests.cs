@@ -1,0 +1,159 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AppKit;
+using CommunityToolkit.Mvvm.Messaging;
+using Lorvevo.Desktop.Messages;
+using Lorvevo.Desktop.Resources;
+using Lorvevo.Mac;
+using Lorvevo.Models.Database;
+using Lorvevo.Services;
+using Xunit;
+using static Lorvevo.Tests.MacApp;
+
+namespace Lorvevo.Tests
+{
+    /// <summary>
+    /// The Mac program's backup, manual upload and download, transfers window and status menu, driven through its
+    /// screens; what they send is looked up on the service stand-in.
+    /// </summary>
+    [Collection(Name)]
+    public class MacTransferTests
+    {
+        private readonly MacApp _app;
+
+        public MacTransferTests(MacApp app)
+        {
+            _app = app;
+        }
+
+        [Fact]
+        public async Task BackupPreferences_AFolderAddedSwitchedOnAndSaved_IsBackedUp()
+        {
+            var email = await _app.NewUser();
+            var tabs = await _app.LoggedIn(email);
+            var backup = Page(tabs);
+            await Until(() => Outlet<NSCollectionView>(backup, "colViewSyncFolders").DataSource != null);
+            var photos = _app.Photos("Garden", "rose.jpg", "tulip.png");
+            Choose(Path.GetDirectoryName(photos[0]));
+            Click(backup, "btnAddFolder");
+            Click(backup, "btnSwitch");
+            Click(backup, "btnSave");
+
+            var client = await _app.ClientOf(email);
+            await Until(async () => (await FilesAt(client, "Garden/Garden")).Length == 2);
+        }
+
+        [Fact]
+        public async Task ManualUpload_OfFiles_IntoAFolderAndAnAlbumCreatedInThePicker()
+        {
+            var email = await _app.NewUser();
+            var tabs = await _app.LoggedIn(email);
+            Click(tabs, "btnManualMode");
+            Click(Page(tabs), "btnUpload");
+            Choose(_app.Photos("Camera", "a.jpg", "b.jpg", "notes.txt"));
+            Click(Screen, "btnSelectFiles");
+            var picker = Assert.IsType<AlbumSelectionViewController>(Screen);
+            await Create(picker, DesktopStrings.new_folder, "Trips");
+            await Create(picker, DesktopStrings.new_album, "Rome");
+            Press(await Item(picker, "Rome"));
+            Click(picker, "btnOk");
+
+            var client = await _app.ClientOf(email);
+            await Until(async () => (await FilesAt(client, "Trips/Rome")).OrderBy(n => n).SequenceEqual(new[] { "a.jpg", "b.jpg" }));
+            Assert.True(TransfersWindowController.Instance.Window.IsVisible);
+        }
+
+        [Fact]
+        public async Task ManualUpload_OfAFolder_MakesAFolderAndAnAlbumOfIt()
+        {
+            var email = await _app.NewUser();
+            var tabs = await _app.LoggedIn(email);
+            Click(tabs, "btnManualMode");
+            Click(Page(tabs), "btnUpload");
+            Choose(Path.GetDirectoryName(_app.Photos("Party", "cake.jpg", "guests.jpg")[0]));
+            Click(Screen, "btnSelectFolder");
+            var picker = Assert.IsType<AlbumSelectionViewController>(Screen);
+            await Item(picker, DesktopStrings.new_folder);
+            Click(picker, "btnOk");
+
+            var client = await _app.ClientOf(email);
+            await Until(async () => (await FilesAt(client, "Party/Party")).Length == 2);
+        }
+
+        [Fact]
+        public async Task ManualDownload_OfAnAlbum_WritesItsFiles()
+        {
+            var email = await _app.NewUser();
+            var client = await _app.ClientOf(email);
+            var album = (await client.CreateAlbum("Concert", null, CancellationToken.None)).Result;
+            var photo = _app.Photos("Upload", "stage.jpg")[0];
+            await client.UploadFile(album.Albumid, photo, Utils.GetMd5Checksum(File.OpenRead(photo)), null, CancellationToken.None);
+
+            var tabs = await _app.LoggedIn(email);
+            Click(tabs, "btnManualMode");
+            Click(Page(tabs), "btnDownload");
+            var picker = Assert.IsType<AlbumSelectionViewController>(Screen);
+            Press(await Item(picker, "Concert"));
+            Click(picker, "btnOk");
+            Click(Assert.IsType<Mac.ViewControllers.ManualDownloadsViewController>(Screen), "btnOk");
+
+            var downloaded = Path.Combine(_app.Home, "Downloads", "Concert", "stage.jpg");
+            await Until(() => File.Exists(downloaded) && new FileInfo(downloaded).Length == 1000);
+        }
+
+        [Fact]
+        public async Task TransfersWindow_PauseAll_PauseATask_RemoveAFile_ThenResume()
+        {
+            var email = await _app.NewUser();
+            var client = await _app.ClientOf(email);
+            var album = (await client.CreateAlbum("Zoo", null, CancellationToken.None)).Result;
+            await _app.LoggedIn(email);
+            AppDelegate.OpenTransfersWindow();
+            var transfers = (TransfersViewController)TransfersWindowController.Instance.ContentViewController;
+            await Until(() => Outlet<NSView>(transfers, "_btnPause") != null);
+            Outlet<NSButton>(transfers, "_btnPause").PerformClick(null);
+            Assert.True(AppDelegate.AppSettings.Get("PAUSED", false));
+
+            var taskId = await AppDelegate.Database.AddTransferTask("", TransferType.Upload, false, -1, email);
+            foreach (var photo in _app.Photos("Animals", "lion.jpg", "bear.jpg"))
+            {
+                await AppDelegate.Database.AddFileToTransfer(new FileToTransfer { TransferTaskId = taskId, FileToSyncId = -1, FolderToSyncId = -1, User = email,
+                    FileName = Path.GetFileName(photo), LocalFolderPath = Path.GetDirectoryName(photo), RemoteAlbumId = album.Albumid });
+            }
+            WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+            await Until(() => Outlet<NSCollectionView>(transfers, "colViewTasks").VisibleItems.Length == 1);
+            var task = Outlet<NSCollectionView>(transfers, "colViewTasks").VisibleItems[0];
+            Outlet<NSButton>(task, "_btnPause").PerformClick(null);
+            await Until(async () => (await AppDelegate.Database.GetTransferTask(taskId, email)).Status == (int)TransferTaskStatus.Paused);
+
+            AppDelegate.AppSettings.Set("DONT_ASK_REMOVE_FILE", true);
+            Outlet<NSButton>(task, "_btnViewFiles").PerformClick(null);
+            var files = Outlet<NSCollectionView>(transfers, "colViewTransfers");
+            await Until(() => files.VisibleItems.OfType<TransferRow>().Any());
+            var bear = files.VisibleItems.OfType<TransferRow>().First(r => Outlet<FileToTransfer>(r, "_ftt").FileName == "bear.jpg");
+            Outlet<NSButton>(bear, "_btnClose").PerformClick(null);
+            await Until(async () => (await AppDelegate.Database.GetFilesToTransfer(email)).Count == 1);
+
+            Outlet<NSButton>(transfers, "_btnPlay").PerformClick(null);
+            Outlet<NSButton>(task, "_btnPlay").PerformClick(null);
+            await Until(async () => (await FilesAt(client, "Zoo")).SequenceEqual(new[] { "lion.jpg" }));
+        }
+
+        [Fact]
+        public async Task StatusMenu_PausesAndResumesTheTransfers()
+        {
+            await _app.LoggedIn();
+            NSView Row(string title) => AppDelegate.StatusItem.Menu.Items.Select(i => i.View).Single(v => v.Subviews.OfType<NSTextField>().Any(l => l.StringValue == title));
+
+            Row("Pause transfers").MouseUp(null);
+            Assert.True(AppDelegate.AppSettings.Get("PAUSED", false));
+            await Until(() => AppDelegate.TransfersService.State == TransfersService.TransfersState.Paused);
+
+            Row("Resume transfers").MouseUp(null);
+            Assert.False(AppDelegate.AppSettings.Get("PAUSED", true));
+            await Until(() => AppDelegate.TransfersService.State == TransfersService.TransfersState.Stopped);
+        }
+    }
+}
