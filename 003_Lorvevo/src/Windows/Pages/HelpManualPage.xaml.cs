@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Lorvevo.Windows.Pages
+{
+    /// <summary>
+    /// Explains the manual transfers.
+    /// </summary>
+    public partial class HelpManualPage : Page
+    {
+        public HelpManualPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
