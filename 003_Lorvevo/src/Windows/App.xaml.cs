@@ -1,0 +1,261 @@
+/*
+ * The WPF program. It creates the settings store, analytics, the local database and the REST
+ * client, puts up the tray icon (bound to NotifyIconViewModel), starts the transfer and backup
+ * services once a user is logged in, shows the force-update window when the version check asks for
+ * it, and turns file or folder paths given on the command line (the Explorer menu) into a manual
+ * upload.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using CommunityToolkit.Mvvm.Messaging;
+using H.NotifyIcon;
+using Lorvevo.Database;
+using Lorvevo.Desktop.Messages;
+using Lorvevo.Models;
+using Lorvevo.Models.Database;
+using Lorvevo.Services;
+using Lorvevo.Windows.Services;
+
+namespace Lorvevo.Windows
+{
+    public partial class App : Application
+    {
+        public const string ShortcutName = "Lorvevo Transfer";
+
+        private static UserPreferences _currentUserPrefs;
+        private TaskbarIcon _notifyIcon;
+
+        public static App Instance { get; private set; }
+
+        public static SettingsService AppSettings { get; private set; }
+
+        public static AnalyticsService Analytics { get; private set; }
+
+        public static LorvevoCommonDatabase Database { get; private set; }
+
+        public static LorvevoRestClient RestClient { get; private set; }
+
+        public static TransfersService TransfersService { get; private set; }
+
+        public static BackupService BackupService { get; private set; }
+
+        public App()
+        {
+            // Created before the XAML resources, whose tray view model reads the settings.
+            Instance = this;
+            AppSettings = new SettingsService();
+            Analytics = new AnalyticsService();
+            Database = new LorvevoCommonDatabase();
+            RestClient = new LorvevoRestClient(AppSettings);
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            _notifyIcon = (TaskbarIcon)FindResource("NotifyIcon");
+            _notifyIcon.ForceCreate(false);
+
+            if (!string.IsNullOrEmpty(AppSettings.Get("session_id", "")))
+            {
+                OnLoggedIn().SafeFireAndForget();
+            }
+            CheckVersion().SafeFireAndForget();
+
+            var requests = e.Args.Where(p => File.Exists(p) || Directory.Exists(p))
+                .Select(p => new ExplorerUploadRequests(p, Directory.Exists(p))).ToList();
+            if (requests.Count > 0)
+            {
+                var window = SettingsWindow.Instance;
+                window.Closed += (s, a) => SettingsWindow.ClearInstance();
+                window.OpenManualMode(requests);
+                window.Show();
+                window.Activate();
+            }
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            _notifyIcon?.Dispose();
+            BackupService?.Stop();
+            TransfersService?.Stop();
+            base.OnExit(e);
+        }
+
+        /// <summary>
+        /// Starts the services of the user who just logged in (or was still logged in at start-up).
+        /// </summary>
+        public async Task OnLoggedIn()
+        {
+            try
+            {
+                _currentUserPrefs = null;
+                var prefs = await GetCurrentUserPrefs();
+                TransfersService = new TransfersService(AppSettings, RestClient, Database, prefs.UserEmail);
+                BackupService = new BackupService(AppSettings, Database, TransfersService, new FileSystemChangesDetectorWin(), prefs.UserEmail);
+                TransfersService.Start();
+                if (prefs.SyncModeOn)
+                {
+                    BackupService.Start();
+                }
+            }
+            catch (Exception e)
+            {
+                Analytics.LogException("App.OnLoggedIn", e);
+            }
+        }
+
+        /// <summary>
+        /// Queues again the files of the download tasks whose listing of the remote files did not end.
+        /// </summary>
+        public async Task ResumeDownloadTasks()
+        {
+            try
+            {
+                var prefs = await GetCurrentUserPrefs();
+                if (prefs == null || TransfersService == null)
+                {
+                    return;
+                }
+                foreach (var task in await Database.GetUnfinishedDownloadTasks(prefs.UserEmail))
+                {
+                    if (!string.IsNullOrEmpty(task.RemoteAlbumId))
+                    {
+                        await UtilsDesktop.CreateTaskToDownloadAlbumFiles(CancellationToken.None, RestClient, Database, TransfersService,
+                            task.RemoteAlbumId, task.Id, task.DestinationPath, prefs.UserEmail);
+                    }
+                    else
+                    {
+                        await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(CancellationToken.None, AppSettings, RestClient, Database, TransfersService,
+                            task.RemoteFolderId, task.Id, task.DestinationPath, prefs.UserEmail);
+                    }
+                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+                }
+            }
+            catch (Exception e)
+            {
+                Analytics.LogException("App.ResumeDownloadTasks", e);
+            }
+        }
+
+        /// <summary>
+        /// The preferences of the logged-in user, read once and then shared: callers change this
+        /// instance and save it with SaveCurrentUserPrefs. Null when nobody is logged in.
+        /// </summary>
+        public static async Task<UserPreferences> GetCurrentUserPrefs()
+        {
+            var userEmail = AppSettings.Get("user_email", "");
+            if (string.IsNullOrEmpty(userEmail) || string.IsNullOrEmpty(AppSettings.Get("session_id", "")))
+            {
+                return null;
+            }
+            if (_currentUserPrefs == null || _currentUserPrefs.UserEmail != userEmail)
+            {
+                _currentUserPrefs = await Database.GetUserPreferences(userEmail);
+            }
+            return _currentUserPrefs;
+        }
+
+        public static async Task SaveCurrentUserPrefs()
+        {
+            if (_currentUserPrefs != null)
+            {
+                await Database.SaveUserPreferences(_currentUserPrefs);
+            }
+        }
+
+        public static async Task Logout()
+        {
+            BackupService?.Stop();
+            TransfersService?.Stop();
+            BackupService = null;
+            TransfersService = null;
+            _currentUserPrefs = null;
+            AppSettings.Set("session_id", "");
+            await Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Puts a shortcut to this program in the user's Startup folder, so it starts with Windows.
+        /// </summary>
+        public static void CreateShortcut()
+        {
+            var shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shortcut = ((dynamic)shell).CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), ShortcutName + ".lnk"));
+            shortcut.TargetPath = Environment.ProcessPath;
+            shortcut.WorkingDirectory = AppContext.BaseDirectory;
+            shortcut.Save();
+        }
+
+        public static void LogMessage(string message)
+        {
+            System.Diagnostics.Debug.WriteLine(message);
+        }
+
+        /// <summary>
+        /// The PAUSED setting changed: the transfer service follows it and the tray menu is refreshed.
+        /// </summary>
+        public static void TransfersPausedChanged()
+        {
+            TransfersService?.PausedChanged();
+            WeakReferenceMessenger.Default.Send(new UpdateContextMenuMessage());
+        }
+
+        /// <summary>
+        /// The user switched the automatic backup on or off.
+        /// </summary>
+        public static void SyncModeChanged()
+        {
+            if (_currentUserPrefs?.SyncModeOn == true)
+            {
+                BackupService?.Start();
+            }
+            else
+            {
+                BackupService?.Stop();
+            }
+        }
+
+        /// <summary>
+        /// The backup folders were saved: the backup starts over on the new list.
+        /// </summary>
+        public static void RestartBackupWorker()
+        {
+            BackupService?.Stop();
+            if (_currentUserPrefs?.SyncModeOn == true)
+            {
+                BackupService?.Start();
+            }
+        }
+
+        /// <summary>
+        /// Reads the published version file; a minimum build above this one shows the force-update
+        /// window, which only lets the user install the new version.
+        /// </summary>
+        private async Task CheckVersion()
+        {
+            try
+            {
+                var response = await RestClient.GetLastestVersionXml(CancellationToken.None, "AppVersion.xml");
+                if (response?.Result == null)
+                {
+                    return;
+                }
+                Utils.ProcessVersionXml(response.Result);
+                if (Assembly.GetExecutingAssembly().GetName().Version.Build < AppSettings.Get<int>("VersionMinimum"))
+                {
+                    new ForceUpdateWindow().Show();
+                }
+            }
+            catch (Exception e)
+            {
+                Analytics.LogException("App.CheckVersion", e);
+            }
+        }
+    }
+}
