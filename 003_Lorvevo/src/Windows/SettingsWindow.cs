@@ -156,12 +156,12 @@ namespace Lorvevo.Windows
                 if (tab == SettingsTab.Manual)
                 {
                     var mainTabViewModel = (MainTabViewModel)mainPage.DataContext;
-                    mainTabViewModel.OnSelectManualTransfers();
+                    mainTabViewModel.OnSelectManualTransfers(true);
                 }
                 if (tab == SettingsTab.Backup)
                 {
                     var mainTabViewModel = (MainTabViewModel)mainPage.DataContext;
-                    mainTabViewModel.OnSelectBackupPreferences();
+                    mainTabViewModel.OnSelectBackupPreferences(true);
                 }
                 MainFrame.Navigate(mainPage);
             }

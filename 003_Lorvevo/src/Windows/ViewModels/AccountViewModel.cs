@@ -431,7 +431,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 string sessionId = App.AppSettings.Get<string>("session_id");
-                Process.Start(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/subscription?sessionid=" + sessionId);
+                Process.Start(new ProcessStartInfo(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/subscription?sessionid=" + sessionId) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -451,7 +451,7 @@ namespace Lorvevo.Windows.ViewModels
 
             try
             {
-                Process.Start(Links.terms);
+                Process.Start(new ProcessStartInfo(Links.terms) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -471,7 +471,7 @@ namespace Lorvevo.Windows.ViewModels
 
             try
             {
-                Process.Start(Links.contact_us);
+                Process.Start(new ProcessStartInfo(Links.contact_us) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -492,7 +492,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 string sessionId = App.AppSettings.Get<string>("session_id");
-                Process.Start(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/profile?sessionid=" + sessionId);
+                Process.Start(new ProcessStartInfo(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/profile?sessionid=" + sessionId) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -512,7 +512,7 @@ namespace Lorvevo.Windows.ViewModels
 
             try
             {
-                Process.Start(Links.privacy);
+                Process.Start(new ProcessStartInfo(Links.privacy) { UseShellExecute = true });
             }
             catch (Exception e)
             {

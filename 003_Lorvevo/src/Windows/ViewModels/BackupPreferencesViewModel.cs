@@ -542,7 +542,7 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                System.Diagnostics.Process.Start(folder.LocalId);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(folder.LocalId) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -696,7 +696,7 @@ namespace Lorvevo.Windows.ViewModels
                         ((LorvevoCommonDatabase)App.Database).DeleteSyncFolder(syncFolder).SafeFireAndForget();
                         App.Analytics?.LogEvent("RemovedSyncfolder");
 
-                        if (syncFolder.AlbumType == 1 && syncFolder.Name.ToLower().Equals("lorvevo"))
+                        if (syncFolder.AlbumType == 1)
                         {
                             userPrefs.RemovedLorvevoFolder = true;
                             await App.SaveCurrentUserPrefs();

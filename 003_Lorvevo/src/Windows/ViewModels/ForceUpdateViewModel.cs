@@ -27,7 +27,7 @@ namespace Lorvevo.Windows.ViewModels {
                     FileInfo fi = new FileInfo(exePath);
                     if(fi.Exists) {
                         Process.Start(exePath);
-                        Application.Current.Shutdown();
+                        System.Windows.Application.Current.Shutdown();
                     }
                 }
             }

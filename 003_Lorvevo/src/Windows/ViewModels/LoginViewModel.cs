@@ -113,7 +113,7 @@ namespace Lorvevo.Windows.ViewModels {
             IsBusy = true;
 
             try {
-                Process.Start(Links.forgot_pass);
+                Process.Start(new ProcessStartInfo(Links.forgot_pass) { UseShellExecute = true });
                 App.Analytics?.LogEvent("OpenForgotPassord");
             }
             catch(Exception ex) {

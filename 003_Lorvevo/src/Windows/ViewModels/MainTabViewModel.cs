@@ -215,7 +215,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 string sessionId = App.AppSettings.Get("session_id", "");
-                Process.Start(App.RestClient.GetBaseURL("private") + "users/" + SpaceName + "/folders?sessionid=" + sessionId);
+                Process.Start(new ProcessStartInfo(App.RestClient.GetBaseURL("private") + "users/" + SpaceName + "/folders?sessionid=" + sessionId) { UseShellExecute = true });
                 
             }
             catch (Exception e)

@@ -65,7 +65,7 @@ namespace Lorvevo.Windows.ViewModels {
                 List<string> uniquePaths = new List<string>();
 
                 Navigation.GoBack();
-                Navigation.GoBack();
+                if(Navigation.CanGoBack) Navigation.GoBack();
 
                 int filesAdded = 0;
 

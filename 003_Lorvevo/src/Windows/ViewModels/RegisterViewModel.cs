@@ -142,7 +142,7 @@ namespace Lorvevo.Windows.ViewModels
             IsBusy = true;
             try
             {
-                Process.Start(Links.terms);
+                Process.Start(new ProcessStartInfo(Links.terms) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -263,7 +263,7 @@ namespace Lorvevo.Windows.ViewModels
                 }
                 else
                 {
-                    ErrorMessage = response.GetResponseErrorMessage();
+                    ErrorMessage = Utils.GetResponseErrorMessage(response);
                     if (response.ErrorCode == 81)
                     {
                         HighlightEmailError = true;
