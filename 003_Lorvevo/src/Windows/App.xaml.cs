@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -50,6 +50,7 @@ namespace Lorvevo.Windows
             // Created before the XAML resources, whose tray view model reads the settings.
             Instance = this;
             AppSettings = new SettingsService();
+            Utils.Settings = AppSettings;
             Analytics = new AnalyticsService();
             Database = new LorvevoCommonDatabase();
             RestClient = new LorvevoRestClient(AppSettings);
@@ -68,7 +69,7 @@ namespace Lorvevo.Windows
             CheckVersion().SafeFireAndForget();
 
             var requests = e.Args.Where(p => File.Exists(p) || Directory.Exists(p))
-                .Select(p => new ExplorerUploadRequests(p, Directory.Exists(p))).ToList();
+                .Select(p => new ExplorerUploadRequests { Path = p, IsFolder = Directory.Exists(p) }).ToList();
             if (requests.Count > 0)
             {
                 var window = SettingsWindow.Instance;
@@ -82,9 +83,16 @@ namespace Lorvevo.Windows
         protected override void OnExit(ExitEventArgs e)
         {
             _notifyIcon?.Dispose();
+            StopServices();
+            base.OnExit(e);
+        }
+
+        private static void StopServices()
+        {
             BackupService?.Stop();
             TransfersService?.Stop();
-            base.OnExit(e);
+            BackupService = null;
+            TransfersService = null;
         }
 
         /// <summary>
@@ -95,14 +103,11 @@ namespace Lorvevo.Windows
             try
             {
                 _currentUserPrefs = null;
-                var prefs = await GetCurrentUserPrefs();
-                TransfersService = new TransfersService(AppSettings, RestClient, Database, prefs.UserEmail);
-                BackupService = new BackupService(AppSettings, Database, TransfersService, new FileSystemChangesDetectorWin(), prefs.UserEmail);
+                StopServices();
+                TransfersService = new TransfersService(AppSettings, RestClient, Database);
+                BackupService = new BackupService(AppSettings, Database, new FileSystemChangesDetectorWin());
                 TransfersService.Start();
-                if (prefs.SyncModeOn)
-                {
-                    BackupService.Start();
-                }
+                await BackupService.Start();
             }
             catch (Exception e)
             {
@@ -122,7 +127,8 @@ namespace Lorvevo.Windows
                 {
                     return;
                 }
-                foreach (var task in await Database.GetUnfinishedDownloadTasks(prefs.UserEmail))
+                var tasks = await Database.GetTransferTasks(prefs.UserEmail);
+                foreach (var task in tasks.Where(x => !x.AnalysisFinished && (x.TransferType == TransferType.Download || x.TransferType == TransferType.DownloadAll)))
                 {
                     if (!string.IsNullOrEmpty(task.RemoteAlbumId))
                     {
@@ -169,15 +175,12 @@ namespace Lorvevo.Windows
             }
         }
 
-        public static async Task Logout()
+        public static Task Logout()
         {
-            BackupService?.Stop();
-            TransfersService?.Stop();
-            BackupService = null;
-            TransfersService = null;
+            StopServices();
             _currentUserPrefs = null;
             AppSettings.Set("session_id", "");
-            await Task.CompletedTask;
+            return Task.CompletedTask;
         }
 
         /// <summary>
@@ -198,27 +201,21 @@ namespace Lorvevo.Windows
         }
 
         /// <summary>
-        /// The PAUSED setting changed: the transfer service follows it and the tray menu is refreshed.
+        /// The PAUSED setting changed: the transfer service reads it again and the tray menu is refreshed.
         /// </summary>
         public static void TransfersPausedChanged()
         {
-            TransfersService?.PausedChanged();
+            WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             WeakReferenceMessenger.Default.Send(new UpdateContextMenuMessage());
         }
 
         /// <summary>
-        /// The user switched the automatic backup on or off.
+        /// The user switched the automatic backup on or off (already saved): the backup starts again
+        /// from the saved preferences, or stays stopped when it is off.
         /// </summary>
         public static void SyncModeChanged()
         {
-            if (_currentUserPrefs?.SyncModeOn == true)
-            {
-                BackupService?.Start();
-            }
-            else
-            {
-                BackupService?.Stop();
-            }
+            BackupService?.Start().SafeFireAndForget();
         }
 
         /// <summary>
@@ -226,11 +223,7 @@ namespace Lorvevo.Windows
         /// </summary>
         public static void RestartBackupWorker()
         {
-            BackupService?.Stop();
-            if (_currentUserPrefs?.SyncModeOn == true)
-            {
-                BackupService?.Start();
-            }
+            BackupService?.Start().SafeFireAndForget();
         }
 
         /// <summary>
@@ -242,12 +235,7 @@ namespace Lorvevo.Windows
             try
             {
                 var response = await RestClient.GetLastestVersionXml(CancellationToken.None, "AppVersion.xml");
-                if (response?.Result == null)
-                {
-                    return;
-                }
-                Utils.ProcessVersionXml(response.Result);
-                if (Assembly.GetExecutingAssembly().GetName().Version.Build < AppSettings.Get<int>("VersionMinimum"))
+                if (response.StatusCode == HttpStatusCode.OK && response.Result != null && Utils.ProcessVersionXml(response.Result))
                 {
                     new ForceUpdateWindow().Show();
                 }

@@ -15,7 +15,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Lorvevo.Desktop.Messages;
 using Lorvevo.Desktop.Resources;
 using Lorvevo.Models;
-using Lorvevo.Models.AlbumTree;
 using Lorvevo.Models.Database;
 using Lorvevo.Windows.Pages;
 using Lorvevo.Windows.ViewModels;

@@ -3,7 +3,6 @@ using System.Web;
 using System.Windows;
 using System.Windows.Data;
 using Lorvevo.Desktop.Resources;
-using Lorvevo.Helpers;
 using Lorvevo.Models.Database;
 
 namespace Lorvevo.Windows.Converters

@@ -4,7 +4,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using CommunityToolkit.Mvvm.Messaging;
 using Lorvevo.Desktop.Messages;
-using Lorvevo.Desktop.ViewModels;
 
 namespace Lorvevo.Windows.Pages
 {

@@ -1,4 +1,3 @@
-using Lorvevo.Windows.Views;
 using Microsoft.Maui.Controls;
 using System;
 

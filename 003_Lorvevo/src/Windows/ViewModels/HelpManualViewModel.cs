@@ -1,5 +1,4 @@
 using Lorvevo.Core.Resources;
-using Lorvevo.Windows.Views;
 using Microsoft.Maui.Controls;
 using System;
 

@@ -3,8 +3,6 @@ using Lorvevo.Models;
 using Lorvevo.Models.Database;
 using Lorvevo.Services;
 using Lorvevo.Desktop.Resources;
-using Lorvevo.Windows.Resources;
-using Lorvevo.Windows.Views;
 using Microsoft.Maui.Controls;
 using System;
 using System.Diagnostics;

@@ -2,7 +2,6 @@ using Lorvevo.Desktop.Messages;
 using Lorvevo.Desktop.Resources;
 using Lorvevo.Models;
 using Lorvevo.Models.Rest;
-using Lorvevo.Windows.Views;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.Controls;
 using System;

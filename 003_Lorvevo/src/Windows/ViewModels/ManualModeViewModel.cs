@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using Lorvevo.Desktop.Helpers;
 using Lorvevo.Desktop.Messages;
 using Lorvevo.Desktop.Resources;
 using Lorvevo.Models;

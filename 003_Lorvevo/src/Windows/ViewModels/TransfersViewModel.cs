@@ -93,7 +93,7 @@ namespace Lorvevo.Windows.ViewModels
             ResumeAllCommand = new Command(() => SetPaused(false));
             SettingsCommand = new Command(() => NotifyIconViewModel.Instance?.ShowSettingsCommand.Execute(null));
             OpenTaskCommand = new Command<TransferGroup>(OnOpenTask);
-            PauseTaskCommand = new Command<TransferGroup>(g => Run(() => SetTaskState(g.TaskId, TransferTaskStatus.InPause)).SafeFireAndForget());
+            PauseTaskCommand = new Command<TransferGroup>(g => Run(() => SetTaskState(g.TaskId, TransferTaskStatus.Paused)).SafeFireAndForget());
             ResumeTaskCommand = new Command<TransferGroup>(g => Run(() => SetTaskState(g.TaskId, TransferTaskStatus.Waiting)).SafeFireAndForget());
             RemoveTaskCommand = new Command<TransferGroup>(OnRemoveTask);
             RemoveFileCommand = new Command<FileToTransfer>(OnRemoveFile);
@@ -169,7 +169,7 @@ namespace Lorvevo.Windows.ViewModels
         {
             var message = group.Auto ? DesktopStrings.transfer_window_confirm_remove_folder + " " + group.FolderName
                                      : DesktopStrings.transfer_window_confirm_remove_manual_transfers;
-            Confirm(group.Status == (int)TransferTaskStatus.Completed, "DONT_ASK_REMOVE_FOLDER", message, () => RemoveTask(group.TaskId));
+            Confirm(group.Status == (int)TransferTaskStatus.Finished, "DONT_ASK_REMOVE_FOLDER", message, () => RemoveTask(group.TaskId));
         }
 
         private void OnRemoveFile(FileToTransfer file)
@@ -242,7 +242,7 @@ namespace Lorvevo.Windows.ViewModels
         {
             var userEmail = await GetUserEmail();
             var task = await App.Database.GetTransferTask(taskId, userEmail);
-            if (task != null && task.Auto && task.Status != (int)TransferTaskStatus.Completed && task.Status != (int)TransferTaskStatus.CompletedWithError)
+            if (task != null && task.Auto && task.Status != (int)TransferTaskStatus.Finished && task.Status != (int)TransferTaskStatus.HasError)
             {
                 var folder = (await App.Database.GetSyncFolders(userEmail))?.FirstOrDefault(x => x.Id == task.SyncFolderId);
                 if (folder != null)
@@ -276,7 +276,7 @@ namespace Lorvevo.Windows.ViewModels
                     var fileToSync = await syncDatabase.GetFileToSync(file.FileToSyncId);
                     if (fileToSync != null)
                     {
-                        fileToSync.Status = FileToSyncStatus.NotToSyncAnymore;
+                        fileToSync.Status = (int)FileToSyncStatus.NotToSyncAnymore;
                         await syncDatabase.UpdateFileToSync(fileToSync);
                         await UtilsDesktop.UpdateFolderToSyncStatus(syncDatabase, fileToSync.FolderToSyncId, userEmail);
                     }
