@@ -30,6 +30,7 @@ namespace Lorvevo.Windows
 
         private static UserPreferences _currentUserPrefs;
         private TaskbarIcon _notifyIcon;
+        private Task<List<TransferTask>> _interruptedDownloads;
 
         public static App Instance { get; private set; }
 
@@ -104,6 +105,7 @@ namespace Lorvevo.Windows
             {
                 _currentUserPrefs = null;
                 StopServices();
+                _interruptedDownloads = GetInterruptedDownloads();
                 TransfersService = new TransfersService(AppSettings, RestClient, Database);
                 BackupService = new BackupService(AppSettings, Database, new FileSystemChangesDetectorWin());
                 TransfersService.Start();
@@ -116,29 +118,31 @@ namespace Lorvevo.Windows
         }
 
         /// <summary>
-        /// Queues again the files of the download tasks whose listing of the remote files did not end.
+        /// Lists again the remote files of the download tasks whose listing was cut short (the program
+        /// stopped meanwhile), once after start-up; the files they had queued are queued anew.
         /// </summary>
         public async Task ResumeDownloadTasks()
         {
             try
             {
-                var prefs = await GetCurrentUserPrefs();
-                if (prefs == null || TransfersService == null)
+                var interrupted = _interruptedDownloads;
+                _interruptedDownloads = null;
+                if (interrupted == null || TransfersService == null)
                 {
                     return;
                 }
-                var tasks = await Database.GetTransferTasks(prefs.UserEmail);
-                foreach (var task in tasks.Where(x => !x.AnalysisFinished && (x.TransferType == TransferType.Download || x.TransferType == TransferType.DownloadAll)))
+                foreach (var task in await interrupted)
                 {
+                    await Database.RemoveFilesToTransferForTask(task.Id, task.User);
                     if (!string.IsNullOrEmpty(task.RemoteAlbumId))
                     {
                         await UtilsDesktop.CreateTaskToDownloadAlbumFiles(CancellationToken.None, RestClient, Database, TransfersService,
-                            task.RemoteAlbumId, task.Id, task.DestinationPath, prefs.UserEmail);
+                            task.RemoteAlbumId, task.Id, task.DestinationPath, task.User);
                     }
                     else
                     {
                         await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(CancellationToken.None, AppSettings, RestClient, Database, TransfersService,
-                            task.RemoteFolderId, task.Id, task.DestinationPath, prefs.UserEmail);
+                            task.RemoteFolderId, task.Id, task.DestinationPath, task.User);
                     }
                     WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
                 }
@@ -147,6 +151,16 @@ namespace Lorvevo.Windows
             {
                 Analytics.LogException("App.ResumeDownloadTasks", e);
             }
+        }
+
+        /// <summary>
+        /// Download tasks whose listing of the remote files did not end, read before anything can
+        /// start a new listing.
+        /// </summary>
+        private static async Task<List<TransferTask>> GetInterruptedDownloads()
+        {
+            var tasks = await Database.GetTransferTasks(AppSettings.Get("user_email", ""));
+            return tasks.Where(x => !x.AnalysisFinished && (x.TransferType == TransferType.Download || x.TransferType == TransferType.DownloadAll)).ToList();
         }
 
         /// <summary>
@@ -201,11 +215,10 @@ namespace Lorvevo.Windows
         }
 
         /// <summary>
-        /// The PAUSED setting changed: the transfer service reads it again and the tray menu is refreshed.
+        /// The PAUSED setting changed: the tray menu and the transfer service read it again.
         /// </summary>
         public static void TransfersPausedChanged()
         {
-            WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             WeakReferenceMessenger.Default.Send(new UpdateContextMenuMessage());
         }
 

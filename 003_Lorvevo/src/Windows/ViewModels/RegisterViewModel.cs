@@ -263,7 +263,7 @@ namespace Lorvevo.Windows.ViewModels
                 }
                 else
                 {
-                    ErrorMessage = Utils.GetResponseErrorMessage(response);
+                    ErrorMessage = response.GetResponseErrorMessage();
                     if (response.ErrorCode == 81)
                     {
                         HighlightEmailError = true;
