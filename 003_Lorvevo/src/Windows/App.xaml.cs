@@ -109,7 +109,7 @@ namespace Lorvevo.Windows
                 TransfersService = new TransfersService(AppSettings, RestClient, Database);
                 BackupService = new BackupService(AppSettings, Database, new FileSystemChangesDetectorWin());
                 TransfersService.Start();
-                await BackupService.Start();
+                await StartBackup();
             }
             catch (Exception e)
             {
@@ -228,7 +228,7 @@ namespace Lorvevo.Windows
         /// </summary>
         public static void SyncModeChanged()
         {
-            BackupService?.Start().SafeFireAndForget();
+            StartBackup().SafeFireAndForget();
         }
 
         /// <summary>
@@ -236,7 +236,16 @@ namespace Lorvevo.Windows
         /// </summary>
         public static void RestartBackupWorker()
         {
-            BackupService?.Start().SafeFireAndForget();
+            StartBackup().SafeFireAndForget();
+        }
+
+        /// <summary>
+        /// (Re)starts the backup away from the UI thread: its first scan reads every backed-up file.
+        /// </summary>
+        private static Task StartBackup()
+        {
+            var backupService = BackupService;
+            return backupService == null ? Task.CompletedTask : Task.Run(() => backupService.Start());
         }
 
         /// <summary>

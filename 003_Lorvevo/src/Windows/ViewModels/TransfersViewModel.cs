@@ -79,7 +79,7 @@ namespace Lorvevo.Windows.ViewModels
         }
 
         /// <summary>
-        /// Files of the opened task; empty when no task is opened.
+        /// Files of the opened task not yet transferred; empty when no task is opened.
         /// </summary>
         public List<FileToTransfer> Files
         {
@@ -138,13 +138,23 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                TransferGroups = App.TransfersService?.TransferGroups?.ToList() ?? new List<TransferGroup>();
-                NoTransfers = TransferGroups.Count == 0;
-                if (TransferGroups.All(x => x.TaskId != _openedTaskId))
+                // The lists are replaced only when their rows changed: the rows show their own progress.
+                var groups = App.TransfersService?.TransferGroups?.ToList() ?? new List<TransferGroup>();
+                if (TransferGroups == null || !groups.SequenceEqual(TransferGroups))
+                {
+                    TransferGroups = groups;
+                }
+                NoTransfers = groups.Count == 0;
+                if (groups.All(x => x.TaskId != _openedTaskId))
                 {
                     _openedTaskId = -1;
                 }
-                Files = App.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _openedTaskId).ToList() ?? new List<FileToTransfer>();
+                var files = App.TransfersService?.FilesToTransfer?.Where(x => x.TransferTaskId == _openedTaskId && x.Status != (int)Constants.TransferFileStatus.Transferred).ToList()
+                            ?? new List<FileToTransfer>();
+                if (Files == null || !files.SequenceEqual(Files))
+                {
+                    Files = files;
+                }
             }
             catch (Exception ex)
             {
