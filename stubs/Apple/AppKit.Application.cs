@@ -113,6 +113,8 @@ namespace AppKit
         public static NSStatusBar SystemStatusBar { get; } = new NSStatusBar();
 
         public virtual NSStatusItem CreateStatusItem(NFloat length) => new NSStatusItem(length);
+
+        public NSStatusItem CreateStatusItem(NSStatusItemLength length) => CreateStatusItem((NFloat)(long)length);
     }
 
     /// <summary>Its button sits in a small borderless window at the top right of the main screen.</summary>
@@ -130,6 +132,34 @@ namespace AppKit
         public virtual NFloat Length { get; set; }
 
         public virtual NSStatusBarButton Button { get; } = new NSStatusBarButton();
+
+        public virtual NSMenu Menu { get; set; }
+    }
+
+    /// <summary>A menu keeps its items; it is never shown, so there is no tracking to cancel.</summary>
+    public class NSMenu : NSObject
+    {
+        private readonly List<NSMenuItem> _items = new List<NSMenuItem>();
+
+        public virtual NSMenuItem[] Items => _items.ToArray();
+
+        public virtual void AddItem(NSMenuItem newItem) => _items.Add(newItem);
+
+        public virtual void CancelTracking()
+        {
+        }
+    }
+
+    public class NSMenuItem : NSObject
+    {
+        public NSMenuItem(string title)
+        {
+            Title = title;
+        }
+
+        public virtual string Title { get; set; }
+
+        public virtual NSView View { get; set; }
     }
 
     public class NSStoryboard : NSObject

@@ -115,6 +115,30 @@ namespace AppKit
         }
     }
 
+    public class NSParagraphStyle : NSObject
+    {
+    }
+
+    public class NSMutableParagraphStyle : NSParagraphStyle
+    {
+        public virtual NFloat LineSpacing { get; set; }
+
+        public virtual NFloat MinimumLineHeight { get; set; }
+
+        public virtual NFloat MaximumLineHeight { get; set; }
+
+        public virtual NSTextAlignment Alignment { get; set; }
+    }
+
+    public class NSStringAttributes
+    {
+        public NSFont Font { get; set; }
+
+        public NSColor ForegroundColor { get; set; }
+
+        public NSParagraphStyle ParagraphStyle { get; set; }
+    }
+
     public class NSGraphicsContext : NSObject
     {
     }

@@ -115,6 +115,12 @@ namespace AppKit
         Right = 1 << 5,
     }
 
+    public enum NSStatusItemLength : long
+    {
+        Variable = -1,
+        Square = -2,
+    }
+
     public enum NSEventType : ulong
     {
         LeftMouseDown = 1,

@@ -273,26 +273,25 @@ namespace AppKit
             }
         }
 
-        /// <summary>The NSObject classes of the loaded assemblies built on this stand-in, and of those they reference.</summary>
+        /// <summary>
+        /// The NSObject classes of the app's assemblies built on this stand-in: those loaded and those
+        /// in the program's folder (the app bundle).
+        /// </summary>
         private static Dictionary<string, Type> ScanClasses()
         {
             var standIn = typeof(NSObject).Assembly;
-            bool BuiltOnStandIn(Assembly assembly) => assembly == standIn || assembly.GetReferencedAssemblies().Any(a => a.Name == standIn.GetName().Name);
-            var assemblies = AppDomain.CurrentDomain.GetAssemblies().Where(BuiltOnStandIn).ToList();
-            foreach (var reference in assemblies.SelectMany(a => a.GetReferencedAssemblies()).ToList())
+            var assemblies = AppDomain.CurrentDomain.GetAssemblies().ToList();
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
                 try
                 {
-                    var assembly = Assembly.Load(reference);
-                    if (!assemblies.Contains(assembly) && BuiltOnStandIn(assembly))
-                    {
-                        assemblies.Add(assembly);
-                    }
+                    assemblies.Add(Assembly.Load(AssemblyName.GetAssemblyName(file)));
                 }
                 catch (Exception ex) when (ex is IOException or BadImageFormatException)
                 {
                 }
             }
+            assemblies = assemblies.Distinct().Where(a => a == standIn || a.GetReferencedAssemblies().Any(r => r.Name == standIn.GetName().Name)).ToList();
             var classes = new Dictionary<string, Type>();
             foreach (var type in assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(NSObject).IsAssignableFrom(t)))
             {

@@ -242,6 +242,7 @@ namespace AppKit
     {
         private bool _enabled = true;
         private string _stringValue = "";
+        private NSAttributedString _attributedStringValue;
         private NSCell _cell;
 
         public NSControl()
@@ -274,10 +275,15 @@ namespace AppKit
             set => _stringValue = value ?? "";
         }
 
+        /// <summary>Keeps the attributed string set, while the text stays the same.</summary>
         public virtual NSAttributedString AttributedStringValue
         {
-            get => new NSAttributedString(StringValue);
-            set => StringValue = value?.Value;
+            get => _attributedStringValue?.Value == StringValue ? _attributedStringValue : new NSAttributedString(StringValue);
+            set
+            {
+                StringValue = value?.Value;
+                _attributedStringValue = value;
+            }
         }
 
         public virtual NSTextAlignment Alignment { get; set; }

@@ -334,6 +334,11 @@ namespace Foundation
             Value = str ?? "";
         }
 
+        public NSAttributedString(string str, AppKit.NSStringAttributes attributes) : this(str)
+        {
+            Attributes = attributes;
+        }
+
         /// <summary>
         /// Reads a plain-text or RTF file; the RTF markup is dropped and its text kept.
         /// </summary>
@@ -345,6 +350,8 @@ namespace Foundation
         }
 
         public string Value { get; protected set; }
+
+        internal AppKit.NSStringAttributes Attributes { get; }
 
         public virtual nint Length => Value.Length;
 
