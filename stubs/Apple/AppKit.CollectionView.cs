@@ -1,6 +1,7 @@
 // Stand-in for AppKit of .NET for macOS, which cannot be had here: the collection view. ReloadData asks
 // the data source for its sections, items and section headers and the flow-layout delegate (or the
 // flow layout) for their sizes and spacing, as AppKit does, and places the views in rows, top down.
+// A newly set data source is asked at the next layout pass.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -91,6 +92,8 @@ namespace AppKit
         private readonly List<(NSIndexPath Path, NSCollectionViewItem Item)> _items = new List<(NSIndexPath, NSCollectionViewItem)>();
         private readonly List<NSView> _supplementaryViews = new List<NSView>();
         private CGRect _supplementaryFrame;
+        private INSCollectionViewDataSource _dataSource;
+        private bool _needsReload;
 
         public NSCollectionView()
         {
@@ -108,7 +111,17 @@ namespace AppKit
         {
         }
 
-        public virtual INSCollectionViewDataSource DataSource { get; set; }
+        /// <summary>A new data source is asked for its items at the next layout, as AppKit does.</summary>
+        public virtual INSCollectionViewDataSource DataSource
+        {
+            get => _dataSource;
+            set
+            {
+                _dataSource = value;
+                _needsReload = true;
+                NeedsLayout = true;
+            }
+        }
 
         public virtual INSCollectionViewDelegate Delegate { get; set; }
 
@@ -128,8 +141,18 @@ namespace AppKit
         public virtual NSView MakeSupplementaryView(NSString elementKind, string identifier, NSIndexPath indexPath) =>
             NibLoader.CreateView(_supplementaryClasses[elementKind + "/" + identifier], _supplementaryFrame);
 
+        public override void Layout()
+        {
+            base.Layout();
+            if (_needsReload)
+            {
+                ReloadData();
+            }
+        }
+
         public virtual void ReloadData()
         {
+            _needsReload = false;
             foreach (var view in _items.Select(i => i.Item.View).Concat(_supplementaryViews))
             {
                 view?.RemoveFromSuperview();

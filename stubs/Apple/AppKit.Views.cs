@@ -1,8 +1,8 @@
 // Stand-in for AppKit of .NET for macOS, which cannot be had here: the responder, view and control
 // classes. Views keep their frame, subviews and the properties set on them; nothing is drawn. Views
-// made from a storyboard or nib take their frame, visibility and title from it. Controls send their
-// action (the Activated event) on PerformClick or a mouse click, as AppKit does; a text field raises
-// Changed on DidChange, which AppKit's field editor calls as the user types.
+// made from a storyboard or nib take their frame, visibility, layer backing and title from it.
+// Controls send their action (the Activated event) on PerformClick or a mouse click, as AppKit does;
+// a text field raises Changed on DidChange, which AppKit's field editor calls as the user types.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -225,6 +225,10 @@ namespace AppKit
             }
             _hidden = (string)element?.Attribute("hidden") == "YES";
             _toolTip = (string)element?.Attribute("toolTip");
+            if ((string)element?.Attribute("wantsLayer") == "YES")
+            {
+                WantsLayer = true;
+            }
         }
 
         private CGPoint OriginInWindow()
