@@ -77,6 +77,7 @@ namespace AppKit
 
         public NSImage(NSUrl url)
         {
+            ArgumentNullException.ThrowIfNull(url);
             try
             {
                 Data = url.IsFileUrl ? File.ReadAllBytes(url.Path) : new HttpClient().GetByteArrayAsync(url.AbsoluteString).GetAwaiter().GetResult();
