@@ -11,7 +11,7 @@ namespace Lorvevo.Services
     /// </summary>
     public class SettingsService
     {
-        public static string DefaultFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ".lorvevo", "lorvevo_transfer");
+        public static string DefaultFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), ".lorvevo", "lorvevo_transfer");
 
         private readonly string _folder;
         private readonly object _lock = new object();
