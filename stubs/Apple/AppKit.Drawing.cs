@@ -77,6 +77,7 @@ namespace AppKit
 
         public NSImage(NSUrl url)
         {
+            ArgumentNullException.ThrowIfNull(url);
             try
             {
                 Data = url.IsFileUrl ? File.ReadAllBytes(url.Path) : new HttpClient().GetByteArrayAsync(url.AbsoluteString).GetAwaiter().GetResult();
@@ -113,6 +114,30 @@ namespace AppKit
             image = new NSImage(NSUrl.FromFilename(path)) { Name = name };
             return _named.GetOrAdd(name, image);
         }
+    }
+
+    public class NSParagraphStyle : NSObject
+    {
+    }
+
+    public class NSMutableParagraphStyle : NSParagraphStyle
+    {
+        public virtual NFloat LineSpacing { get; set; }
+
+        public virtual NFloat MinimumLineHeight { get; set; }
+
+        public virtual NFloat MaximumLineHeight { get; set; }
+
+        public virtual NSTextAlignment Alignment { get; set; }
+    }
+
+    public class NSStringAttributes
+    {
+        public NSFont Font { get; set; }
+
+        public NSColor ForegroundColor { get; set; }
+
+        public NSParagraphStyle ParagraphStyle { get; set; }
     }
 
     public class NSGraphicsContext : NSObject

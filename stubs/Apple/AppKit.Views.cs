@@ -1,8 +1,8 @@
 // Stand-in for AppKit of .NET for macOS, which cannot be had here: the responder, view and control
 // classes. Views keep their frame, subviews and the properties set on them; nothing is drawn. Views
-// made from a storyboard or nib take their frame, visibility and title from it. Controls send their
-// action (the Activated event) on PerformClick or a mouse click, as AppKit does; a text field raises
-// Changed on DidChange, which AppKit's field editor calls as the user types.
+// made from a storyboard or nib take their frame, visibility, layer backing and title from it.
+// Controls send their action (the Activated event) on PerformClick or a mouse click, as AppKit does;
+// a text field raises Changed on DidChange, which AppKit's field editor calls as the user types.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -248,6 +248,7 @@ namespace AppKit
     {
         private bool _enabled = true;
         private string _stringValue = "";
+        private NSAttributedString _attributedStringValue;
         private NSCell _cell;
 
         public NSControl()
@@ -280,10 +281,15 @@ namespace AppKit
             set => _stringValue = value ?? "";
         }
 
+        /// <summary>Keeps the attributed string set, while the text stays the same.</summary>
         public virtual NSAttributedString AttributedStringValue
         {
-            get => new NSAttributedString(StringValue);
-            set => StringValue = value?.Value;
+            get => _attributedStringValue?.Value == StringValue ? _attributedStringValue : new NSAttributedString(StringValue);
+            set
+            {
+                StringValue = value?.Value;
+                _attributedStringValue = value;
+            }
         }
 
         public virtual NSTextAlignment Alignment { get; set; }

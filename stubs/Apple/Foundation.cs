@@ -336,6 +336,7 @@ namespace Foundation
 
         public NSAttributedString(string str, AppKit.NSStringAttributes attributes) : this(str)
         {
+            Attributes = attributes;
         }
 
         /// <summary>
@@ -349,6 +350,8 @@ namespace Foundation
         }
 
         public string Value { get; protected set; }
+
+        internal AppKit.NSStringAttributes Attributes { get; }
 
         public virtual nint Length => Value.Length;
 

@@ -326,8 +326,7 @@ namespace Lorvevo.Mac
 
 		void CreateStatusItem()
 		{
-			// -1 is NSVariableStatusItemLength: as wide as the icon.
-			StatusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(-1);
+			StatusItem = NSStatusBar.SystemStatusBar.CreateStatusItem(NSStatusItemLength.Variable);
 			StatusItem.Button.Image = NSImage.ImageNamed("status_icon");
 
 			_statusMenu = new NSMenu();

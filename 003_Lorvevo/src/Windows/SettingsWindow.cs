@@ -15,7 +15,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Lorvevo.Desktop.Messages;
 using Lorvevo.Desktop.Resources;
 using Lorvevo.Models;
-using Lorvevo.Models.AlbumTree;
 using Lorvevo.Models.Database;
 using Lorvevo.Windows.Pages;
 using Lorvevo.Windows.ViewModels;
@@ -156,12 +155,12 @@ namespace Lorvevo.Windows
                 if (tab == SettingsTab.Manual)
                 {
                     var mainTabViewModel = (MainTabViewModel)mainPage.DataContext;
-                    mainTabViewModel.OnSelectManualTransfers();
+                    mainTabViewModel.OnSelectManualTransfers(true);
                 }
                 if (tab == SettingsTab.Backup)
                 {
                     var mainTabViewModel = (MainTabViewModel)mainPage.DataContext;
-                    mainTabViewModel.OnSelectBackupPreferences();
+                    mainTabViewModel.OnSelectBackupPreferences(true);
                 }
                 MainFrame.Navigate(mainPage);
             }

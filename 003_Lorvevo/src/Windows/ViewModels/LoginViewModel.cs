@@ -3,8 +3,6 @@ using Lorvevo.Models;
 using Lorvevo.Models.Database;
 using Lorvevo.Services;
 using Lorvevo.Desktop.Resources;
-using Lorvevo.Windows.Resources;
-using Lorvevo.Windows.Views;
 using Microsoft.Maui.Controls;
 using System;
 using System.Diagnostics;
@@ -113,7 +111,7 @@ namespace Lorvevo.Windows.ViewModels {
             IsBusy = true;
 
             try {
-                Process.Start(Links.forgot_pass);
+                Process.Start(new ProcessStartInfo(Links.forgot_pass) { UseShellExecute = true });
                 App.Analytics?.LogEvent("OpenForgotPassord");
             }
             catch(Exception ex) {

@@ -2,7 +2,6 @@ using Lorvevo.Desktop.Messages;
 using Lorvevo.Desktop.Resources;
 using Lorvevo.Models;
 using Lorvevo.Models.Rest;
-using Lorvevo.Windows.Views;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.Controls;
 using System;
@@ -65,7 +64,7 @@ namespace Lorvevo.Windows.ViewModels {
                 List<string> uniquePaths = new List<string>();
 
                 Navigation.GoBack();
-                Navigation.GoBack();
+                if(Navigation.CanGoBack) Navigation.GoBack();
 
                 int filesAdded = 0;
 

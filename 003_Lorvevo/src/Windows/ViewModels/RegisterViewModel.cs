@@ -142,7 +142,7 @@ namespace Lorvevo.Windows.ViewModels
             IsBusy = true;
             try
             {
-                Process.Start(Links.terms);
+                Process.Start(new ProcessStartInfo(Links.terms) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
