@@ -133,12 +133,12 @@ namespace Lorvevo.Mac
 		}
 
 		/// <summary>
-		/// The queue reads PAUSED again when it is told that it changed.
+		/// The PAUSED setting changed: the status menu shows the other choice and the queue reads it again.
 		/// </summary>
 		public static void TransfersPausedChanged()
 		{
 			UpdatePauseResumeRow();
-			WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+			WeakReferenceMessenger.Default.Send(new UpdateContextMenuMessage());
 		}
 
 		/// <summary>
