@@ -133,7 +133,7 @@ namespace Lorvevo.Tests
             var tabs = await _app.LoggedIn(email);
             Click(tabs, "btnAccount");
             var account = Page(tabs);
-            await Until(() => Text(account, "lblUsage") != "" && !Outlet<NSView>(account, "btnUpdate").Hidden);
+            await Until(() => Text(account, "lblUsage") != "" && !Outlet<NSView>(account, "btnUpdate").Hidden && !((BaseViewController)account).IsBusy);
             Assert.Equal($"{DesktopStrings.account_you_used} 0{DesktopStrings.account_gigabytes} {DesktopStrings.account_of} 5{DesktopStrings.account_gigabytes}", Text(account, "lblUsage"));
 
             Click(account, "btnDownloadAll");

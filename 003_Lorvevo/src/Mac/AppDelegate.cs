@@ -99,6 +99,7 @@ namespace Lorvevo.Mac
 			if (TransfersService != null)
 				return;
 
+			// Read once here, so that the screens awaiting them later get them at once.
 			await GetCurrentUserPrefs();
 			TransfersService = new TransfersService(AppSettings, RestClient, Database);
 			TransfersService.Start();
