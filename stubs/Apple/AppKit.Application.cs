@@ -19,10 +19,6 @@ namespace AppKit
 
     public class NSApplicationDelegate : NSObject, INSApplicationDelegate
     {
-        public virtual void WillFinishLaunching(NSNotification notification)
-        {
-        }
-
         public virtual void DidFinishLaunching(NSNotification notification)
         {
         }
@@ -76,7 +72,6 @@ namespace AppKit
                     NibLoader.LoadNib(NSBundle.MainBundle, nibName, app);
                 }
                 var appDelegate = app.Delegate as NSApplicationDelegate;
-                appDelegate?.WillFinishLaunching(NSNotification.FromName("NSApplicationWillFinishLaunchingNotification", app));
                 switch (storyboard?.InstantiateInitialController())
                 {
                     case NSWindowController controller:
@@ -177,8 +172,6 @@ namespace AppKit
                 ?? throw new InvalidOperationException($"Could not find a storyboard named '{name}' in bundle {NSBundle.MainBundle.ResourcePath}");
             return new NSStoryboard(XDocument.Load(path));
         }
-
-        public static NSStoryboard MainStoryboard => NSBundle.MainBundle.InfoValue("NSMainStoryboardFile") is string name ? FromName(name, NSBundle.MainBundle) : null;
 
         public virtual NSObject InstantiateInitialController()
         {

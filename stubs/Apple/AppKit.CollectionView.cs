@@ -135,9 +135,6 @@ namespace AppKit
 
         public void RegisterClassForSupplementaryView(Type viewClass, NSString kind, string identifier) => _supplementaryClasses[kind + "/" + identifier] = viewClass;
 
-        public virtual NSCollectionViewItem MakeItem(string identifier, NSIndexPath indexPath) =>
-            (NSCollectionViewItem)Activator.CreateInstance(_itemClasses[identifier]);
-
         public virtual NSView MakeSupplementaryView(NSString elementKind, string identifier, NSIndexPath indexPath) =>
             NibLoader.CreateView(_supplementaryClasses[elementKind + "/" + identifier], _supplementaryFrame);
 

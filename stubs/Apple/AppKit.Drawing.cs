@@ -152,31 +152,17 @@ namespace AppKit
 
         public virtual NSEventType Type { get; private set; }
 
-        public virtual CGPoint LocationInWindow { get; private set; }
-
         public virtual nint ClickCount { get; private set; }
 
         public static NSEvent MouseEvent(NSEventType type, CGPoint location, NSEventModifierMask modifierFlags, double time, nint wNum, NSGraphicsContext context, nint eNum, nint cCount, float pressure) =>
-            new NSEvent { Type = type, LocationInWindow = location, ClickCount = cCount };
+            new NSEvent { Type = type, ClickCount = cCount };
     }
 
     public class NSTrackingArea : NSObject
     {
         public NSTrackingArea(CGRect rect, NSTrackingAreaOptions options, NSObject owner, NSDictionary userInfo)
         {
-            Rect = rect;
-            Options = options;
-            Owner = owner;
-            UserInfo = userInfo;
         }
-
-        public virtual CGRect Rect { get; }
-
-        public virtual NSTrackingAreaOptions Options { get; }
-
-        public virtual NSObject Owner { get; }
-
-        public virtual NSDictionary UserInfo { get; }
     }
 
     public class NSAnimationContext : NSObject

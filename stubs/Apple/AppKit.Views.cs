@@ -29,8 +29,6 @@ namespace AppKit
         {
         }
 
-        public virtual bool AcceptsFirstResponder() => false;
-
         public virtual bool BecomeFirstResponder() => true;
 
         public virtual void MouseDown(NSEvent theEvent)
@@ -172,8 +170,6 @@ namespace AppKit
         }
 
         public virtual void AddTrackingArea(NSTrackingArea trackingArea) => _trackingAreas.Add(trackingArea);
-
-        public virtual NSTrackingArea[] TrackingAreas() => _trackingAreas.ToArray();
 
         public virtual void RemoveAllToolTips() => ToolTip = null;
 

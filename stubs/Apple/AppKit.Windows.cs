@@ -56,8 +56,6 @@ namespace AppKit
             Decode(NibLoader.ElementOf(Handle));
         }
 
-        public event EventHandler DidBecomeKey;
-
         public event EventHandler DidResignKey;
 
         public event EventHandler WillClose;
@@ -175,13 +173,6 @@ namespace AppKit
             var previous = app.KeyWindow;
             app.KeyWindow = this;
             previous?.ResignKeyWindow();
-            BecomeKeyWindow();
-        }
-
-        public virtual void BecomeKeyWindow()
-        {
-            DidBecomeKey?.Invoke(this, EventArgs.Empty);
-            SendMessage(WeakDelegate, "windowDidBecomeKey:", NSNotification.FromName("NSWindowDidBecomeKeyNotification", this));
         }
 
         public virtual void ResignKeyWindow()
@@ -208,8 +199,6 @@ namespace AppKit
             IsVisible = false;
             _contentView?.MovedOnScreen(false);
         }
-
-        public virtual void PerformClose(NSObject sender) => Close();
 
         public void Close()
         {
@@ -274,7 +263,6 @@ namespace AppKit
 
     public class NSOpenPanel : NSSavePanel
     {
-        public static NSOpenPanel OpenPanel => new NSOpenPanel();
 
         public virtual bool AllowsMultipleSelection { get; set; }
 
@@ -349,15 +337,7 @@ namespace AppKit
         {
         }
 
-        public virtual void ViewWillAppear()
-        {
-        }
-
         public virtual void ViewDidAppear()
-        {
-        }
-
-        public virtual void ViewWillDisappear()
         {
         }
 
@@ -374,12 +354,10 @@ namespace AppKit
             _appeared = onScreen;
             if (onScreen)
             {
-                ViewWillAppear();
                 ViewDidAppear();
             }
             else
             {
-                ViewWillDisappear();
                 ViewDidDisappear();
             }
         }
@@ -423,11 +401,7 @@ namespace AppKit
         {
             get
             {
-                NibLoader.LoadOnce(() => _window != null, ref _loadingWindow, () =>
-                {
-                    WindowWillLoad();
-                    LoadWindow();
-                }, WindowDidLoad);
+                NibLoader.LoadOnce(() => _window != null, ref _loadingWindow, LoadWindow, WindowDidLoad);
                 return _window;
             }
             set
@@ -455,10 +429,6 @@ namespace AppKit
         }
 
         public virtual void LoadWindow() => NibLoader.LoadWindow(this);
-
-        public virtual void WindowWillLoad()
-        {
-        }
 
         public virtual void WindowDidLoad()
         {

@@ -26,8 +26,6 @@ namespace CoreAnimation
 
         public virtual CGPoint Position { get; set; }
 
-        public virtual string[] AnimationKeys => _animations.Count == 0 ? null : _animations.Keys.ToArray();
-
         public virtual void AddAnimation(CAAnimation animation, string key) => _animations[key ?? $"animation{_animations.Count}"] = animation;
 
         public virtual void RemoveAllAnimations() => _animations.Clear();

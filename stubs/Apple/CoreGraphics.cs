@@ -137,7 +137,5 @@ namespace CoreGraphics
         }
 
         public NFloat[] Components { get; }
-
-        public NFloat Alpha => Components[3];
     }
 }

@@ -34,8 +34,6 @@ namespace Foundation
             _ => false,
         };
 
-        public virtual string StringForKey(string defaultName) => _values.TryGetValue(defaultName, out var value) ? value as string : null;
-
         public virtual void SetBool(bool value, string defaultName) => Store(defaultName, value);
 
         public void SetString(string value, string defaultName) => Store(defaultName, value);

@@ -196,10 +196,6 @@ namespace Foundation
             _value = value;
         }
 
-        public int Int32Value => (int)_value;
-
-        public double DoubleValue => _value;
-
         public override string ToString() => _value.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -297,8 +293,6 @@ namespace Foundation
         public static NSBundle MainBundle => _mainBundle ??= new NSBundle(AppContext.BaseDirectory);
 
         public virtual string ResourcePath { get; }
-
-        public virtual string BundlePath => ResourcePath;
 
         public virtual string PathForResource(string name, string ofType)
         {

@@ -32,17 +32,11 @@ namespace QuickLookThumbnailing
         {
             Url = url;
             Size = size;
-            Scale = scale;
-            RepresentationTypes = representationTypes;
         }
 
         internal NSUrl Url { get; }
 
         public virtual CGSize Size { get; }
-
-        public virtual NFloat Scale { get; }
-
-        public virtual QLThumbnailGenerationRequestRepresentationTypes RepresentationTypes { get; }
     }
 
     public class QLThumbnailRepresentation : NSObject
