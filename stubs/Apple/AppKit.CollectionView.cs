@@ -95,10 +95,6 @@ namespace AppKit
         private INSCollectionViewDataSource _dataSource;
         private bool _needsReload;
 
-        public NSCollectionView()
-        {
-        }
-
         public NSCollectionView(CGRect frameRect) : base(frameRect)
         {
         }

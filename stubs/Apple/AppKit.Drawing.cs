@@ -71,10 +71,6 @@ namespace AppKit
         private static readonly ConcurrentDictionary<string, NSImage> _named = new ConcurrentDictionary<string, NSImage>();
         private static readonly string[] _extensions = { "png", "pdf", "jpg", "jpeg", "tiff", "icns" };
 
-        public NSImage()
-        {
-        }
-
         public NSImage(NSUrl url)
         {
             ArgumentNullException.ThrowIfNull(url);

@@ -543,10 +543,6 @@ namespace AppKit
 
     public class NSScrollView : NSView
     {
-        public NSScrollView()
-        {
-        }
-
         public NSScrollView(CGRect frameRect) : base(frameRect)
         {
         }
@@ -583,10 +579,6 @@ namespace AppKit
 
     public class NSTextView : NSText
     {
-        public NSTextView()
-        {
-        }
-
         public NSTextView(CGRect frameRect) : base(frameRect)
         {
         }

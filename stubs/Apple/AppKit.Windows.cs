@@ -263,7 +263,6 @@ namespace AppKit
 
     public class NSOpenPanel : NSSavePanel
     {
-
         public virtual bool AllowsMultipleSelection { get; set; }
 
         public virtual bool CanChooseDirectories { get; set; }
