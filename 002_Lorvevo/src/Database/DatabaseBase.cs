@@ -21,8 +21,6 @@ namespace Lorvevo.Database
             _tables = tables;
         }
 
-        public string DatabasePath => _connection.DatabasePath;
-
         protected async Task<SQLiteAsyncConnection> Open()
         {
             await (_created ??= _connection.CreateTablesAsync(CreateFlags.None, _tables));

@@ -7,7 +7,7 @@ namespace Lorvevo.Services
 {
     /// <summary>
     /// Persistent key/value settings of the app (session, user, PAUSED, ...), kept as JSON in the
-    /// application-data folder so that a restart keeps them. A shared name selects a store of its own.
+    /// application-data folder so that a restart keeps them. The callers pass no shared name (null): there is one store.
     /// </summary>
     public class SettingsService
     {
@@ -15,7 +15,7 @@ namespace Lorvevo.Services
 
         private readonly string _folder;
         private readonly object _lock = new object();
-        private readonly Dictionary<string, Dictionary<string, JsonElement>> _stores = new Dictionary<string, Dictionary<string, JsonElement>>();
+        private Dictionary<string, JsonElement> _store;
 
         public SettingsService(string folder = null)
         {
@@ -26,7 +26,7 @@ namespace Lorvevo.Services
         {
             lock (_lock)
             {
-                if (!Load(sharedName).TryGetValue(key, out var element))
+                if (!Load().TryGetValue(key, out var element))
                 {
                     return defaultValue;
                 }
@@ -45,27 +45,24 @@ namespace Lorvevo.Services
         {
             lock (_lock)
             {
-                var store = Load(null);
+                var store = Load();
                 store[key] = JsonSerializer.SerializeToElement(value);
                 Directory.CreateDirectory(_folder);
-                File.WriteAllText(FilePath(null), JsonSerializer.Serialize(store));
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(store));
             }
         }
 
-        private string FilePath(string sharedName) => Path.Combine(_folder, sharedName == null ? "settings.json" : $"settings.{sharedName}.json");
+        private string FilePath => Path.Combine(_folder, "settings.json");
 
-        private Dictionary<string, JsonElement> Load(string sharedName)
+        private Dictionary<string, JsonElement> Load()
         {
-            var name = sharedName ?? "";
-            if (!_stores.TryGetValue(name, out var store))
+            if (_store == null)
             {
-                var path = FilePath(sharedName);
-                store = File.Exists(path)
-                    ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path)) ?? new Dictionary<string, JsonElement>()
+                _store = File.Exists(FilePath)
+                    ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FilePath)) ?? new Dictionary<string, JsonElement>()
                     : new Dictionary<string, JsonElement>();
-                _stores[name] = store;
             }
-            return store;
+            return _store;
         }
     }
 }
