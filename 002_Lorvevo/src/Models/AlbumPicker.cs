@@ -5,43 +5,29 @@ using Lorvevo.Models.Rest;
 namespace Lorvevo.Models
 {
     /// <summary>
-    /// What the album and folder cells of the album picker share.
+    /// What the album and folder cells of the album picker share. Of the album's details that the screens
+    /// pass to the cells' constructors, only those the screens read back are kept.
     /// </summary>
     public abstract class PickerColumn : BindableBase
     {
         private bool _isSelected;
 
-        protected PickerColumn(string label, string id, AccessRules accessRules, string sortingKey, string sortingType, DateTime publicationDate, string coverUri, bool isSelected, bool isAddButton, bool shared)
+        protected PickerColumn(string label, string id, string coverUri, bool isSelected, bool isAddButton)
         {
             Label = label;
             Id = id;
-            AccessRules = accessRules;
-            SortingKey = sortingKey;
-            SortingType = sortingType;
-            PublicationDate = publicationDate;
             CoverUri = coverUri;
             _isSelected = isSelected;
             IsAddButton = isAddButton;
-            Shared = shared;
         }
 
         public string Label { get; }
 
         public string Id { get; }
 
-        public AccessRules AccessRules { get; }
-
-        public string SortingKey { get; }
-
-        public string SortingType { get; }
-
-        public DateTime PublicationDate { get; }
-
         public string CoverUri { get; }
 
         public bool IsAddButton { get; }
-
-        public bool Shared { get; }
 
         public bool IsSelected
         {
@@ -56,12 +42,9 @@ namespace Lorvevo.Models
     public class AlbumColumn : PickerColumn
     {
         public AlbumColumn(string label, string id, AccessRules accessRules, string sortingKey, string sortingType, DateTime publicationDate, string coverUri, string soundId, bool isSelected, bool isAddButton, bool shared)
-            : base(label, id, accessRules, sortingKey, sortingType, publicationDate, coverUri, isSelected, isAddButton, shared)
+            : base(label, id, coverUri, isSelected, isAddButton)
         {
-            SoundId = soundId;
         }
-
-        public string SoundId { get; }
     }
 
     /// <summary>
@@ -70,7 +53,7 @@ namespace Lorvevo.Models
     public class FolderColumn : PickerColumn
     {
         public FolderColumn(string label, string id, AccessRules accessRules, string sortingKey, string sortingType, DateTime publicationDate, string coverUri, bool isSelected, bool isAddButton, bool shared)
-            : base(label, id, accessRules, sortingKey, sortingType, publicationDate, coverUri, isSelected, isAddButton, shared)
+            : base(label, id, coverUri, isSelected, isAddButton)
         {
         }
     }
