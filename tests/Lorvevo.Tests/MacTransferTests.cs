@@ -136,7 +136,10 @@ namespace Lorvevo.Tests
             Outlet<NSButton>(bear, "_btnClose").PerformClick(null);
             await Until(async () => (await AppDelegate.Database.GetFilesToTransfer(email)).Count == 1);
 
+            // The screen ignores clicks while it is busy with the last one.
+            await Until(() => !transfers.IsBusy);
             Outlet<NSButton>(transfers, "_btnPlay").PerformClick(null);
+            await Until(() => !transfers.IsBusy);
             Outlet<NSButton>(task, "_btnPlay").PerformClick(null);
             await Until(async () => (await FilesAt(client, "Zoo")).SequenceEqual(new[] { "lion.jpg" }));
         }

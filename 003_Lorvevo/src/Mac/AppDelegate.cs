@@ -111,10 +111,10 @@ namespace Lorvevo.Mac
 
 		static void StopBackupServices()
 		{
-			BackupService?.Stop();
-			BackupService = null;
 			TransfersService?.Stop();
 			TransfersService = null;
+			BackupService?.Stop();
+			BackupService = null;
 		}
 
 		/// <summary>
