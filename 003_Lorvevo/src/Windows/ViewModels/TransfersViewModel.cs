@@ -261,8 +261,7 @@ namespace Lorvevo.Windows.ViewModels
                     await App.Database.SaveSyncFolder(folder);
                 }
             }
-            await App.Database.RemoveTransferTask(taskId);
-            await App.Database.RemoveFilesToTransferForTask(taskId, userEmail);
+            await App.TransfersService.ClearTransfersForTask(taskId, userEmail);
             App.Analytics.LogEvent("TransfersRemoveFolder");
         }
 
