@@ -39,11 +39,7 @@ namespace AppKit
 
         public NSApplicationActivationPolicy ActivationPolicy { get; set; }
 
-        public virtual bool Active { get; private set; }
-
         public virtual NSWindow KeyWindow { get; internal set; }
-
-        public virtual NSWindow[] Windows => _windows.ToArray();
 
         public static void Init() => MainQueue.MarkMainThread();
 
@@ -85,7 +81,9 @@ namespace AppKit
             });
         }
 
-        public virtual void ActivateIgnoringOtherApps(bool flag) => Active = true;
+        public virtual void ActivateIgnoringOtherApps(bool flag)
+        {
+        }
 
         /// <summary>Tells the delegate, then ends the main loop (NSApplication.Main returns).</summary>
         public virtual void Terminate(NSObject sender)
@@ -117,14 +115,11 @@ namespace AppKit
     {
         internal NSStatusItem(NFloat length)
         {
-            Length = length;
             var screen = NSScreen.MainScreen.Frame;
             var window = new NSWindow(new CGRect(screen.Width - 120, screen.Height - 24, 30, 24), NSWindowStyle.Borderless, NSBackingStore.Buffered, false);
             window.ContentView = Button;
             window.OrderFront(this);
         }
-
-        public virtual NFloat Length { get; set; }
 
         public virtual NSStatusBarButton Button { get; } = new NSStatusBarButton();
 
@@ -149,10 +144,7 @@ namespace AppKit
     {
         public NSMenuItem(string title)
         {
-            Title = title;
         }
-
-        public virtual string Title { get; set; }
 
         public virtual NSView View { get; set; }
     }

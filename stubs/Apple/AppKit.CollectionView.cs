@@ -75,19 +75,10 @@ namespace AppKit
         public NSCollectionViewItem()
         {
         }
-
-        public NSCollectionViewItem(NSCoder coder) : base(coder)
-        {
-        }
-
-        protected internal NSCollectionViewItem(NativeHandle handle) : base(handle)
-        {
-        }
     }
 
     public class NSCollectionView : NSView
     {
-        private readonly Dictionary<string, Type> _itemClasses = new Dictionary<string, Type>();
         private readonly Dictionary<string, Type> _supplementaryClasses = new Dictionary<string, Type>();
         private readonly List<(NSIndexPath Path, NSCollectionViewItem Item)> _items = new List<(NSIndexPath, NSCollectionViewItem)>();
         private readonly List<NSView> _supplementaryViews = new List<NSView>();
@@ -95,15 +86,7 @@ namespace AppKit
         private INSCollectionViewDataSource _dataSource;
         private bool _needsReload;
 
-        public NSCollectionView(CGRect frameRect) : base(frameRect)
-        {
-        }
-
         public NSCollectionView(NSCoder coder) : base(coder)
-        {
-        }
-
-        protected internal NSCollectionView(NativeHandle handle) : base(handle)
         {
         }
 
@@ -127,7 +110,9 @@ namespace AppKit
 
         public virtual NSSet<NSIndexPath> IndexPathsForVisibleItems => new NSSet<NSIndexPath>(_items.Select(i => i.Path).ToArray());
 
-        public void RegisterClassForItem(Type itemClass, string identifier) => _itemClasses[identifier] = itemClass;
+        public void RegisterClassForItem(Type itemClass, string identifier)
+        {
+        }
 
         public void RegisterClassForSupplementaryView(Type viewClass, NSString kind, string identifier) => _supplementaryClasses[kind + "/" + identifier] = viewClass;
 

@@ -54,11 +54,8 @@ namespace AppKit
     {
         private NSFont(string fontName, NFloat fontSize)
         {
-            FontName = fontName;
             PointSize = fontSize;
         }
-
-        public virtual string FontName { get; }
 
         public virtual NFloat PointSize { get; }
 
@@ -93,8 +90,6 @@ namespace AppKit
 
         public virtual CGSize Size { get; set; }
 
-        public virtual string Name { get; private set; }
-
         /// <summary>The image of that name among the app's resources, or null when there is none.</summary>
         public static NSImage ImageNamed(string name)
         {
@@ -107,7 +102,7 @@ namespace AppKit
             {
                 return null;
             }
-            image = new NSImage(NSUrl.FromFilename(path)) { Name = name };
+            image = new NSImage(NSUrl.FromFilename(path));
             return _named.GetOrAdd(name, image);
         }
     }
@@ -146,12 +141,10 @@ namespace AppKit
         {
         }
 
-        public virtual NSEventType Type { get; private set; }
-
         public virtual nint ClickCount { get; private set; }
 
         public static NSEvent MouseEvent(NSEventType type, CGPoint location, NSEventModifierMask modifierFlags, double time, nint wNum, NSGraphicsContext context, nint eNum, nint cCount, float pressure) =>
-            new NSEvent { Type = type, ClickCount = cCount };
+            new NSEvent { ClickCount = cCount };
     }
 
     public class NSTrackingArea : NSObject

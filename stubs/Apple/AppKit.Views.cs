@@ -350,10 +350,6 @@ namespace AppKit
         {
         }
 
-        public NSButton(NSCoder coder) : base(coder)
-        {
-        }
-
         protected internal NSButton(NativeHandle handle) : base(handle)
         {
         }
@@ -441,27 +437,11 @@ namespace AppKit
         public NSSecureTextField()
         {
         }
-
-        public NSSecureTextField(CGRect frameRect) : base(frameRect)
-        {
-        }
-
-        public NSSecureTextField(NSCoder coder) : base(coder)
-        {
-        }
-
-        protected internal NSSecureTextField(NativeHandle handle) : base(handle)
-        {
-        }
     }
 
     public class NSTextFieldDelegate : NSObject
     {
         public virtual void EditingBegan(NSNotification notification)
-        {
-        }
-
-        public virtual void Changed(NSNotification notification)
         {
         }
     }
@@ -495,10 +475,6 @@ namespace AppKit
         {
         }
 
-        protected internal NSImageView(NativeHandle handle) : base(handle)
-        {
-        }
-
         public virtual NSImage Image { get; set; }
 
         public virtual NSImageScale ImageScaling { get; set; }
@@ -528,40 +504,26 @@ namespace AppKit
         {
         }
 
-        protected internal NSProgressIndicator(NativeHandle handle) : base(handle)
+        public virtual NSProgressIndicatorStyle Style { get; set; }
+
+        public virtual void StartAnimation(NSObject sender)
         {
         }
 
-        public virtual NSProgressIndicatorStyle Style { get; set; }
-
-        internal bool Animating { get; private set; }
-
-        public virtual void StartAnimation(NSObject sender) => Animating = true;
-
-        public virtual void StopAnimation(NSObject sender) => Animating = false;
+        public virtual void StopAnimation(NSObject sender)
+        {
+        }
     }
 
     public class NSScrollView : NSView
     {
-        public NSScrollView(CGRect frameRect) : base(frameRect)
-        {
-        }
-
         public NSScrollView(NSCoder coder) : base(coder)
-        {
-        }
-
-        protected internal NSScrollView(NativeHandle handle) : base(handle)
         {
         }
     }
 
     public class NSText : NSView
     {
-        public NSText()
-        {
-        }
-
         public NSText(CGRect frameRect) : base(frameRect)
         {
         }
@@ -579,15 +541,7 @@ namespace AppKit
 
     public class NSTextView : NSText
     {
-        public NSTextView(CGRect frameRect) : base(frameRect)
-        {
-        }
-
         public NSTextView(NSCoder coder) : base(coder)
-        {
-        }
-
-        protected internal NSTextView(NativeHandle handle) : base(handle)
         {
         }
 

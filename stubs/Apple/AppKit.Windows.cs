@@ -368,15 +368,6 @@ namespace AppKit
         private NSViewController _contentViewController;
         private bool _loadingWindow;
 
-        public NSWindowController()
-        {
-        }
-
-        public NSWindowController(NSWindow window)
-        {
-            _window = window;
-        }
-
         public NSWindowController(string windowNibName)
         {
             WindowNibName = windowNibName;

@@ -40,12 +40,11 @@ namespace CoreAnimation
 
     public class CAPropertyAnimation : CAAnimation
     {
-        public virtual string KeyPath { get; set; }
     }
 
     public class CABasicAnimation : CAPropertyAnimation
     {
-        public static CABasicAnimation FromKeyPath(string path) => new CABasicAnimation { KeyPath = path };
+        public static CABasicAnimation FromKeyPath(string path) => new CABasicAnimation();
 
         public virtual NSObject From { get; set; }
 

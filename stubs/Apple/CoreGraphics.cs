@@ -16,10 +16,6 @@ namespace CoreGraphics
             Y = y;
         }
 
-        public CGPoint(double x, double y) : this((NFloat)x, (NFloat)y)
-        {
-        }
-
         public CGPoint(float x, float y) : this((NFloat)x, (NFloat)y)
         {
         }
@@ -33,10 +29,6 @@ namespace CoreGraphics
         public override bool Equals(object obj) => obj is CGPoint other && Equals(other);
 
         public override int GetHashCode() => HashCode.Combine(X, Y);
-
-        public static bool operator ==(CGPoint left, CGPoint right) => left.Equals(right);
-
-        public static bool operator !=(CGPoint left, CGPoint right) => !left.Equals(right);
 
         public override string ToString() => $"{{X={X}, Y={Y}}}";
     }
@@ -62,8 +54,6 @@ namespace CoreGraphics
         public NFloat Width { get; set; }
 
         public NFloat Height { get; set; }
-
-        public bool IsEmpty => Width == 0 && Height == 0;
 
         public bool Equals(CGSize other) => Width == other.Width && Height == other.Height;
 
@@ -114,17 +104,11 @@ namespace CoreGraphics
 
         public CGSize Size => new CGSize(Width, Height);
 
-        public bool IsEmpty => Width <= 0 || Height <= 0;
-
         public bool Equals(CGRect other) => X == other.X && Y == other.Y && Width == other.Width && Height == other.Height;
 
         public override bool Equals(object obj) => obj is CGRect other && Equals(other);
 
         public override int GetHashCode() => HashCode.Combine(X, Y, Width, Height);
-
-        public static bool operator ==(CGRect left, CGRect right) => left.Equals(right);
-
-        public static bool operator !=(CGRect left, CGRect right) => !left.Equals(right);
 
         public override string ToString() => $"{{X={X}, Y={Y}, Width={Width}, Height={Height}}}";
     }

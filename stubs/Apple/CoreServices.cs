@@ -14,17 +14,11 @@ namespace CoreServices
     [Flags]
     public enum FSEventStreamCreateFlags : uint
     {
-        None = 0,
-        NoDefer = 0x02,
-        WatchRoot = 0x04,
-        IgnoreSelf = 0x08,
         FileEvents = 0x10,
     }
 
     public struct FSEvent
     {
-        public ulong Id { get; internal set; }
-
         public string Path { get; internal set; }
     }
 
@@ -42,7 +36,6 @@ namespace CoreServices
 
     public class FSEventStream : NativeObject
     {
-        private static long _lastEventId;
         private readonly string[] _paths;
         private readonly TimeSpan _latency;
         private readonly FSEventStreamCreateFlags _flags;
@@ -121,7 +114,7 @@ namespace CoreServices
             FSEvent[] events;
             lock (_changed)
             {
-                events = _changed.Distinct().Select(p => new FSEvent { Id = (ulong)Interlocked.Increment(ref _lastEventId), Path = p }).ToArray();
+                events = _changed.Distinct().Select(p => new FSEvent { Path = p }).ToArray();
                 _changed.Clear();
                 _timer?.Dispose();
                 _timer = null;

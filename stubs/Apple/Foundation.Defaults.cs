@@ -11,8 +11,7 @@ namespace Foundation
 {
     public enum NSUserDefaultsType
     {
-        UserName,
-        SuiteName,
+        SuiteName = 1,
     }
 
     public class NSUserDefaults : NSObject

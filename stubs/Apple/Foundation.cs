@@ -17,10 +17,6 @@ namespace Foundation
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class RegisterAttribute : Attribute
     {
-        public RegisterAttribute()
-        {
-        }
-
         public RegisterAttribute(string name)
         {
             Name = name;
@@ -29,12 +25,9 @@ namespace Foundation
         public RegisterAttribute(string name, bool isWrapper)
         {
             Name = name;
-            IsWrapper = isWrapper;
         }
 
         public string Name { get; set; }
-
-        public bool IsWrapper { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Constructor | AttributeTargets.Property)]
@@ -56,10 +49,6 @@ namespace Foundation
     public sealed class OutletAttribute : ExportAttribute
     {
         public OutletAttribute()
-        {
-        }
-
-        public OutletAttribute(string name) : base(name)
         {
         }
     }
@@ -152,23 +141,11 @@ namespace Foundation
         public override int GetHashCode() => _value?.GetHashCode() ?? 0;
 
         public static implicit operator string(NSString str) => str?._value;
-
-        public static explicit operator NSString(string str) => str == null ? null : new NSString(str);
     }
 
     public class NSNotification : NSObject
     {
-        private NSNotification(string name, NSObject obj)
-        {
-            Name = name;
-            Object = obj;
-        }
-
-        public string Name { get; }
-
-        public NSObject Object { get; }
-
-        public static NSNotification FromName(string name, NSObject obj) => new NSNotification(name, obj);
+        public static NSNotification FromName(string name, NSObject obj) => new NSNotification();
     }
 
     public class NSDictionary : NSObject
@@ -269,8 +246,6 @@ namespace Foundation
             _items = objs.Distinct().ToList();
         }
 
-        public nuint Count => (nuint)_items.Count;
-
         public IEnumerator<TKey> GetEnumerator() => _items.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
@@ -330,7 +305,6 @@ namespace Foundation
 
         public NSAttributedString(string str, AppKit.NSStringAttributes attributes) : this(str)
         {
-            Attributes = attributes;
         }
 
         /// <summary>
@@ -344,8 +318,6 @@ namespace Foundation
         }
 
         public string Value { get; protected set; }
-
-        internal AppKit.NSStringAttributes Attributes { get; }
 
         public virtual nint Length => Value.Length;
 
@@ -428,7 +400,6 @@ namespace Foundation
     [Flags]
     public enum NSSearchPathDomain : ulong
     {
-        None = 0,
         User = 1,
     }
 
@@ -476,9 +447,6 @@ namespace Foundation
     {
         public NSErrorException(NSError error) : base(error.LocalizedDescription)
         {
-            Error = error;
         }
-
-        public NSError Error { get; }
     }
 }

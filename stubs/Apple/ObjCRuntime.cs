@@ -26,10 +26,6 @@ namespace ObjCRuntime
 
         internal static NativeHandle Allocate() => new NativeHandle((IntPtr)Interlocked.Increment(ref _last));
 
-        public static implicit operator NativeHandle(IntPtr value) => new NativeHandle(value);
-
-        public static implicit operator IntPtr(NativeHandle value) => value._handle;
-
         public static bool operator ==(NativeHandle left, NativeHandle right) => left._handle == right._handle;
 
         public static bool operator !=(NativeHandle left, NativeHandle right) => left._handle != right._handle;

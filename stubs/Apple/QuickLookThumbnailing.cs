@@ -13,50 +13,24 @@ namespace QuickLookThumbnailing
     [Flags]
     public enum QLThumbnailGenerationRequestRepresentationTypes : ulong
     {
-        Icon = 1 << 0,
-        LowQualityThumbnail = 1 << 1,
         Thumbnail = 1 << 2,
-        All = ulong.MaxValue,
-    }
-
-    public enum QLThumbnailRepresentationType : long
-    {
-        Icon = 0,
-        LowQualityThumbnail = 1,
-        Thumbnail = 2,
     }
 
     public class QLThumbnailGenerationRequest : NSObject
     {
         public QLThumbnailGenerationRequest(NSUrl url, CGSize size, NFloat scale, QLThumbnailGenerationRequestRepresentationTypes representationTypes)
         {
-            Url = url;
-            Size = size;
         }
-
-        internal NSUrl Url { get; }
-
-        public virtual CGSize Size { get; }
     }
 
     public class QLThumbnailRepresentation : NSObject
     {
         public virtual NSImage NSImage { get; internal set; }
-
-        public virtual QLThumbnailRepresentationType Type { get; internal set; }
     }
 
     public class QLThumbnailGeneratorResult
     {
-        public QLThumbnailGeneratorResult(QLThumbnailRepresentation arg1, QLThumbnailRepresentationType arg2)
-        {
-            Arg1 = arg1;
-            Arg2 = arg2;
-        }
-
         public QLThumbnailRepresentation Arg1 { get; set; }
-
-        public QLThumbnailRepresentationType Arg2 { get; set; }
     }
 
     public class QLThumbnailGenerator : NSObject
