@@ -17,7 +17,8 @@ namespace Lorvevo
     /// </summary>
     public static class UtilsDesktop
     {
-        private const string Separator = "<-|#|->";
+        /// <summary>Joins the parts of a remote folder path.</summary>
+        internal const string Separator = "<-|#|->";
 
         /// <summary>
         /// The path itself when nothing exists there yet, else the first free "path (n)".

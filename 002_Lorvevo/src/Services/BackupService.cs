@@ -19,7 +19,6 @@ namespace Lorvevo.Services
     /// </summary>
     public class BackupService
     {
-        private const string Separator = "<-|#|->";
         private const string HiddenFolderName = ".lorvevo";
 
         // Changes closer together than this are scanned once.
@@ -277,7 +276,7 @@ namespace Lorvevo.Services
             }
             foreach (var subDirectory in directory.GetDirectories().Where(x => x.Name != HiddenFolderName && !x.Attributes.HasFlag(FileAttributes.Hidden)))
             {
-                await ScanDirectory(scan, subDirectory, remoteFolderPath + Separator + subDirectory.Name);
+                await ScanDirectory(scan, subDirectory, remoteFolderPath + UtilsDesktop.Separator + subDirectory.Name);
             }
             await UtilsDesktop.UpdateFolderToSyncStatus(scan.SyncDatabase, folderToSync.Id, scan.UserEmail);
         }

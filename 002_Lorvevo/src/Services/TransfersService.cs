@@ -29,8 +29,6 @@ namespace Lorvevo.Services
             Paused
         }
 
-        private const string Separator = "<-|#|->";
-
         private readonly SettingsService _appSettings;
         private readonly LorvevoRestClient _restClient;
         private readonly LorvevoCommonDatabase _database;
@@ -331,9 +329,9 @@ namespace Lorvevo.Services
         /// </summary>
         private async Task<string> GetAlbumId(string remoteFolderPath, string albumName, CancellationToken ct)
         {
-            var parts = (remoteFolderPath ?? "").Split(new[] { Separator }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            var parts = (remoteFolderPath ?? "").Split(new[] { UtilsDesktop.Separator }, StringSplitOptions.RemoveEmptyEntries).ToList();
             albumName = string.IsNullOrEmpty(albumName) ? parts.Last() : albumName;
-            var key = string.Join(Separator, parts) + Separator + albumName;
+            var key = string.Join(UtilsDesktop.Separator, parts) + UtilsDesktop.Separator + albumName;
             if (_albumIds.TryGetValue(key, out var albumId))
             {
                 return albumId;
