@@ -277,12 +277,13 @@ namespace Lorvevo.Services
             {
                 file.Checksum = Utils.GetMd5Checksum(stream);
             }
+            var nameAndChecksum = file.FileName + "|" + file.Checksum;
             if (!_albumFiles.TryGetValue(albumId, out var albumFiles))
             {
                 albumFiles = UtilsDesktop.GetResult(await _restClient.GetAlbumFiles(albumId, ct)).List.Select(x => x.FileName + "|" + x.Checksum).ToHashSet();
                 _albumFiles[albumId] = albumFiles;
             }
-            if (albumFiles.Contains(file.FileName + "|" + file.Checksum))
+            if (albumFiles.Contains(nameAndChecksum))
             {
                 file.Status = (int)TransferFileStatus.AlreadyExist;
                 return;
@@ -292,7 +293,7 @@ namespace Lorvevo.Services
             {
                 file.RemoteFileId = response.Result.FileId;
                 file.Status = (int)TransferFileStatus.Transferred;
-                albumFiles.Add(file.FileName + "|" + file.Checksum);
+                albumFiles.Add(nameAndChecksum);
             }
             else
             {
