@@ -215,6 +215,14 @@ namespace Lorvevo.Windows
         }
 
         /// <summary>
+        /// Opens a web address, a file or a folder with the program Windows associates with it.
+        /// </summary>
+        public static void OpenInShell(string target)
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
+        }
+
+        /// <summary>
         /// The PAUSED setting changed: the tray menu and the transfer service read it again.
         /// </summary>
         public static void TransfersPausedChanged()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using Microsoft.Maui.Controls;
 
 namespace Lorvevo.Windows.ViewModels
@@ -54,7 +53,7 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                Process.Start(new ProcessStartInfo(WebAddress) { UseShellExecute = true });
+                App.OpenInShell(WebAddress);
             }
             catch (Exception ex)
             {

@@ -431,7 +431,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 string sessionId = App.AppSettings.Get<string>("session_id");
-                Process.Start(new ProcessStartInfo(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/subscription?sessionid=" + sessionId) { UseShellExecute = true });
+                App.OpenInShell(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/subscription?sessionid=" + sessionId);
             }
             catch (Exception e)
             {
@@ -451,7 +451,7 @@ namespace Lorvevo.Windows.ViewModels
 
             try
             {
-                Process.Start(new ProcessStartInfo(Links.terms) { UseShellExecute = true });
+                App.OpenInShell(Links.terms);
             }
             catch (Exception e)
             {
@@ -471,7 +471,7 @@ namespace Lorvevo.Windows.ViewModels
 
             try
             {
-                Process.Start(new ProcessStartInfo(Links.contact_us) { UseShellExecute = true });
+                App.OpenInShell(Links.contact_us);
             }
             catch (Exception e)
             {
@@ -492,7 +492,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 string sessionId = App.AppSettings.Get<string>("session_id");
-                Process.Start(new ProcessStartInfo(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/profile?sessionid=" + sessionId) { UseShellExecute = true });
+                App.OpenInShell(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/profile?sessionid=" + sessionId);
             }
             catch (Exception e)
             {
@@ -512,7 +512,7 @@ namespace Lorvevo.Windows.ViewModels
 
             try
             {
-                Process.Start(new ProcessStartInfo(Links.privacy) { UseShellExecute = true });
+                App.OpenInShell(Links.privacy);
             }
             catch (Exception e)
             {

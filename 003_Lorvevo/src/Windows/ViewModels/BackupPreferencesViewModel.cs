@@ -542,7 +542,7 @@ namespace Lorvevo.Windows.ViewModels
         {
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(folder.LocalId) { UseShellExecute = true });
+                App.OpenInShell(folder.LocalId);
             }
             catch (Exception ex)
             {

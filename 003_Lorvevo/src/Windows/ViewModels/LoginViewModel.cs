@@ -111,7 +111,7 @@ namespace Lorvevo.Windows.ViewModels {
             IsBusy = true;
 
             try {
-                Process.Start(new ProcessStartInfo(Links.forgot_pass) { UseShellExecute = true });
+                App.OpenInShell(Links.forgot_pass);
                 App.Analytics?.LogEvent("OpenForgotPassord");
             }
             catch(Exception ex) {

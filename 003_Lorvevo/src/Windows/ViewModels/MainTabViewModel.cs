@@ -215,7 +215,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 string sessionId = App.AppSettings.Get("session_id", "");
-                Process.Start(new ProcessStartInfo(App.RestClient.GetBaseURL("private") + "users/" + SpaceName + "/folders?sessionid=" + sessionId) { UseShellExecute = true });
+                App.OpenInShell(App.RestClient.GetBaseURL("private") + "users/" + SpaceName + "/folders?sessionid=" + sessionId);
                 
             }
             catch (Exception e)

@@ -197,7 +197,7 @@ namespace Lorvevo.Windows.ViewModels
                         {
                             string sessionId = App.AppSettings.Get("session_id", "");
                             string spaceName = App.AppSettings.Get("space_name", "");
-                            Process.Start(new ProcessStartInfo(App.RestClient.GetBaseURL("private") + "users/" + spaceName + "/folders?sessionid=" + sessionId) { UseShellExecute = true });
+                            App.OpenInShell(App.RestClient.GetBaseURL("private") + "users/" + spaceName + "/folders?sessionid=" + sessionId);
 
                         }
                         catch (Exception e)

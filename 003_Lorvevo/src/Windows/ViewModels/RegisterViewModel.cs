@@ -142,7 +142,7 @@ namespace Lorvevo.Windows.ViewModels
             IsBusy = true;
             try
             {
-                Process.Start(new ProcessStartInfo(Links.terms) { UseShellExecute = true });
+                App.OpenInShell(Links.terms);
             }
             catch (Exception ex)
             {
