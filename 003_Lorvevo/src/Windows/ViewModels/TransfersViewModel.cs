@@ -127,11 +127,7 @@ namespace Lorvevo.Windows.ViewModels
 
         private void TransfersService_Changed(object sender, EventArgs e)
         {
-            System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-            {
-                IsPaused = App.AppSettings.Get("PAUSED", false);
-                Refresh();
-            }));
+            System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(Refresh));
         }
 
         private void Refresh()
@@ -165,7 +161,6 @@ namespace Lorvevo.Windows.ViewModels
         private void SetPaused(bool paused)
         {
             App.AppSettings.Set("PAUSED", paused);
-            IsPaused = paused;
             App.TransfersPausedChanged();
         }
 
