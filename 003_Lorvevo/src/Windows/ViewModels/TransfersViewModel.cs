@@ -122,7 +122,6 @@ namespace Lorvevo.Windows.ViewModels
                 App.TransfersService.StateChanged -= TransfersService_Changed;
                 App.TransfersService.ProgressChanged -= TransfersService_Changed;
             }
-            CancelCancellationToken();
         }
 
         private void TransfersService_Changed(object sender, EventArgs e)
