@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Messaging;
 using Lorvevo.Database;
+using Lorvevo.Desktop.Messages;
 using Lorvevo.Models;
 using Lorvevo.Models.Database;
 using Lorvevo.Models.Rest;
@@ -114,6 +116,39 @@ namespace Lorvevo
             finally
             {
                 await FinishAnalysis(database, transferTaskId, userEmail);
+            }
+        }
+
+        /// <summary>
+        /// The user's download tasks whose listing of the remote files did not end (the program stopped meanwhile);
+        /// read at login, before anything can start a new listing.
+        /// </summary>
+        public static async Task<List<TransferTask>> GetInterruptedDownloads(LorvevoCommonDatabase database, string userEmail)
+        {
+            var tasks = await database.GetTransferTasks(userEmail);
+            return tasks.Where(x => !x.AnalysisFinished && (x.TransferType == TransferType.Download || x.TransferType == TransferType.DownloadAll)).ToList();
+        }
+
+        /// <summary>
+        /// Lists again the remote files of interrupted download tasks; the files they had queued are queued anew.
+        /// </summary>
+        public static async Task ResumeDownloadTasks(List<TransferTask> tasks, SettingsService appSettings, LorvevoRestClient restClient,
+            LorvevoCommonDatabase database, TransfersService transfersService)
+        {
+            foreach (var task in tasks)
+            {
+                await database.RemoveFilesToTransferForTask(task.Id, task.User);
+                if (!string.IsNullOrEmpty(task.RemoteAlbumId))
+                {
+                    await CreateTaskToDownloadAlbumFiles(CancellationToken.None, restClient, database, transfersService,
+                        task.RemoteAlbumId, task.Id, task.DestinationPath, task.User);
+                }
+                else
+                {
+                    await CreateTaskToDownloadAllFilesFromFolder(CancellationToken.None, appSettings, restClient, database, transfersService,
+                        task.RemoteFolderId, task.Id, task.DestinationPath, task.User);
+                }
+                WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
             }
         }
 

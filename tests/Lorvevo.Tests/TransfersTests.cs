@@ -225,6 +225,25 @@ namespace Lorvevo.Tests
         }
 
         [Fact]
+        public async Task InterruptedDownloadIsListedAgainWithEachFileQueuedOnce()
+        {
+            await LogIn();
+            var albumId = (await _client.CreateAlbum("Trip", null, _ct)).Result.Albumid;
+            var fileId = await UploadToAlbum(albumId, "a.jpg", "a");
+            await UploadToAlbum(albumId, "b.jpg", "b");
+            var taskId = await _database.AddTransferTask("Trip", TransferType.Download, false, -1, _email, null, null, albumId, Path.Combine(_folder, "Trip"));
+            await _database.AddFileToTransfer(new FileToTransfer { TransferTaskId = taskId, User = _email, FileName = "a.jpg", RemoteFileId = fileId });
+            var interrupted = await UtilsDesktop.GetInterruptedDownloads(_database, _email);
+
+            await UtilsDesktop.ResumeDownloadTasks(interrupted, _settings, _client, _database, _transfers);
+
+            Assert.Equal(new[] { taskId }, interrupted.Select(x => x.Id));
+            Assert.Equal(new[] { "a.jpg", "b.jpg" }, (await _database.GetFilesToTransfer(_email)).Select(x => x.FileName).OrderBy(x => x));
+            Assert.True((await GetTask(taskId)).AnalysisFinished);
+            Assert.Empty(await UtilsDesktop.GetInterruptedDownloads(_database, _email));
+        }
+
+        [Fact]
         public async Task NewFileInAWatchedFolderIsQueuedByTheBackupAndUploaded()
         {
             await LogIn();

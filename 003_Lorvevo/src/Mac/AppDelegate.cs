@@ -40,6 +40,7 @@ namespace Lorvevo.Mac
 		static TransfersWindowController _transfersWindowController;
 		static NSMenu _statusMenu;
 		static NSTextField _lblPauseResume;
+		static Task<List<TransferTask>> _interruptedDownloads;
 
 		public static AppDelegate Instance { get; private set; }
 
@@ -101,6 +102,7 @@ namespace Lorvevo.Mac
 
 			// Read once here, so that the screens awaiting them later get them at once.
 			await GetCurrentUserPrefs();
+			_interruptedDownloads = UtilsDesktop.GetInterruptedDownloads(Database, AppSettings.Get("user_email", ""));
 			TransfersService = new TransfersService(AppSettings, RestClient, Database);
 			TransfersService.Start();
 			// Each backed-up folder keeps its own sync database under .lorvevo, whose changes
@@ -144,25 +146,17 @@ namespace Lorvevo.Mac
 
 		/// <summary>
 		/// Lists again the files of the download tasks whose listing was cut short (the app quit
-		/// while a folder or the whole space was being read).
+		/// while a folder or the whole space was being read), once after login.
 		/// </summary>
 		public async Task ResumeDownloadTasks()
 		{
 			try
 			{
-				var prefs = await GetCurrentUserPrefs();
-				if (prefs == null || TransfersService == null)
+				var interrupted = _interruptedDownloads;
+				_interruptedDownloads = null;
+				if (interrupted == null || TransfersService == null)
 					return;
-				foreach (var task in await Database.GetTransferTasks(prefs.UserEmail))
-				{
-					if (task.AnalysisFinished || (task.TransferType != TransferType.Download && task.TransferType != TransferType.DownloadAll))
-						continue;
-					if (!string.IsNullOrEmpty(task.RemoteAlbumId))
-						await UtilsDesktop.CreateTaskToDownloadAlbumFiles(CancellationToken.None, RestClient, Database, TransfersService, task.RemoteAlbumId, task.Id, task.DestinationPath, prefs.UserEmail);
-					else
-						await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(CancellationToken.None, AppSettings, RestClient, Database, TransfersService, task.RemoteFolderId, task.Id, task.DestinationPath, prefs.UserEmail);
-					WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
-				}
+				await UtilsDesktop.ResumeDownloadTasks(await interrupted, AppSettings, RestClient, Database, TransfersService);
 			}
 			catch (Exception ex)
 			{

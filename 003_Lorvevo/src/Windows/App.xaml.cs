@@ -105,7 +105,7 @@ namespace Lorvevo.Windows
             {
                 _currentUserPrefs = null;
                 StopServices();
-                _interruptedDownloads = GetInterruptedDownloads();
+                _interruptedDownloads = UtilsDesktop.GetInterruptedDownloads(Database, AppSettings.Get("user_email", ""));
                 TransfersService = new TransfersService(AppSettings, RestClient, Database);
                 BackupService = new BackupService(AppSettings, Database, new FileSystemChangesDetectorWin());
                 TransfersService.Start();
@@ -131,36 +131,12 @@ namespace Lorvevo.Windows
                 {
                     return;
                 }
-                foreach (var task in await interrupted)
-                {
-                    await Database.RemoveFilesToTransferForTask(task.Id, task.User);
-                    if (!string.IsNullOrEmpty(task.RemoteAlbumId))
-                    {
-                        await UtilsDesktop.CreateTaskToDownloadAlbumFiles(CancellationToken.None, RestClient, Database, TransfersService,
-                            task.RemoteAlbumId, task.Id, task.DestinationPath, task.User);
-                    }
-                    else
-                    {
-                        await UtilsDesktop.CreateTaskToDownloadAllFilesFromFolder(CancellationToken.None, AppSettings, RestClient, Database, TransfersService,
-                            task.RemoteFolderId, task.Id, task.DestinationPath, task.User);
-                    }
-                    WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
-                }
+                await UtilsDesktop.ResumeDownloadTasks(await interrupted, AppSettings, RestClient, Database, TransfersService);
             }
             catch (Exception e)
             {
                 Analytics.LogException("App.ResumeDownloadTasks", e);
             }
-        }
-
-        /// <summary>
-        /// Download tasks whose listing of the remote files did not end, read before anything can
-        /// start a new listing.
-        /// </summary>
-        private static async Task<List<TransferTask>> GetInterruptedDownloads()
-        {
-            var tasks = await Database.GetTransferTasks(AppSettings.Get("user_email", ""));
-            return tasks.Where(x => !x.AnalysisFinished && (x.TransferType == TransferType.Download || x.TransferType == TransferType.DownloadAll)).ToList();
         }
 
         /// <summary>
