@@ -168,7 +168,7 @@ namespace AppKit
         public virtual NSObject InstantiateInitialController()
         {
             var id = (string)_document.Root.Attribute("initialViewController");
-            return id == null ? null : Instantiate(Controllers().FirstOrDefault(e => (string)e.Attribute("id") == id));
+            return id == null ? null : InstantiateWithId(id);
         }
 
         public virtual NSObject InstantiateControllerWithIdentifier(string identifier) =>
