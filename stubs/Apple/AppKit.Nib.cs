@@ -300,7 +300,7 @@ namespace AppKit
             return classes;
         }
 
-        private static XElement Part(XElement scene, string key) => scene?.Elements().FirstOrDefault(e => (string)e.Attribute("key") == key);
+        internal static XElement Part(XElement element, string key) => element?.Elements().FirstOrDefault(e => (string)e.Attribute("key") == key);
 
         private static string Trim(string name, string suffix) => name.EndsWith(suffix) ? name.Substring(0, name.Length - suffix.Length) : name;
 

@@ -320,7 +320,7 @@ namespace AppKit
         internal override void Decode(XElement element)
         {
             base.Decode(element);
-            var cell = element?.Elements().FirstOrDefault(e => (string)e.Attribute("key") == "cell");
+            var cell = NibLoader.Part(element, "cell");
             _enabled = (string)element?.Attribute("enabled") != "NO" && (string)cell?.Attribute("enabled") != "NO";
             if (cell?.Attribute("title") != null)
             {
@@ -482,7 +482,7 @@ namespace AppKit
         internal override void Decode(XElement element)
         {
             base.Decode(element);
-            var name = (string)element?.Elements().FirstOrDefault(e => (string)e.Attribute("key") == "cell")?.Attribute("image");
+            var name = (string)NibLoader.Part(element, "cell")?.Attribute("image");
             if (name != null)
             {
                 Image = NSImage.ImageNamed(name);
