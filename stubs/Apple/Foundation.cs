@@ -285,8 +285,7 @@ namespace Foundation
 
         internal object InfoValue(string key)
         {
-            var path = PathForResource("Info", "plist");
-            _infoDictionary ??= path == null ? new Dictionary<string, object>() : PropertyList.Read(path);
+            _infoDictionary ??= PathForResource("Info", "plist") is { } path ? PropertyList.Read(path) : new Dictionary<string, object>();
             return _infoDictionary.TryGetValue(key, out var value) ? value : null;
         }
     }
