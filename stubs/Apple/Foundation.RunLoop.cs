@@ -31,7 +31,7 @@ namespace Foundation
 
         internal static bool Running { get; private set; }
 
-        internal static bool IsMainThread => !Running ? _thread == null || _thread == Thread.CurrentThread : _thread == Thread.CurrentThread;
+        internal static bool IsMainThread => _thread == Thread.CurrentThread || (!Running && _thread == null);
 
         internal static void MarkMainThread() => _thread = Thread.CurrentThread;
 
