@@ -56,7 +56,7 @@ namespace Lorvevo.Windows.ViewModels
             get { return _isSynching; }
             set
             {
-                _isSynching = value;
+                SetProperty(ref _isSynching, value);
 
                 if (value)
                     IsTransferring = true;
