@@ -3,11 +3,12 @@
  * client, puts up the tray icon (bound to NotifyIconViewModel), starts the transfer and backup
  * services once a user is logged in, shows the force-update window when the version check asks for
  * it, and turns file or folder paths given on the command line (the Explorer menu) into a manual
- * upload.
+ * upload. One program runs per user: a later start hands its paths to the running one and exits.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -28,6 +29,8 @@ namespace Lorvevo.Windows
     {
         public const string ShortcutName = "Lorvevo Transfer";
 
+        private static readonly string InstanceName = "LorvevoTransfer." + Environment.UserName;
+        private static Mutex _instanceMutex;
         private static UserPreferences _currentUserPrefs;
         private TaskbarIcon _notifyIcon;
         private Task<List<TransferTask>> _interruptedDownloads;
@@ -59,6 +62,13 @@ namespace Lorvevo.Windows
 
         protected override void OnStartup(StartupEventArgs e)
         {
+            _instanceMutex = new Mutex(true, InstanceName, out var firstInstance);
+            if (!firstInstance)
+            {
+                SendToRunningInstance(e.Args);
+                Shutdown();
+                return;
+            }
             base.OnStartup(e);
             _notifyIcon = (TaskbarIcon)FindResource("NotifyIcon");
             _notifyIcon.ForceCreate(false);
@@ -68,8 +78,16 @@ namespace Lorvevo.Windows
                 OnLoggedIn().SafeFireAndForget();
             }
             CheckVersion().SafeFireAndForget();
+            ListenForPaths().SafeFireAndForget();
+            OpenManualMode(e.Args);
+        }
 
-            var requests = e.Args.Where(p => File.Exists(p) || Directory.Exists(p))
+        /// <summary>
+        /// Opens the manual upload on the files and folders among the given paths, if any.
+        /// </summary>
+        private static void OpenManualMode(string[] paths)
+        {
+            var requests = paths.Where(p => File.Exists(p) || Directory.Exists(p))
                 .Select(p => new ExplorerUploadRequests { Path = p, IsFolder = Directory.Exists(p) }).ToList();
             if (requests.Count > 0)
             {
@@ -78,6 +96,38 @@ namespace Lorvevo.Windows
                 window.OpenManualMode(requests);
                 window.Show();
                 window.Activate();
+            }
+        }
+
+        /// <summary>
+        /// Hands the paths of a later start to the running program, one a line.
+        /// </summary>
+        private static void SendToRunningInstance(string[] paths)
+        {
+            try
+            {
+                using var pipe = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
+                pipe.Connect(5000);
+                using var writer = new StreamWriter(pipe);
+                writer.Write(string.Join("\n", paths));
+            }
+            catch (Exception e)
+            {
+                Analytics.LogException("App.SendToRunningInstance", e);
+            }
+        }
+
+        /// <summary>
+        /// Receives the paths of each later start and opens the manual upload on them, as a start
+        /// with paths does.
+        /// </summary>
+        private static async Task ListenForPaths()
+        {
+            while (true)
+            {
+                using var pipe = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                await pipe.WaitForConnectionAsync();
+                OpenManualMode((await new StreamReader(pipe).ReadToEndAsync()).Split('\n'));
             }
         }
 
