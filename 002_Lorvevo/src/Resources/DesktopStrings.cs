@@ -43,6 +43,8 @@ namespace Lorvevo.Desktop.Resources
 
         public static string account_unlimited_storage => "unlimited storage";
 
+        public static string account_up_to_date => "Up to date";
+
         public static string account_update => "Update";
 
         public static string account_you_used => "You used";
@@ -54,6 +56,8 @@ namespace Lorvevo.Desktop.Resources
         public static string album_selection_select_destination => "Choose the destination";
 
         public static string album_selection_select_download => "Choose what to download";
+
+        public static string app_name => "Lorvevo Transfer";
 
         public static string backup_preferences_no_sources => "No folder is backed up yet.";
 
@@ -191,6 +195,14 @@ namespace Lorvevo.Desktop.Resources
 
         public static string manual_transfers_upload => "Upload";
 
+        public static string menu_my_space => "My space";
+
+        public static string menu_pause_transfers => "Pause transfers";
+
+        public static string menu_quit => "Quit";
+
+        public static string menu_resume_transfers => "Resume transfers";
+
         public static string new_album => "New album";
 
         public static string new_folder => "New folder";
@@ -219,6 +231,8 @@ namespace Lorvevo.Desktop.Resources
 
         public static string on_boarding_title_3 => "Manual transfers";
 
+        public static string pause => "Pause";
+
         public static string register_password_confirm => "Confirm the password";
 
         public static string register_password_mismatch => "The passwords do not match.";
@@ -228,6 +242,10 @@ namespace Lorvevo.Desktop.Resources
         public static string register_subscribe => "Send me the newsletter";
 
         public static string register_title => "Create your Lorvevo space";
+
+        public static string remove => "Remove";
+
+        public static string resume => "Resume";
 
         public static string save => "Save";
 

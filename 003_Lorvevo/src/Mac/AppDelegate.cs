@@ -19,6 +19,7 @@ using CoreGraphics;
 using Foundation;
 using Lorvevo.Database;
 using Lorvevo.Desktop.Messages;
+using Lorvevo.Desktop.Resources;
 using Lorvevo.Mac.Services;
 using Lorvevo.Mac.Windows;
 using Lorvevo.Models.Database;
@@ -325,13 +326,13 @@ namespace Lorvevo.Mac
 			StatusItem.Button.Image = NSImage.ImageNamed("status_icon");
 
 			_statusMenu = new NSMenu();
-			AddMenuRow("Settings", OpenSettingsWindow);
-			AddMenuRow("Upload", Upload);
-			AddMenuRow("Download", Download);
-			AddMenuRow("My space", OpenMySpace);
-			AddMenuRow("Transfers", OpenTransfersWindow);
+			AddMenuRow(DesktopStrings.desktop_settings_title, OpenSettingsWindow);
+			AddMenuRow(DesktopStrings.manual_transfers_upload, Upload);
+			AddMenuRow(DesktopStrings.manual_transfers_download, Download);
+			AddMenuRow(DesktopStrings.menu_my_space, OpenMySpace);
+			AddMenuRow(DesktopStrings.transfer_window_title, OpenTransfersWindow);
 			_lblPauseResume = AddMenuRow(string.Empty, PauseResume);
-			AddMenuRow("Quit", () => NSApplication.SharedApplication.Terminate(this));
+			AddMenuRow(DesktopStrings.menu_quit, () => NSApplication.SharedApplication.Terminate(this));
 			UpdatePauseResumeRow();
 			StatusItem.Menu = _statusMenu;
 		}
@@ -363,7 +364,7 @@ namespace Lorvevo.Mac
 		static void UpdatePauseResumeRow()
 		{
 			if (_lblPauseResume != null)
-				_lblPauseResume.StringValue = AppSettings.Get("PAUSED", false) ? "Resume transfers" : "Pause transfers";
+				_lblPauseResume.StringValue = AppSettings.Get("PAUSED", false) ? DesktopStrings.menu_resume_transfers : DesktopStrings.menu_pause_transfers;
 		}
 
 		void PauseResume()
