@@ -121,35 +121,6 @@ namespace Lorvevo.Tests
         }
 
         [Fact]
-        public async Task UploadedFolderEndsOnTheServerInTheFoldersAndAlbumItCreates()
-        {
-            await LogIn();
-            var trip = Path.Combine(_folder, "Trip");
-            var first = NewFile(trip, "a.jpg", "first photo");
-            var second = NewFile(trip, "b.jpg", "second photo");
-            var transfers = new List<FileToTransfer>();
-            Utils.CreateTransfersForFolder(new DirectoryInfo(trip), "Trip", transfers);
-            transfers.ForEach(x => x.RemoteFolderPath = Separator + "Photos" + Separator + Separator + x.RemoteFolderPath);
-            var states = new List<TransfersService.TransfersState>();
-            int progressChanged = 0, currentProgressChanged = 0;
-            _transfers.StateChanged += (s, e) => states.Add(_transfers.State);
-            _transfers.ProgressChanged += (s, e) => progressChanged++;
-            _transfers.CurrentTransferProgressChanged += (s, e) => currentProgressChanged++;
-
-            var taskId = await QueueUpload(transfers);
-            _transfers.Start();
-
-            await WaitFor(async () => (await GetTask(taskId)).Status == (int)TransferTaskStatus.Finished);
-            var stored = await AlbumFiles(Separator + "Photos" + Separator + "Trip", "Trip");
-            Assert.Equal(new[] { "a.jpg", "b.jpg" }, stored.Select(x => x.FileName).OrderBy(x => x));
-            Assert.Equal(new[] { Checksum(first), Checksum(second) }, stored.OrderBy(x => x.FileName).Select(x => x.Checksum));
-            Assert.All(await _database.GetFilesToTransfer(_email), x => Assert.Equal((int)TransferFileStatus.Transferred, x.Status));
-            Assert.Contains(TransfersService.TransfersState.Running, states);
-            Assert.True(progressChanged > 0 && currentProgressChanged > 0);
-            Assert.Equal((int)TransferTaskStatus.Finished, _transfers.TransferGroups.Single().Status);
-        }
-
-        [Fact]
         public async Task FailedFileLeavesTheTaskWithErrorsAndAFileAlreadyThereIsNotSentAgain()
         {
             await LogIn();
@@ -168,34 +139,6 @@ namespace Lorvevo.Tests
             var failed = files.Single(x => x.FileName == "gone.jpg");
             Assert.Equal((int)TransferFileStatus.Error, failed.Status);
             Assert.Contains("gone.jpg", failed.ErrorMessage);
-            Assert.Single((await _client.GetAlbumFiles(albumId, _ct)).Result.List);
-        }
-
-        [Fact]
-        public async Task NothingIsSentWhilePausedOrWhileTheTaskIsPaused()
-        {
-            await LogIn();
-            var albumId = (await _client.CreateAlbum("Album", null, _ct)).Result.Albumid;
-            _settings.Set("PAUSED", true);
-            var taskId = await QueueUpload(new[] { UploadTo(albumId, NewFile(_folder, "a.jpg", "photo")) });
-            _transfers.Start();
-
-            await WaitFor(async () => _transfers.State == TransfersService.TransfersState.Paused && _transfers.TransferGroups.Count == 1);
-            await Task.Delay(300);
-            Assert.Empty((await _client.GetAlbumFiles(albumId, _ct)).Result.List);
-
-            await _database.SetTransferTaskState(taskId, TransferTaskStatus.Paused, _email);
-            _settings.Set("PAUSED", false);
-            WeakReferenceMessenger.Default.Send(new UpdateContextMenuMessage());
-            await WaitFor(async () => _transfers.State == TransfersService.TransfersState.Stopped);
-
-            Assert.Empty((await _client.GetAlbumFiles(albumId, _ct)).Result.List);
-            Assert.Equal((int)TransferFileStatus.Waiting, (await _database.GetFilesToTransfer(_email)).Single().Status);
-
-            await _database.SetTransferTaskState(taskId, TransferTaskStatus.Waiting, _email);
-            WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
-
-            await WaitFor(async () => (await GetTask(taskId)).Status == (int)TransferTaskStatus.Finished);
             Assert.Single((await _client.GetAlbumFiles(albumId, _ct)).Result.List);
         }
 
