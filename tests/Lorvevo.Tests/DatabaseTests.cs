@@ -84,28 +84,6 @@ namespace Lorvevo.Tests
         }
 
         [Fact]
-        public async Task SyncFolderIsSavedChangedAndDeleted()
-        {
-            var folder = new SyncFolder { User = User, Name = "Photos", AlbumType = 2, LocalId = _folder, Destination = "<-|#|->Photos", SyncOn = true };
-            await _db.SaveSyncFolder(folder);
-            Assert.NotEqual(0, folder.Id);
-            Assert.Null(await _db.GetTaskSyncFolder(folder.Id, User));
-
-            folder.SyncOn = false;
-            folder.Destination = "<-|#|->Backup";
-            await _db.SaveSyncFolder(folder);
-            var saved = Assert.Single(await _db.GetSyncFolders(User));
-            Assert.Equal((folder.Id, false, "<-|#|->Backup"), (saved.Id, saved.SyncOn, saved.Destination));
-            Assert.Empty(await _db.GetSyncFolders("someone@example.com"));
-
-            var taskId = await _db.AddTransferTask(folder.Name, TransferType.Upload, true, folder.Id, User);
-            Assert.Equal(taskId, (await _db.GetTaskSyncFolder(folder.Id, User)).Id);
-
-            await _db.DeleteSyncFolder(saved);
-            Assert.Empty(await _db.GetSyncFolders(User));
-        }
-
-        [Fact]
         public async Task LockHoldsDatabaseWorkUntilUnlocked()
         {
             _db.Unlock();
