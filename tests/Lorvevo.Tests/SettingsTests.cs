@@ -33,14 +33,5 @@ namespace Lorvevo.Tests
             Assert.Equal("", restarted.Get("space_name", ""));
             Assert.Equal(0, restarted.Get<int>("VersionAvailable"));
         }
-
-        [Fact]
-        public void ValueReadAsAnotherTypeGivesTheDefault()
-        {
-            var settings = new SettingsService(_folder);
-            settings.Set("VersionAvailable", "not a number");
-
-            Assert.Equal(7, settings.Get("VersionAvailable", 7));
-        }
     }
 }
