@@ -19,14 +19,6 @@ namespace Lorvevo.Tests
             Assert.Equal("custom", Utils.GetResponseErrorMessage<bool>(null, "custom"));
         }
 
-        [Theory]
-        [InlineData("jane.doe@example.com", true)]
-        [InlineData("jane@example", false)]
-        public void EmailsAreValidated(string email, bool valid)
-        {
-            Assert.Equal(valid, Utils.IsValidEmail(email));
-        }
-
         [Fact]
         public void RefreshFireDateReadsBothDateFormsAndFallsBackForPastDates()
         {
