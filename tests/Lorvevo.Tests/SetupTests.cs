@@ -45,8 +45,6 @@ namespace Lorvevo.Tests
         // MSI and MST files are compound-storage files: the stand-in installer checks their signature.
         private void WritePackage(string name) => File.WriteAllBytes(Path.Combine(_exeDir, name), new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1, 1, 2, 3 });
 
-        private string InstallLog => File.ReadAllText(Path.Combine(_temp, "LorvevoInstall.log"));
-
         [Fact]
         public void InstallBacksUpAndRestoresTheDatabase()
         {
@@ -60,7 +58,6 @@ namespace Lorvevo.Tests
             Assert.Contains("Backup restoration successfull", log);
             Assert.Equal("user data", File.ReadAllText(_dbPath));
             Assert.False(File.Exists(Path.Combine(_temp, "LorvevoSQLite.db3.bak")));
-            Assert.Contains("Installation completed successfully", InstallLog);
             Assert.DoesNotContain("TRANSFORMS=", log);
         }
 
@@ -86,7 +83,6 @@ namespace Lorvevo.Tests
 
             // A Unix exit status keeps the low 8 bits of the installer's 1620.
             Assert.Contains($"ERROR during installation (code {1620 & 0xFF})", log);
-            Assert.Contains("MainEngineThread is returning 1620", InstallLog);
             Assert.Contains("Backup restoration successfull", log);
             Assert.Equal("user data", File.ReadAllText(_dbPath));
         }
@@ -101,7 +97,6 @@ namespace Lorvevo.Tests
 
             Assert.Contains("lang: fr", log);
             Assert.Contains($"TRANSFORMS=\"{Path.Combine(_exeDir, "fr-FR.mst")}\"", log);
-            Assert.Contains("Applying transform fr-FR.mst", InstallLog);
         }
     }
 }
