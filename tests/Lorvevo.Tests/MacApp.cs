@@ -55,7 +55,7 @@ namespace Lorvevo.Tests
         /// <summary>A new account on the server; its e-mail.</summary>
         public async Task<string> NewUser()
         {
-            var email = $"u{Guid.NewGuid():N}@example.com"[..20];
+            var email = $"u{Guid.NewGuid():N}"[..20] + "@example.com";
             var rv = await Server.NewClient(out _).RegisterUser(email, Password, false, "en", CancellationToken.None);
             Assert.Equal(System.Net.HttpStatusCode.Created, rv.StatusCode);
             return email;
