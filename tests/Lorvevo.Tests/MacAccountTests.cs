@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -144,6 +145,24 @@ namespace Lorvevo.Tests
             Assert.IsType<LoginViewController>(Screen);
             Assert.Equal("", AppDelegate.AppSettings.Get<string>("session_id"));
             Assert.Null(AppDelegate.TransfersService);
+        }
+
+        [Fact]
+        public async Task ForceUpdate_AMinimumBuildAboveTheAppsShowsTheWindowAtStart_WhoseButtonDownloadsTheInstaller()
+        {
+            var downloads = Directory.CreateDirectory(Path.Combine(_app.Server.DataFolder, "downloads")).FullName;
+            File.WriteAllText(Path.Combine(downloads, "MacAppVersion.xml"), "<AppVersion><MinimumBuild>2</MinimumBuild></AppVersion>");
+            var installer = Guid.NewGuid().ToByteArray();
+            File.WriteAllBytes(Path.Combine(downloads, "LorvevoTransfer.Mac.pkg"), installer);
+            await AppDelegate.Logout();
+
+            new AppDelegate().DidFinishLaunching(null);
+            await Until(() => NSApplication.SharedApplication.KeyWindow is Mac.Windows.ForceUpdateWindow);
+            var update = Outlet<Mac.CustomViews.BackgroundButton>(NSApplication.SharedApplication.KeyWindow, "_btnUpdate");
+            update.PerformClick(null);
+            await Until(() => !update.IsLoading);
+
+            Assert.Equal(installer, File.ReadAllBytes(Directory.GetFiles(Path.GetTempPath(), "*.pkg").Single()));
         }
     }
 }
