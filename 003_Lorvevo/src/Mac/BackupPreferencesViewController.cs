@@ -491,7 +491,7 @@ namespace Lorvevo.Mac
                 && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
             // Syncing is only ever set true here. It becomes false through
             // BackupService_SyncingFolderChanged.
-            if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
+            if (!IsTransferring && AppDelegate.BackupService?.CurrentSyncingFolder != null)
             {
                 IsSynching = true;
             }
@@ -508,7 +508,7 @@ namespace Lorvevo.Mac
                 AppDelegate.TransfersService != null
                 && AppDelegate.TransfersService.State == TransfersService.TransfersState.Running
                 && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
-            if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
+            if (!IsTransferring && AppDelegate.BackupService?.CurrentSyncingFolder != null)
             {
                 IsSynching = true;
             }
@@ -672,7 +672,7 @@ namespace Lorvevo.Mac
                 AppDelegate.TransfersService != null
                 && AppDelegate.TransfersService.State == TransfersService.TransfersState.Running
                 && (AppDelegate.TransfersService.TransferGroups?.Count ?? 0) > 0;
-            if (!IsTransferring && AppDelegate.BackupService.CurrentSyncingFolder != null)
+            if (!IsTransferring && AppDelegate.BackupService?.CurrentSyncingFolder != null)
             {
                 IsSynching = true;
             }
