@@ -1,7 +1,7 @@
 /*
  * Stand-in for CommonOpenFileDialog of the Windows API Code Pack Shell, which NuGet does not serve
- * here. Only the members the program calls; the dialog itself is WPF's own OpenFolderDialog (folder
- * picker) or OpenFileDialog.
+ * here. Only the members the program calls, as a folder picker; the dialog itself is WPF's own
+ * OpenFolderDialog.
  */
 using Microsoft.Win32;
 
@@ -9,7 +9,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
     {
-        None = 0,
         Ok = 1,
         Cancel = 2
     }
@@ -24,23 +23,12 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 
         public CommonFileDialogResult ShowDialog()
         {
-            if (IsFolderPicker)
-            {
-                var folderDialog = new OpenFolderDialog { Multiselect = Multiselect };
-                if (folderDialog.ShowDialog() != true)
-                {
-                    return CommonFileDialogResult.Cancel;
-                }
-                FileName = folderDialog.FolderName;
-                return CommonFileDialogResult.Ok;
-            }
-
-            var fileDialog = new OpenFileDialog { Multiselect = Multiselect };
-            if (fileDialog.ShowDialog() != true)
+            var folderDialog = new OpenFolderDialog { Multiselect = Multiselect };
+            if (folderDialog.ShowDialog() != true)
             {
                 return CommonFileDialogResult.Cancel;
             }
-            FileName = fileDialog.FileName;
+            FileName = folderDialog.FolderName;
             return CommonFileDialogResult.Ok;
         }
     }
