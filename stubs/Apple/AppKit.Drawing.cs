@@ -1,11 +1,10 @@
 // Stand-in for AppKit of .NET for macOS, which cannot be had here: colours, fonts, images, events,
 // tracking areas, animations and the workspace. Nothing is drawn; images hold the bytes of their file.
 // NSWorkspace records each URL or path it is asked to open (one line each in nsworkspace.log in the
-// temp folder, or the file named by NSWORKSPACE_LOG) and hands it to xdg-open when there is one.
+// temp folder, or the file named by NSWORKSPACE_LOG); nothing is opened.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -182,7 +181,7 @@ namespace AppKit
         {
             var target = url.IsFileUrl ? url.Path : url.AbsoluteString;
             Record("open", target);
-            return Launch(target);
+            return true;
         }
 
         public virtual bool SelectFile(string fullPath, string rootFullPath)
@@ -193,7 +192,6 @@ namespace AppKit
                 return false;
             }
             Record("select", path);
-            Launch(Directory.Exists(path) ? path : Path.GetDirectoryName(path));
             return true;
         }
 
@@ -204,18 +202,6 @@ namespace AppKit
                 var log = Environment.GetEnvironmentVariable("NSWORKSPACE_LOG") ?? Path.Combine(Path.GetTempPath(), "nsworkspace.log");
                 File.AppendAllText(log, $"{kind}\t{target}{Environment.NewLine}");
             }
-        }
-
-        private static bool Launch(string target)
-        {
-            var opener = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
-                .Select(folder => Path.Combine(folder, "xdg-open")).FirstOrDefault(File.Exists);
-            if (opener == null)
-            {
-                return false;
-            }
-            using var process = Process.Start(new ProcessStartInfo(opener, new[] { target }) { UseShellExecute = false });
-            return true;
         }
     }
 }
