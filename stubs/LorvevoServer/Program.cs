@@ -1,5 +1,5 @@
 // Stand-in for the Lorvevo web service, which cannot be had here: an ASP.NET Core minimal API bound to 127.0.0.1
-// serving the routes LorvevoRestClient calls. Accounts with PBKDF2-hashed passwords and sessions, a folder/album tree
+// serving the routes LorvevoRestClient calls. Accounts with their passwords and sessions, a folder/album tree
 // per space, files stored with their md5 checksum, the storage used (summed from the stored files) and a subscription
 // per account persist in the data folder (Store.cs); version files and installers are served from <data>/downloads.
 // Start: dotnet run --project stubs/LorvevoServer -- --port 5080 --data <folder>
@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -43,10 +42,9 @@ namespace LorvevoServer
                 {
                     space = baseName + i;
                 }
-                var salt = RandomNumberGenerator.GetBytes(16);
                 s.Accounts.Add(new Account
                 {
-                    Email = body.Email, PasswordSalt = Convert.ToBase64String(salt), PasswordHash = Convert.ToBase64String(Hash(body.Password, salt)),
+                    Email = body.Email, Password = body.Password,
                     SpaceName = space, Newsletter = body.Newsletter, Language = body.Language, DiskSpace = 5120, StorageType = "Limited"
                 });
                 return Results.Json(new { spaceName = space, privateURL = $"{request.Scheme}://{request.Host}/private/users/{space}/" }, statusCode: 201);
@@ -55,7 +53,7 @@ namespace LorvevoServer
             api.MapPost("/sessions", (LoginRequest body) => store.Write(s =>
             {
                 var account = s.Accounts.FirstOrDefault(a => a.Email.Equals(body.Email ?? "", StringComparison.OrdinalIgnoreCase));
-                if (account == null || !CryptographicOperations.FixedTimeEquals(Hash(body.Password ?? "", Convert.FromBase64String(account.PasswordSalt)), Convert.FromBase64String(account.PasswordHash)))
+                if (account == null || account.Password != body.Password)
                 {
                     return Results.StatusCode(401);
                 }
@@ -219,8 +217,6 @@ namespace LorvevoServer
             }
             return s.Sessions.TryGetValue(sessionId, out var email) ? s.Accounts.FirstOrDefault(a => a.Email == email) : null;
         }
-
-        private static byte[] Hash(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), salt, 100000, HashAlgorithmName.SHA256, 32);
 
         private static string NewId() => Guid.NewGuid().ToString("N");
 

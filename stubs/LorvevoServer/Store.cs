@@ -10,8 +10,7 @@ namespace LorvevoServer
     public class Account
     {
         public string Email { get; set; }
-        public string PasswordSalt { get; set; }
-        public string PasswordHash { get; set; }
+        public string Password { get; set; }
         public string SpaceName { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
