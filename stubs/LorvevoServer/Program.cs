@@ -23,6 +23,8 @@ namespace LorvevoServer
             var builder = WebApplication.CreateBuilder(args);
             var store = new Store(builder.Configuration["data"] ?? throw new ArgumentException("--data <folder> is required"));
             builder.WebHost.UseUrls("http://127.0.0.1:" + (builder.Configuration["port"] ?? throw new ArgumentException("--port <port> is required")));
+            // Photos and videos of any size are accepted, not only Kestrel's default 30 MB request body.
+            builder.WebHost.ConfigureKestrel(options => options.Limits.MaxRequestBodySize = null);
             var app = builder.Build();
             var api = app.MapGroup("/api/v1");
 
