@@ -65,62 +65,51 @@ namespace Lorvevo
         /// <summary>
         /// Queues as files of the download task every file of a remote folder tree (null folder id: the whole space),
         /// each album into a folder of its name under destinationPath, each sub-folder likewise; the task's analysis
-        /// is finished when the top call ends. Returns the number of files queued. remoteFolderPath and depth are the
-        /// recursion's own (callers pass null and 0).
+        /// is finished when the top call's listing ends (one that fails is listed again at the next login). Returns the
+        /// number of files queued. remoteFolderPath and depth are the recursion's own (callers pass null and 0).
         /// </summary>
         public static async Task<int> CreateTaskToDownloadAllFilesFromFolder(CancellationToken ct, SettingsService appSettings, LorvevoRestClient restClient,
             LorvevoCommonDatabase database, TransfersService transfersService, string remoteFolderId, int transferTaskId, string destinationPath, string userEmail,
             Action updateQueueCallback = null, string remoteFolderPath = null, int depth = 0)
         {
             var count = 0;
-            try
+            var usedNames = new List<string>();
+            var albums = await restClient.GetLastAlbums(-1, remoteFolderId ?? "", null, FoldersSorting.Label, SortDirection.Asc, ct);
+            foreach (var album in GetResult(albums).List)
             {
-                var usedNames = new List<string>();
-                var albums = await restClient.GetLastAlbums(-1, remoteFolderId ?? "", null, FoldersSorting.Label, SortDirection.Asc, ct);
-                foreach (var album in GetResult(albums).List)
-                {
-                    var albumPath = GetUniqueName(usedNames, Path.Combine(destinationPath, ReplaceInvalidFileNameChars(album.Label)));
-                    count += await QueueAlbumFiles(ct, restClient, database, album, transferTaskId, albumPath, userEmail, remoteFolderPath);
-                    updateQueueCallback?.Invoke();
-                }
-                var folders = await restClient.GetFolders(remoteFolderId ?? "", FoldersSorting.Label, SortDirection.Asc, ct);
-                foreach (var folder in GetResult(folders).List)
-                {
-                    var folderPath = GetUniqueName(usedNames, Path.Combine(destinationPath, ReplaceInvalidFileNameChars(folder.Label)));
-                    count += await CreateTaskToDownloadAllFilesFromFolder(ct, appSettings, restClient, database, transfersService, folder.FolderId, transferTaskId,
-                        folderPath, userEmail, updateQueueCallback, remoteFolderPath + Separator + folder.Label, depth + 1);
-                }
+                var albumPath = GetUniqueName(usedNames, Path.Combine(destinationPath, ReplaceInvalidFileNameChars(album.Label)));
+                count += await QueueAlbumFiles(ct, restClient, database, album, transferTaskId, albumPath, userEmail, remoteFolderPath);
+                updateQueueCallback?.Invoke();
             }
-            finally
+            var folders = await restClient.GetFolders(remoteFolderId ?? "", FoldersSorting.Label, SortDirection.Asc, ct);
+            foreach (var folder in GetResult(folders).List)
             {
-                if (depth == 0)
-                {
-                    await FinishAnalysis(database, transferTaskId, userEmail);
-                    updateQueueCallback?.Invoke();
-                }
+                var folderPath = GetUniqueName(usedNames, Path.Combine(destinationPath, ReplaceInvalidFileNameChars(folder.Label)));
+                count += await CreateTaskToDownloadAllFilesFromFolder(ct, appSettings, restClient, database, transfersService, folder.FolderId, transferTaskId,
+                    folderPath, userEmail, updateQueueCallback, remoteFolderPath + Separator + folder.Label, depth + 1);
+            }
+            if (depth == 0)
+            {
+                await FinishAnalysis(database, transferTaskId, userEmail);
+                updateQueueCallback?.Invoke();
             }
             return count;
         }
 
         /// <summary>
         /// Queues every file of a remote album as files of the download task, into destinationPath, and finishes
-        /// the task's analysis. Returns the number of files queued.
+        /// the task's analysis once the listing ends. Returns the number of files queued.
         /// </summary>
         public static async Task<int> CreateTaskToDownloadAlbumFiles(CancellationToken ct, LorvevoRestClient restClient, LorvevoCommonDatabase database,
             TransfersService transfersService, string albumId, int transferTaskId, string destinationPath, string userEmail)
         {
-            try
-            {
-                return await QueueAlbumFiles(ct, restClient, database, new AlbumDetail { Albumid = albumId }, transferTaskId, destinationPath, userEmail, null);
-            }
-            finally
-            {
-                await FinishAnalysis(database, transferTaskId, userEmail);
-            }
+            var count = await QueueAlbumFiles(ct, restClient, database, new AlbumDetail { Albumid = albumId }, transferTaskId, destinationPath, userEmail, null);
+            await FinishAnalysis(database, transferTaskId, userEmail);
+            return count;
         }
 
         /// <summary>
-        /// The user's download tasks whose listing of the remote files did not end (the program stopped meanwhile);
+        /// The user's download tasks whose listing of the remote files did not end (the program stopped or the listing failed);
         /// read at login, before anything can start a new listing.
         /// </summary>
         public static async Task<List<TransferTask>> GetInterruptedDownloads(LorvevoCommonDatabase database, string userEmail)
