@@ -233,10 +233,7 @@ namespace Lorvevo.Tests
             await UploadToAlbum(albumId, "b.jpg", "b");
             var taskId = await _database.AddTransferTask("Trip", TransferType.Download, false, -1, _email, null, null, albumId, Path.Combine(_folder, "Trip"));
             await _database.AddFileToTransfer(new FileToTransfer { TransferTaskId = taskId, User = _email, FileName = "a.jpg", RemoteFileId = fileId });
-            var url = _settings.Get("server_url", "");
-            _settings.Set("server_url", "http://127.0.0.1:9/");
-            await Assert.ThrowsAsync<InvalidOperationException>(() => UtilsDesktop.CreateTaskToDownloadAlbumFiles(_ct, _client, _database, _transfers, albumId, taskId, Path.Combine(_folder, "Trip"), _email));
-            _settings.Set("server_url", url);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => UtilsDesktop.CreateTaskToDownloadAlbumFiles(new CancellationToken(true), _client, _database, _transfers, albumId, taskId, "", _email));
             var interrupted = await UtilsDesktop.GetInterruptedDownloads(_database, _email);
 
             await UtilsDesktop.ResumeDownloadTasks(interrupted, _settings, _client, _database, _transfers);
