@@ -56,6 +56,10 @@ namespace Lorvevo.Tests
             Click(Screen, "btnSelectFiles");
             var picker = Assert.IsType<AlbumSelectionViewController>(Screen);
             await Create(picker, DesktopStrings.new_folder, "Trips");
+            Click(Outlet<NSView>(picker, "viewNavBar"), "_homeButton");
+            var trips = await Item(picker, "Trips");
+            await Until(() => !picker.IsBusy);
+            Press(trips, 2);
             await Create(picker, DesktopStrings.new_album, "Rome");
             Press(await Item(picker, "Rome"));
             Click(picker, "btnOk");

@@ -827,6 +827,7 @@ namespace Lorvevo.Mac
                 // The early return needs the row counts to match and every column in each row to
                 // match by id, cover and label; any difference, or a count change, falls through
                 // to store the new rows and redraw.
+                var albumsUnchanged = false;
                 if (useCache)
                 {
 					// Compare the new result with the previous one, to see if we update the grid, necessary double loading
@@ -845,15 +846,13 @@ namespace Lorvevo.Mac
 								break;
 						}
 
-						// Nothing to change, don't refresh the grid
-						if (!needReload)
-							return;
+						albumsUnchanged = !needReload;
 					}
 				}
 
                 // Both album and folder rows must be unchanged to skip the redraw; if albums
                 // differ, the album check above never returns, and this one is not reached.
-                if (useCache)
+                if (albumsUnchanged)
                 {
 					// Compare the new result with the previous one, to see if we update the grid, necessary double loading
 					// This will avoid too many reload and so it's quite critical in term of performance

@@ -528,7 +528,9 @@ namespace Lorvevo.Windows.ViewModels
 				}
 
 				// An album grid with the same row count and the same Id, cover and label in every
-				// cell ends the reload here, leaving the cached rows on screen.
+				// cell is unchanged; with an unchanged folder grid it ends the reload below, leaving
+				// the cached rows on screen.
+				bool albumsUnchanged = false;
 				if (useCache)
 				{
 					if (folder?.AlbumRows != null && folder.AlbumRows.Count == albumRows.Count)
@@ -550,15 +552,12 @@ namespace Lorvevo.Windows.ViewModels
 							}
 						}
 
-						if (!isDifferent)
-						{
-							return;
-						}
+						albumsUnchanged = !isDifferent;
 					}
 				}
 
 				// The same comparison for the folder grid, which also compares the Fourth column.
-				if (useCache)
+				if (albumsUnchanged)
 				{
 					if (folder?.FolderRows != null && folder.FolderRows.Count == folderRows.Count)
 					{
