@@ -108,7 +108,7 @@ namespace Lorvevo.Tests
         }
 
         [Fact]
-        public async Task TransfersWindow_PauseAll_PauseATask_RemoveAFile_ThenResume()
+        public async Task TransfersWindow_PauseAll_PauseTasks_RemoveASectionAndAFile_ThenResume()
         {
             var email = await _app.NewUser();
             var client = await _app.ClientOf(email);
@@ -119,22 +119,35 @@ namespace Lorvevo.Tests
             await Until(() => Outlet<NSView>(transfers, "_btnPause") != null);
             Outlet<NSButton>(transfers, "_btnPause").PerformClick(null);
             Assert.True(AppDelegate.AppSettings.Get("PAUSED", false));
+            await Until(() => AppDelegate.TransfersService.State == TransfersService.TransfersState.Paused);
 
             var taskId = await AppDelegate.Database.AddTransferTask("", TransferType.Upload, false, -1, email);
-            foreach (var photo in _app.Photos("Animals", "lion.jpg", "bear.jpg"))
+            var emptied = await AppDelegate.Database.AddTransferTask("", TransferType.Upload, false, -1, email);
+            foreach (var photo in _app.Photos("Animals", "lion.jpg", "bear.jpg", "wolf.jpg"))
             {
-                await AppDelegate.Database.AddFileToTransfer(new FileToTransfer { TransferTaskId = taskId, FileToSyncId = -1, FolderToSyncId = -1, User = email,
+                await AppDelegate.Database.AddFileToTransfer(new FileToTransfer { TransferTaskId = photo.EndsWith("wolf.jpg") ? emptied : taskId, FileToSyncId = -1, FolderToSyncId = -1, User = email,
                     FileName = Path.GetFileName(photo), LocalFolderPath = Path.GetDirectoryName(photo), RemoteAlbumId = album.Albumid });
             }
             WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
-            await Until(() => Outlet<NSCollectionView>(transfers, "colViewTasks").VisibleItems.Length == 1);
-            var task = Outlet<NSCollectionView>(transfers, "colViewTasks").VisibleItems[0];
-            Outlet<NSButton>(task, "_btnPause").PerformClick(null);
-            await Until(async () => (await AppDelegate.Database.GetTransferTask(taskId, email)).Status == (int)TransferTaskStatus.Paused);
+            var tasks = Outlet<NSCollectionView>(transfers, "colViewTasks");
+            var files = Outlet<NSCollectionView>(transfers, "colViewTransfers");
+            await Until(() => tasks.VisibleItems.Length == 2);
+            foreach (var row in tasks.VisibleItems)
+            {
+                Outlet<NSButton>(row, "_btnPause").PerformClick(null);
+            }
+            await Until(() => AppDelegate.TransfersService.TransferGroups.All(g => g.Status == (int)TransferTaskStatus.Paused));
+
+            // The task whose only section is removed goes, while the other stays queued.
+            AppDelegate.AppSettings.Set("DONT_ASK_REMOVE_SECTION", true);
+            Outlet<NSButton>(tasks.VisibleItems.Cast<TaskRow>().Single(t => t.GetTaskId() == emptied), "_btnViewFiles").PerformClick(null);
+            await Until(() => files.Subviews.OfType<TransfersHeaderView>().Any());
+            Outlet<NSButton>(files.Subviews.OfType<TransfersHeaderView>().First(), "_btnClose").PerformClick(null);
+            await Until(() => tasks.VisibleItems.Cast<TaskRow>().Select(t => t.GetTaskId()).SequenceEqual(new[] { taskId }) && !transfers.IsBusy);
+            var task = tasks.VisibleItems[0];
 
             AppDelegate.AppSettings.Set("DONT_ASK_REMOVE_FILE", true);
             Outlet<NSButton>(task, "_btnViewFiles").PerformClick(null);
-            var files = Outlet<NSCollectionView>(transfers, "colViewTransfers");
             await Until(() => files.VisibleItems.OfType<TransferRow>().Any());
             var bear = files.VisibleItems.OfType<TransferRow>().First(r => Outlet<FileToTransfer>(r, "_ftt").FileName == "bear.jpg");
             Outlet<NSButton>(bear, "_btnClose").PerformClick(null);

@@ -588,10 +588,10 @@ namespace Lorvevo.Mac
 
 						AppDelegate.AppSettings.Set<bool>("DONT_ASK_REMOVE_FILE", e.DontAskAgain);
 
-						// Counts rows with no HeaderText that are not AlreadyExist across the
-						// whole FilesToTransfer list. At zero, the expanded task is deleted and
+						// Counts the expanded task's rows with no HeaderText that are not
+						// AlreadyExist. At zero, the expanded task is deleted and
 						// the panel is closed. A null service or list makes the comparison false.
-						if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x => String.IsNullOrEmpty(x.HeaderText) && !(x.Status == (int)Constants.TransferFileStatus.AlreadyExist)) == 0)
+						if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x => x.TransferTaskId == _folderExpandedId && String.IsNullOrEmpty(x.HeaderText) && !(x.Status == (int)Constants.TransferFileStatus.AlreadyExist)) == 0)
 						{
 							await AppDelegate.Database.RemoveTransferTask(_folderExpandedId);
 							OnCloseFolder(_folderExpandedId);
@@ -843,7 +843,7 @@ namespace Lorvevo.Mac
                 tt = await AppDelegate.Database.GetTransferTask(_folderExpandedId, _userPrefs?.UserEmail ?? "");
 
                 //Si on a supprimé tous les fichiers liés à la tache, on supprime la tache
-                if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x => String.IsNullOrEmpty(x.HeaderText) && !(x.Status == (int)Constants.TransferFileStatus.AlreadyExist)) == 0 && (tt.AnalysisFinished || tt.TransferType == TransferType.Sending))
+                if (AppDelegate.TransfersService?.FilesToTransfer?.Count(x => x.TransferTaskId == _folderExpandedId && String.IsNullOrEmpty(x.HeaderText) && !(x.Status == (int)Constants.TransferFileStatus.AlreadyExist)) == 0 && (tt.AnalysisFinished || tt.TransferType == TransferType.Sending))
                 {
                     await AppDelegate.Database.RemoveTransferTask(_folderExpandedId);
 					WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
