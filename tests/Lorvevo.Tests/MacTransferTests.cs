@@ -74,6 +74,10 @@ namespace Lorvevo.Tests
         {
             var email = await _app.NewUser();
             var tabs = await _app.LoggedIn(email);
+            Click(tabs, "btnSettings");
+            Click(Page(tabs), "btnCancel");
+            AppDelegate.OpenSettingsWindow();
+            tabs = Assert.IsType<MainTabViewController>(Screen);
             Click(tabs, "btnManualMode");
             Click(Page(tabs), "btnUpload");
             Choose(Path.GetDirectoryName(_app.Photos("Party", "cake.jpg", "guests.jpg")[0]));
@@ -84,6 +88,7 @@ namespace Lorvevo.Tests
 
             var client = await _app.ClientOf(email);
             await Until(async () => (await FilesAt(client, "Party/Party")).Length == 2);
+            Assert.Same(tabs, Screen);
         }
 
         [Fact]

@@ -144,7 +144,7 @@ namespace Lorvevo.Mac
 			if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(mail))
 				SetViewController("LoginVC");
 			else
-				PushViewController("MainTabVC");
+				SetViewController("MainTabVC");
 		}
 
 		public override void ShowWindow(NSObject sender)
