@@ -1,7 +1,8 @@
 // Stand-in for Foundation's run loops and main-thread calls of .NET for macOS, which cannot be had
 // here. NSApplication.Main runs a queue of actions on the thread that called it; while it runs,
 // InvokeOnMainThread and BeginInvokeOnMainThread from other threads go through that queue. When no
-// main loop runs (a program or test driving the screens itself), both run the action at once.
+// main loop runs (a program or test driving the screens itself), both run the action at once, but one
+// at a time, as the main thread runs them.
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
@@ -23,6 +24,7 @@ namespace Foundation
     {
         private static readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
         private static Thread _thread;
+        private static readonly object _inline = new object();
 
         /// <summary>
         /// Run after the queue empties (AppKit lays out its windows here).
@@ -39,7 +41,10 @@ namespace Foundation
         {
             if (!Running || _thread == Thread.CurrentThread)
             {
-                action();
+                lock (_inline)
+                {
+                    action();
+                }
                 return;
             }
             ExceptionDispatchInfo error = null;
@@ -71,7 +76,10 @@ namespace Foundation
             }
             else
             {
-                action();
+                lock (_inline)
+                {
+                    action();
+                }
             }
         }
 
