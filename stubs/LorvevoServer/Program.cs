@@ -88,7 +88,7 @@ namespace LorvevoServer
                     return Results.StatusCode(404);
                 }
                 var folders = s.Folders.Where(f => f.SpaceName == a.SpaceName && f.ParentId == parentId);
-                return Results.Ok(new { list = Sort(folders, f => f.Label, request).Select(FolderJson) });
+                return Results.Ok(new { list = Sort(folders, f => f.Label, request).Select(FolderJson).ToList() });
             }));
 
             api.MapPost("/folders", (NameRequest body, HttpRequest request) => store.Write(s =>
@@ -124,7 +124,7 @@ namespace LorvevoServer
                 }
                 var albums = Sort(s.Albums.Where(x => x.SpaceName == a.SpaceName && x.FolderId == folderId), x => x.Label, request);
                 var limit = int.TryParse(request.Query["limit"], out var n) && n >= 0 ? n : int.MaxValue;
-                return Results.Ok(new { list = albums.Take(limit).Select(x => AlbumJson(x, s, request)) });
+                return Results.Ok(new { list = albums.Take(limit).Select(x => AlbumJson(x, s, request)).ToList() });
             }));
 
             api.MapPost("/albums", (NameRequest body, HttpRequest request) => store.Write(s =>
@@ -157,7 +157,7 @@ namespace LorvevoServer
                 {
                     return Results.StatusCode(404);
                 }
-                return Results.Ok(new { list = s.Files.Where(f => f.AlbumId == id).Select(f => FileJson(f, store)) });
+                return Results.Ok(new { list = s.Files.Where(f => f.AlbumId == id).Select(f => FileJson(f, store)).ToList() });
             }));
 
             api.MapPost("/albums/{id}/files", async (string id, HttpRequest request) =>
