@@ -1,6 +1,6 @@
 // Stand-in for Foundation's NSUserDefaults of .NET for macOS, which cannot be had here. Each suite is
 // kept as an XML property list, Preferences/<suite>.plist under the user's local application-data
-// folder, written on every change.
+// folder, written on every change; the threads of this process take turns with it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,6 +16,7 @@ namespace Foundation
 
     public class NSUserDefaults : NSObject
     {
+        private static readonly object Gate = new object();
         private readonly string _path;
         private Dictionary<string, object> _values;
 
@@ -39,23 +40,29 @@ namespace Foundation
 
         public virtual bool Synchronize()
         {
-            _values = File.Exists(_path) ? PropertyList.Read(_path) : new Dictionary<string, object>();
+            lock (Gate)
+            {
+                _values = File.Exists(_path) ? PropertyList.Read(_path) : new Dictionary<string, object>();
+            }
             return true;
         }
 
         private void Store(string key, object value)
         {
-            Synchronize();
-            if (value == null)
+            lock (Gate)
             {
-                _values.Remove(key);
+                Synchronize();
+                if (value == null)
+                {
+                    _values.Remove(key);
+                }
+                else
+                {
+                    _values[key] = value;
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(_path));
+                PropertyList.Write(_path, _values);
             }
-            else
-            {
-                _values[key] = value;
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            PropertyList.Write(_path, _values);
         }
     }
 
