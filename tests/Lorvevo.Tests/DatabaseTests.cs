@@ -97,13 +97,22 @@ namespace Lorvevo.Tests
         }
 
         [Fact]
-        public async Task FolderOfASyncDatabaseIsFoundByPathNameAndUser()
+        public async Task FolderOfASyncDatabaseIsFoundByPathNameAndUser_WhileOtherReadersOfTheFileOpenAndClose()
         {
             var photos = Path.Combine(_folder, "Photos");
             var syncDb = new SyncDatabase(SyncDatabase.PathForFolder(photos));
             try
             {
                 await syncDb.SaveFolderToSync(new FolderToSync { LocalPath = photos, Name = "Photos", User = User, Status = FileToSyncStatus.Ok });
+                // The transfers and the backup pane open and close the same file while a scan reads it.
+                var reads = Task.Run(async () => { for (var j = 0; j < 1000; j++) await syncDb.GetFoldersToSync(User); });
+                for (var i = 0; i < 50; i++)
+                {
+                    var other = new SyncDatabase(SyncDatabase.PathForFolder(photos));
+                    Assert.Single(await other.GetFoldersToSync(User));
+                    await other.Close();
+                }
+                await reads;
 
                 Assert.Equal(FileToSyncStatus.Ok, (await syncDb.GetFolderToSyncFromPath(photos, "Photos", User)).Status);
                 Assert.Null(await syncDb.GetFolderToSyncFromPath(photos, "Photos", "someone@example.com"));
