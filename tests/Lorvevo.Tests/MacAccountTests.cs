@@ -154,12 +154,12 @@ namespace Lorvevo.Tests
             File.WriteAllText(Path.Combine(downloads, "MacAppVersion.xml"), "<AppVersion><MinimumBuild>2</MinimumBuild></AppVersion>");
             var installer = Guid.NewGuid().ToByteArray();
             File.WriteAllBytes(Path.Combine(downloads, "LorvevoTransfer.Mac.pkg"), installer);
-            await AppDelegate.Logout();
+            OnMainThread(() => AppDelegate.Logout());
 
             new AppDelegate().DidFinishLaunching(null);
             await Until(() => NSApplication.SharedApplication.KeyWindow is Mac.Windows.ForceUpdateWindow);
             var update = Outlet<Mac.CustomViews.BackgroundButton>(NSApplication.SharedApplication.KeyWindow, "_btnUpdate");
-            update.PerformClick(null);
+            OnMainThread(() => update.PerformClick(null));
             await Until(() => !update.IsLoading);
 
             Assert.Equal(installer, File.ReadAllBytes(Directory.GetFiles(Path.GetTempPath(), "*.pkg").Single()));

@@ -45,7 +45,7 @@ namespace Lorvevo.Tests
 
         public async Task DisposeAsync()
         {
-            await AppDelegate.Logout();
+            OnMainThread(() => AppDelegate.Logout());
             Environment.SetEnvironmentVariable("HOME", _oldHome);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldDataHome);
             Environment.SetEnvironmentVariable("TMPDIR", null);
@@ -72,7 +72,7 @@ namespace Lorvevo.Tests
         /// <summary>Logged out, onboarding not yet seen, the settings window open on the login screen.</summary>
         public async Task<LoginViewController> Start()
         {
-            await AppDelegate.Logout();
+            OnMainThread(() => AppDelegate.Logout());
             AppDelegate.AppSettings.Set("onboarding_shown", "");
             Choose();
             AppDelegate.OpenSettingsWindow();
@@ -136,8 +136,8 @@ namespace Lorvevo.Tests
             return Find();
         }
 
-        public static void Press(NSView view, int clicks = 1) =>
-            view.MouseDown(NSEvent.MouseEvent(NSEventType.LeftMouseDown, CGPoint.Empty, 0, 0, 0, null, 0, clicks, 1));
+        public static void Press(NSView view, int clicks = 1) => OnMainThread(() =>
+            view.MouseDown(NSEvent.MouseEvent(NSEventType.LeftMouseDown, CGPoint.Empty, 0, 0, 0, null, 0, clicks, 1)));
 
         /// <summary>Creates a folder or an album through the picker's add button and its input pop-up.</summary>
         public static async Task Create(NSViewController picker, string addLabel, string name)
@@ -145,7 +145,7 @@ namespace Lorvevo.Tests
             Press(await Item(picker, addLabel));
             var popup = picker.View.Subviews.OfType<InputPopupView>().Single();
             Type(Outlet<NSView>(popup, "_itbName"), name);
-            Outlet<NSButton>(popup, "_btnYes").PerformClick(null);
+            Click(popup, "_btnYes");
             await Until(() => popup.Superview == null);
         }
 
@@ -163,7 +163,10 @@ namespace Lorvevo.Tests
 
         public static string Text(object owner, string name) => Outlet<NSTextField>(owner, name).StringValue;
 
-        public static void Click(object owner, string name) => Outlet<NSButton>(owner, name).PerformClick(null);
+        /// <summary>Clicks a button on the main thread, as AppKit does, one at a time with the program's own main-thread work.</summary>
+        public static void Click(object owner, string name) => OnMainThread(() => Outlet<NSButton>(owner, name).PerformClick(null));
+
+        public static void OnMainThread(Action action) => NSApplication.SharedApplication.InvokeOnMainThread(action);
 
         /// <summary>Types into a text field, or into the field of an input box, as the field editor does.</summary>
         public static void Type(NSView field, string text)

@@ -60,6 +60,7 @@ namespace Lorvevo.Tests
             var trips = await Item(picker, "Trips");
             await Until(() => !picker.IsBusy);
             Press(trips, 2);
+            await Until(() => !picker.IsBusy);
             await Create(picker, DesktopStrings.new_album, "Rome");
             Press(await Item(picker, "Rome"));
             Click(picker, "btnOk");
@@ -122,7 +123,7 @@ namespace Lorvevo.Tests
             AppDelegate.OpenTransfersWindow();
             var transfers = (TransfersViewController)TransfersWindowController.Instance.ContentViewController;
             await Until(() => Outlet<NSView>(transfers, "_btnPause") != null);
-            Outlet<NSButton>(transfers, "_btnPause").PerformClick(null);
+            Click(transfers, "_btnPause");
             Assert.True(AppDelegate.AppSettings.Get("PAUSED", false));
             await Until(() => AppDelegate.TransfersService.State == TransfersService.TransfersState.Paused);
 
@@ -139,30 +140,30 @@ namespace Lorvevo.Tests
             await Until(() => tasks.VisibleItems.Length == 2);
             foreach (var row in tasks.VisibleItems)
             {
-                Outlet<NSButton>(row, "_btnPause").PerformClick(null);
+                Click(row, "_btnPause");
             }
             await Until(() => AppDelegate.TransfersService.TransferGroups.All(g => g.Status == (int)TransferTaskStatus.Paused));
 
             // The task whose only section is removed goes, while the other stays queued.
             AppDelegate.AppSettings.Set("DONT_ASK_REMOVE_SECTION", true);
-            Outlet<NSButton>(tasks.VisibleItems.Cast<TaskRow>().Single(t => t.GetTaskId() == emptied), "_btnViewFiles").PerformClick(null);
+            Click(tasks.VisibleItems.Cast<TaskRow>().Single(t => t.GetTaskId() == emptied), "_btnViewFiles");
             await Until(() => files.Subviews.OfType<TransfersHeaderView>().Any());
-            Outlet<NSButton>(files.Subviews.OfType<TransfersHeaderView>().First(), "_btnClose").PerformClick(null);
+            Click(files.Subviews.OfType<TransfersHeaderView>().First(), "_btnClose");
             await Until(() => tasks.VisibleItems.Cast<TaskRow>().Select(t => t.GetTaskId()).SequenceEqual(new[] { taskId }) && !transfers.IsBusy);
             var task = tasks.VisibleItems[0];
 
             AppDelegate.AppSettings.Set("DONT_ASK_REMOVE_FILE", true);
-            Outlet<NSButton>(task, "_btnViewFiles").PerformClick(null);
+            Click(task, "_btnViewFiles");
             await Until(() => files.VisibleItems.OfType<TransferRow>().Any());
             var bear = files.VisibleItems.OfType<TransferRow>().First(r => Outlet<FileToTransfer>(r, "_ftt").FileName == "bear.jpg");
-            Outlet<NSButton>(bear, "_btnClose").PerformClick(null);
+            Click(bear, "_btnClose");
             await Until(async () => (await AppDelegate.Database.GetFilesToTransfer(email)).Count == 1);
 
             // The screen ignores clicks while it is busy with the last one.
             await Until(() => !transfers.IsBusy);
-            Outlet<NSButton>(transfers, "_btnPlay").PerformClick(null);
+            Click(transfers, "_btnPlay");
             await Until(() => !transfers.IsBusy);
-            Outlet<NSButton>(task, "_btnPlay").PerformClick(null);
+            Click(task, "_btnPlay");
             await Until(async () => (await FilesAt(client, "Zoo")).SequenceEqual(new[] { "lion.jpg" }));
         }
 
