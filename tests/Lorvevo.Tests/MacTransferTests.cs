@@ -173,11 +173,11 @@ namespace Lorvevo.Tests
             await _app.LoggedIn();
             NSView Row(string title) => AppDelegate.StatusItem.Menu.Items.Select(i => i.View).Single(v => v.Subviews.OfType<NSTextField>().Any(l => l.StringValue == title));
 
-            Row(DesktopStrings.menu_pause_transfers).MouseUp(null);
+            OnMainThread(() => Row(DesktopStrings.menu_pause_transfers).MouseUp(null));
             Assert.True(AppDelegate.AppSettings.Get("PAUSED", false));
             await Until(() => AppDelegate.TransfersService.State == TransfersService.TransfersState.Paused);
 
-            Row(DesktopStrings.menu_resume_transfers).MouseUp(null);
+            OnMainThread(() => Row(DesktopStrings.menu_resume_transfers).MouseUp(null));
             Assert.False(AppDelegate.AppSettings.Get("PAUSED", true));
             await Until(() => AppDelegate.TransfersService.State == TransfersService.TransfersState.Stopped);
         }
