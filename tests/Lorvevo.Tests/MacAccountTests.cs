@@ -162,7 +162,7 @@ namespace Lorvevo.Tests
             OnMainThread(() => update.PerformClick(null));
             await Until(() => !update.IsLoading);
 
-            Assert.Equal(installer, File.ReadAllBytes(Directory.GetFiles(Path.GetTempPath(), "*.pkg").Single()));
+            Assert.Equal(installer, File.ReadAllBytes(Directory.GetFiles(Path.GetTempPath(), "*.pkg", SearchOption.AllDirectories).Single()));
         }
     }
 }

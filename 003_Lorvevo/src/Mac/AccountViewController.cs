@@ -465,7 +465,8 @@ public partial class AccountViewController : BaseViewController
 
         try
         {
-            var exePath = Path.Combine(Path.GetTempPath(), "ZensabexCloud.Mac.pkg");
+            // In a new temp folder that only this user can open, as in ForceUpdateWindow.
+            var exePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ZensabexCloud.Mac.pkg");
 
             using (var client = new WebClient())
             {

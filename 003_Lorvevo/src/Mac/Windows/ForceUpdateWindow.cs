@@ -86,7 +86,9 @@ namespace Lorvevo.Mac.Windows
 
 			try
 			{
-				var exePath = Path.Combine(Path.GetTempPath(), $"ZensabexCloud.Mac.pkg");
+				// A new folder of the temp folder that only this user can open, so nobody can put
+				// another package in its place before it runs.
+				var exePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, $"ZensabexCloud.Mac.pkg");
 
 				using (var client = new WebClient())
 				{
