@@ -62,8 +62,7 @@ namespace Lorvevo.Mac.CustomViews
             // are both drawn on it.
             Layer.BackgroundColor = NSColor.Clear.CGColor;
 
-            // Sized to Bounds at creation and not resized in Layout, so the fill covers the
-            // construction-time size.
+            // Sized to Bounds here and again in Layout, so the fill covers the view at any size.
             _lblSelected = new NSTextField(Bounds)
             {
                 Editable = false,
@@ -95,8 +94,8 @@ namespace Lorvevo.Mac.CustomViews
             AddSubview(_lblText);
 
             // ActiveAlways lets hover highlighting work even when the window is not key, and the
-            // tracked rectangle is Bounds as they are during construction.
-            NSTrackingArea area = new NSTrackingArea(Bounds, NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveAlways, this, null);
+            // tracked rectangle follows the visible bounds at any size.
+            NSTrackingArea area = new NSTrackingArea(Bounds, NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveAlways | NSTrackingAreaOptions.InVisibleRect, this, null);
             AddTrackingArea(area);
 
             Layer.BorderColor = LorvevoColors.GrayLineColor.CGColor;
@@ -107,6 +106,7 @@ namespace Lorvevo.Mac.CustomViews
         {
             base.Layout();
 
+            _lblSelected.Frame = Bounds;
             // Centers the icon vertically: a frame 62 high with a 30-high icon gives y = (62 - 30)
             // / 2 = 16.
             _imgView.Frame = new CGRect(16, (Frame.Height - _imgHeight) / 2, _imgWidth, _imgHeight);
