@@ -125,12 +125,15 @@ namespace Lorvevo.Mac.CustomViews
         {
             base.MouseEntered(theEvent);
             // Hover only changes the background; the border and text keep their current colours.
-            Layer.BackgroundColor = LorvevoColors.SecondaryButtonHoverColor.CGColor;
+            // A disabled button keeps its disabled colours.
+            if (Enabled)
+                Layer.BackgroundColor = LorvevoColors.SecondaryButtonHoverColor.CGColor;
         }
         public override void MouseExited(NSEvent theEvent)
         {
             base.MouseExited(theEvent);
-            Layer.BackgroundColor = LorvevoColors.SecondaryButtonBackgroundColor.CGColor;
+            if (Enabled)
+                Layer.BackgroundColor = LorvevoColors.SecondaryButtonBackgroundColor.CGColor;
         }
         #endregion
     }
