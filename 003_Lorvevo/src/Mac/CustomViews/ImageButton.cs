@@ -110,14 +110,14 @@ namespace Lorvevo.Mac.CustomViews
         }
 
         /// <summary>
-        /// The image is resized to the size worked out in Init, and a copy of it is assigned to the
-        /// button.
+        /// A copy of the named image is resized to the size worked out in Init and assigned to the
+        /// button, so other users of the named image keep its size.
         /// </summary>
         public void SetImage(string imageName)
         {
-            var img = NSImage.ImageNamed(imageName);
+            var img = NSImage.ImageNamed(imageName).Copy() as NSImage;
             img.Size = _imgSize;
-            Image = img.Copy() as NSImage;
+            Image = img;
         }
 
         #endregion
