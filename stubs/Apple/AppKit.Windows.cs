@@ -157,6 +157,9 @@ namespace AppKit
             _contentView?.MovedOnScreen(true);
         }
 
+        /// <summary>The responder takes the keyboard focus when it accepts it.</summary>
+        public virtual bool MakeFirstResponder(NSResponder aResponder) => aResponder == null || aResponder.BecomeFirstResponder();
+
         public virtual void MakeKeyAndOrderFront(NSObject sender)
         {
             OrderFront(sender);

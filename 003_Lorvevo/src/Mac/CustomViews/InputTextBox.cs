@@ -48,7 +48,7 @@ namespace Lorvevo.Mac.CustomViews
             base.Layout();
             // Runs on every layout pass, so focus returns to the field whenever this view is laid
             // out again.
-            _lblText?.BecomeFirstResponder();
+            Window?.MakeFirstResponder(_lblText);
         }
 
 		public InputTextBox(NativeHandle handle) : base(handle)
