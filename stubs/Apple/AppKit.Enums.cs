@@ -11,6 +11,7 @@ namespace AppKit
         ActiveInKeyWindow = 0x20,
         ActiveInActiveApp = 0x40,
         ActiveAlways = 0x80,
+        InVisibleRect = 0x200,
     }
 
     public enum NSTextAlignment : ulong

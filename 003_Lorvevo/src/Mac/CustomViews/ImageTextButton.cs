@@ -75,7 +75,7 @@ namespace Lorvevo.Mac.CustomViews
 
             AddSubview(_lblText);
 
-			var trackingArea = new NSTrackingArea(Bounds, NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveInActiveApp, this, null);
+			var trackingArea = new NSTrackingArea(Bounds, NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.ActiveInActiveApp | NSTrackingAreaOptions.InVisibleRect, this, null);
 
 			AddTrackingArea(trackingArea);
 		}
