@@ -117,6 +117,14 @@ namespace Lorvevo.Tests
             var agent = Path.Combine(_app.Home, "Library", "LaunchAgents", "digitalphoto.lorvevo.mac.plist");
             await Until(() => File.Exists(agent) && new NSUserDefaults("S88763S2KV.digitalphoto.lorvevo.mac", NSUserDefaultsType.SuiteName).BoolForKey("BADGES_OFF"));
             Assert.Equal(downloads, (await AppDelegate.Database.GetUserPreferences(email)).DefaultDownload);
+
+            // An edit not yet saved is asked about on leaving the page, also while the folder picker shows over it.
+            Click(settings, "cbStartup");
+            Click(settings, "btnEditDefaultUpload");
+            await Until(() => Page(tabs) is AlbumSelectionViewController);
+            Click(tabs, "btnAccount");
+            Click(Screen.View.Subviews.OfType<Mac.CustomViews.ConfirmPopupView>().Single(), "_btnNo");
+            Assert.IsType<AccountViewController>(Page(tabs));
         }
 
         [Fact]

@@ -276,10 +276,10 @@ namespace Lorvevo.Mac
             // and its edits are not lost.
             if (((TabButton)sender).Selected)
                 return;
-            // Only pages that implement ISettingsChanger and report HasChanges trigger the prompt.
-            // Accept saves and then switches, while decline switches without saving, so the tab
-            // changes in both cases.
-            if (_currentVC is ISettingsChanger vc && vc.HasChanges)
+            // Only pages that implement ISettingsChanger and report HasChanges trigger the prompt;
+            // while the folder picker shows, that is the page it replaced. Accept saves and then
+            // switches, while decline switches without saving, so the tab changes in both cases.
+            if ((_currentVC is AlbumSelectionViewController ? _previousVC : _currentVC) is ISettingsChanger vc && vc.HasChanges)
             {
                 Action onAccept = () =>
                 {
@@ -382,6 +382,9 @@ namespace Lorvevo.Mac
             vc.EnableFolderSelection();
             vc.SetOnlyFolders();
             await vc.SetStartingFolder(startingFolder);
+            // A tab clicked meanwhile has shown its page, and the picker is not shown over it.
+            if (_currentVC != _previousVC)
+                return;
             // Attached only after the starting folder is set, just before the picker is shown.
             vc.Closed += AlbumSelection_Closed;
             _currentVC = vc;
