@@ -126,6 +126,26 @@ namespace Lorvevo.Tests
             Click(transfers, "_btnPause");
             Assert.True(AppDelegate.AppSettings.Get("PAUSED", false));
             await Until(() => AppDelegate.TransfersService.State == TransfersService.TransfersState.Paused);
+            var tasks = Outlet<NSCollectionView>(transfers, "colViewTasks");
+            var files = Outlet<NSCollectionView>(transfers, "colViewTransfers");
+
+            // Closing an automatic task drops its own failed files, not those of another task.
+            var auto = await AppDelegate.Database.AddTransferTask("", TransferType.Upload, true, -1, email);
+            var other = await AppDelegate.Database.AddTransferTask("", TransferType.Upload, false, -1, email);
+            foreach (var (id, name) in new[] { (auto, "owl.jpg"), (other, "fox.jpg") })
+            {
+                await AppDelegate.Database.AddFileToTransfer(new FileToTransfer { TransferTaskId = id, FileToSyncId = -1, FolderToSyncId = -1, User = email, FileName = name,
+                    LocalFolderPath = _app.Home, RemoteAlbumId = album.Albumid, Status = (int)Constants.TransferFileStatus.Error });
+            }
+            WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+            await Until(() => tasks.VisibleItems.Length == 2);
+            AppDelegate.AppSettings.Set("DONT_ASK_REMOVE_FOLDER", true);
+            TaskRow Row(int id) => tasks.VisibleItems.Cast<TaskRow>().Single(t => t.GetTaskId() == id);
+            Click(Row(auto), "_btnClose");
+            await Until(() => tasks.VisibleItems.Cast<TaskRow>().Select(t => t.GetTaskId()).SequenceEqual(new[] { other }) && !transfers.IsBusy);
+            Assert.Equal("fox.jpg", (await AppDelegate.Database.GetFilesToTransfer(email)).Single().FileName);
+            Click(Row(other), "_btnClose");
+            await Until(() => tasks.VisibleItems.Length == 0 && !transfers.IsBusy);
 
             var taskId = await AppDelegate.Database.AddTransferTask("", TransferType.Upload, false, -1, email);
             var emptied = await AppDelegate.Database.AddTransferTask("", TransferType.Upload, false, -1, email);
@@ -135,8 +155,6 @@ namespace Lorvevo.Tests
                     FileName = Path.GetFileName(photo), LocalFolderPath = Path.GetDirectoryName(photo), RemoteAlbumId = album.Albumid });
             }
             WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
-            var tasks = Outlet<NSCollectionView>(transfers, "colViewTasks");
-            var files = Outlet<NSCollectionView>(transfers, "colViewTransfers");
             await Until(() => tasks.VisibleItems.Length == 2);
             foreach (var row in tasks.VisibleItems)
             {
@@ -146,7 +164,7 @@ namespace Lorvevo.Tests
 
             // The task whose only section is removed goes, while the other stays queued.
             AppDelegate.AppSettings.Set("DONT_ASK_REMOVE_SECTION", true);
-            Click(tasks.VisibleItems.Cast<TaskRow>().Single(t => t.GetTaskId() == emptied), "_btnViewFiles");
+            Click(Row(emptied), "_btnViewFiles");
             await Until(() => files.Subviews.OfType<TransfersHeaderView>().Any());
             Click(files.Subviews.OfType<TransfersHeaderView>().First(), "_btnClose");
             await Until(() => tasks.VisibleItems.Cast<TaskRow>().Select(t => t.GetTaskId()).SequenceEqual(new[] { taskId }) && !transfers.IsBusy);

@@ -104,6 +104,12 @@ namespace Lorvevo.Mac
 		private bool _isPaused;
 
 		/// <summary>
+		/// Set while the view is on screen, so ViewDidLoad attaches the handlers when the view
+		/// appeared before its data sources were made.
+		/// </summary>
+		private bool _appeared;
+
+		/// <summary>
 		/// -1 means no task is expanded. Otherwise it is the TaskId whose files fill the lower
 		/// collection, and the section, file and retry handlers act on that task.
 		/// </summary>
@@ -287,17 +293,23 @@ namespace Lorvevo.Mac
             colViewTransfers.DataSource = _transfersDataSource;
 		
 			UpdateWindowHeight();
+			if (_appeared)
+				ViewDidAppear();
 		}
 
 		/// <summary>
 		/// Handlers are attached on each appearance and detached in ViewDidDisappear, so showing
 		/// the window again does not stack duplicate subscriptions. The height is recomputed
-		/// because no progress events were received while the view was hidden.
+		/// because no progress events were received while the view was hidden. Before ViewDidLoad
+		/// has made the data sources, it attaches them when it has.
 		/// </summary>
 		public override void ViewDidAppear ()
 		{
 			base.ViewDidAppear ();
 
+			_appeared = true;
+			if (_transfersDataSource == null)
+				return;
             _tasksDataSource.ClosedFolder += TasksDataSource_ClosedFolder;
             _tasksDataSource.ExpandedFolder += TasksDataSource_ExpandedFolder;
 
@@ -316,6 +328,7 @@ namespace Lorvevo.Mac
 
 		public override void ViewDidDisappear()
 		{
+			_appeared = false;
 			// The data sources are created after an await in ViewDidLoad, so they can still be
 			// null here.
 			if(_tasksDataSource != null)
@@ -640,6 +653,7 @@ namespace Lorvevo.Mac
 				_popWindow?.Close();
 				_popWindow.Answered -= PopWindow_Answered;
 				_popWindow.DidResignKey -= PopWindow_DidResignKey;
+				_popWindow = null;
 			}
 			TransfersWindowController.Instance.ShowWindow(this);
 		}
@@ -903,7 +917,7 @@ namespace Lorvevo.Mac
                         for (int i = (AppDelegate.TransfersService.FilesToTransfer.Count - 1); i >= 0; i--)
                         {
                             var ftt = AppDelegate.TransfersService.FilesToTransfer[i];
-                            if (ftt.Status == (int)Constants.TransferFileStatus.Error)
+                            if (ftt.TransferTaskId == taskId && ftt.Status == (int)Constants.TransferFileStatus.Error)
                             {
                                 await RemoveFile(ftt);
                             }
@@ -1056,8 +1070,9 @@ namespace Lorvevo.Mac
             InvokeOnMainThread(() => 
             {
                 IsPaused = AppDelegate.AppSettings.Get<bool>("PAUSED");
+                _tasksDataSource?.UnHookEvents();
                 colViewTasks?.ReloadData();
-                colViewTransfers?.ReloadData();
+                ReloadTransfers();
             });
         }
 
