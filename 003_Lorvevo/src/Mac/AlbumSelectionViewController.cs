@@ -314,7 +314,7 @@ namespace Lorvevo.Mac
             titleText.Bezeled = false;
 
             var bestHeight = titleText.FittingSize;
-            titleText.Frame = new CGRect(0, 532, 782 + (60 - bestHeight.Height) * 0.5f, bestHeight.Height);
+            titleText.Frame = new CGRect(0, 518 + (60 - bestHeight.Height) * 0.5f, 782, bestHeight.Height);
             View.AddSubview(titleText);
         }
 
@@ -378,9 +378,12 @@ namespace Lorvevo.Mac
                                     ? responseResult.Result?.List 
                                     : null;
 							// A failed child listing resets the working copy to the original
-							// stack.
+							// stack and ends the walk.
 							if (nextSubFolders == null)
+							{
 								folderStack = new List<NavigationFolder>(_folderStack);
+								break;
+							}
 							else
 								subFolders = nextSubFolders;
 						}
