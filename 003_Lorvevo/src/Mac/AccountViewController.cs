@@ -427,8 +427,9 @@ public partial class AccountViewController : BaseViewController
             if (!ct.IsCancellationRequested && rv.StatusCode == HttpStatusCode.OK && rv.Result != null)
             {
                 Utils.ProcessVersionXml(rv.Result);
-                CheckUpToDate();
             }
+            // Also after a failed search, so the buttons hidden above show again.
+            CheckUpToDate();
         }
         catch (Exception ex)
         {
