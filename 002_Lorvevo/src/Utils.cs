@@ -124,7 +124,7 @@ namespace Lorvevo
         {
             if (text.Length > maxChars)
             {
-                text = text.Substring(0, maxChars - 2);
+                text = text.Substring(0, maxChars - 3);
                 text += "...";
             }
 
