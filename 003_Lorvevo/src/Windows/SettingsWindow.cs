@@ -54,7 +54,7 @@ namespace Lorvevo.Windows
         {
             // The null-conditional chain yields null when the frame or its source is missing, and
             // comparing with true turns that into false.
-            return MainFrame?.Source?.AbsoluteUri.Contains("LoginPage") == true;
+            return MainFrame?.Source?.OriginalString.Contains("LoginPage") == true;
         }
 
         /// <summary>
