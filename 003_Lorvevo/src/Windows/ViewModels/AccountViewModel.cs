@@ -308,7 +308,7 @@ namespace Lorvevo.Windows.ViewModels
                     }
                 }
 
-                spaceUsed = result.Result.TotalSpaceUsed / 1024d / 1024d / 1024d;
+                spaceUsed = (result?.Result?.TotalSpaceUsed ?? 0) / 1024d / 1024d / 1024d;
             });
 
             this.SpaceUsed = spaceUsed;
