@@ -297,6 +297,7 @@ namespace Lorvevo.Windows.ViewModels
 						}
 
 						folderStack = new List<NavigationFolder>(FolderStack);
+						break;
 					}
 				}
 
