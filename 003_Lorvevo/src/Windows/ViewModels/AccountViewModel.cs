@@ -397,7 +397,7 @@ namespace Lorvevo.Windows.ViewModels
 
             try
             {
-                string exePath = Path.Combine(Path.GetTempPath(), "ZensabexCloud.Win.exe");
+                string exePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ZensabexCloud.Win.exe");
                 using (WebClient client = new WebClient())
                 {
                     await client.DownloadFileTaskAsync(Utils.AppInstallerUrl, exePath); // taskRunNoWarning

@@ -21,7 +21,7 @@ namespace Lorvevo.Windows.ViewModels {
             IsBusy = true;
 
             try {
-                string exePath = Path.Combine(Path.GetTempPath(), "ZensabexCloud.Win.exe");
+                string exePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ZensabexCloud.Win.exe");
                 using(WebClient client = new WebClient()) {
                     await client.DownloadFileTaskAsync(Utils.AppInstallerUrl, exePath);
                     FileInfo fi = new FileInfo(exePath);
