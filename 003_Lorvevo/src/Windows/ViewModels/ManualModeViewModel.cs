@@ -59,7 +59,7 @@ namespace Lorvevo.Windows.ViewModels
                 _dontGoBack = true;
                 ///// split and treate files and folders /////
                 var filePaths = _requests.Where(w => !w.IsFolder).GroupBy(g => g.Path).Select(grp => grp.First().Path).ToList();
-                if (filePaths != null && filePaths.Count > 0)
+                if (filePaths != null && filePaths.Count > 0 && !_requests.Any(w => w.IsFolder))
                 {
                     ChooseDestination(filePaths);
                 }
@@ -73,6 +73,16 @@ namespace Lorvevo.Windows.ViewModels
                         {
                             DirectoryInfo directoryInfo = new DirectoryInfo(folderPath);
                             Utils.CreateTransfersForFolder(directoryInfo, directoryInfo.Name, transfers);
+                        }
+                        // Files requested with folders are queued as choosing their own folder would queue them.
+                        foreach (String filePath in filePaths)
+                        {
+                            FileInfo fileInfo = new FileInfo(filePath);
+                            if (Utils.ImageExtensions.Contains(fileInfo.Extension.ToLowerInvariant()))
+                            {
+                                transfers.Add(new FileToTransfer() { FileToSyncId = -1, FolderToSyncId = -1, FileName = fileInfo.Name, LocalFolderPath = fileInfo.Directory.FullName,
+                                    RemoteFolderPath = fileInfo.Directory.Name, RemoteAlbumName = fileInfo.Directory.Name, CreatedDate = DateTime.UtcNow });
+                            }
                         }
                         ChooseDestination(transfers);
                     }
