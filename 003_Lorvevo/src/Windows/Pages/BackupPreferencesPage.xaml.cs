@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Lorvevo.Desktop;
 using Lorvevo.Desktop.Messages;
+using Lorvevo.Windows.ViewModels;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Win32;
 using System.Windows;
@@ -15,6 +16,8 @@ namespace Lorvevo.Windows.Pages
         public BackupPreferencesPage()
         {
             InitializeComponent();
+            Loaded += (s, e) => ((BackupPreferencesViewModel)DataContext).Reopen();
+            Unloaded += (s, e) => ((BackupPreferencesViewModel)DataContext).Close();
             WeakReferenceMessenger.Default.Register<SettingsWindowLocationChangedMessage>(this, (r, m) =>
             {
                 this.popupRemoveTransfers.PlacementTarget = this.popupRemoveTransfers;

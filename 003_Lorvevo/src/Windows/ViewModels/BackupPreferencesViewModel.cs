@@ -39,6 +39,9 @@ namespace Lorvevo.Windows.ViewModels
         TaskCompletionSource<bool> _popupTask;
 
         UserPreferences _userPrefs;
+        // _hooked: Init has attached the service handlers; _closed: the page is off screen.
+        bool _hooked;
+        bool _closed;
 
         public bool SyncOn
         {
@@ -239,6 +242,43 @@ namespace Lorvevo.Windows.ViewModels
             if (!IsTransferring)
                 IsSynching = App.BackupService?.CurrentSyncingFolder != null;
 
+            App.TransfersService.StateChanged += TransfersService_StateChanged;
+            App.TransfersService.ProgressChanged += TransfersService_ProgressChanged;
+            App.TransfersService.CurrentTransferProgressChanged += TransfersService_CurrentTransferProgressChanged;
+            if (App.BackupService != null)
+                App.BackupService.SyncingFolderChanged += BackupService_SyncingFolderChanged;
+            _hooked = true;
+            if (_closed)
+                Close();
+        }
+
+        /// <summary>
+        /// The page left the screen: the app-wide services let go of this view model.
+        /// </summary>
+        public void Close()
+        {
+            _closed = true;
+            if (App.TransfersService != null)
+            {
+                App.TransfersService.StateChanged -= TransfersService_StateChanged;
+                App.TransfersService.ProgressChanged -= TransfersService_ProgressChanged;
+                App.TransfersService.CurrentTransferProgressChanged -= TransfersService_CurrentTransferProgressChanged;
+            }
+            if (App.BackupService != null)
+                App.BackupService.SyncingFolderChanged -= BackupService_SyncingFolderChanged;
+        }
+
+        /// <summary>
+        /// The page is on screen again (back from the album picker): the handlers Close removed are
+        /// attached again; before Init has attached them there is nothing to restore.
+        /// </summary>
+        public void Reopen()
+        {
+            if (!_closed)
+                return;
+            _closed = false;
+            if (!_hooked || App.TransfersService == null)
+                return;
             App.TransfersService.StateChanged += TransfersService_StateChanged;
             App.TransfersService.ProgressChanged += TransfersService_ProgressChanged;
             App.TransfersService.CurrentTransferProgressChanged += TransfersService_CurrentTransferProgressChanged;
