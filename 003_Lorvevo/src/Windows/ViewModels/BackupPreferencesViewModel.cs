@@ -658,7 +658,7 @@ namespace Lorvevo.Windows.ViewModels
 
                 await App.Database.Lock();
 
-                var folderDialog = new Forms.FolderBrowserDialog();
+                using var folderDialog = new Forms.FolderBrowserDialog();
                 if (folderDialog.ShowDialog() == Forms.DialogResult.OK
                     && !string.IsNullOrEmpty(folderDialog.SelectedPath))
                 {

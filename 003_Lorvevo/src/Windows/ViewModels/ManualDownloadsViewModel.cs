@@ -127,7 +127,7 @@ namespace Lorvevo.Windows.ViewModels {
 
             try {
                 await App.Database.Lock();
-                var dlg = new FolderBrowserDialog() {
+                using var dlg = new FolderBrowserDialog() {
                     ShowNewFolderButton = true
                 };
                 dlg.ShowDialog();

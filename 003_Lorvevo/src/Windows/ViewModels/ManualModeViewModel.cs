@@ -131,7 +131,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 await App.Database.Lock();
-                OpenFileDialog openFileDialog = new OpenFileDialog();
+                using OpenFileDialog openFileDialog = new OpenFileDialog();
                 openFileDialog.Multiselect = true;
                 if (openFileDialog.ShowDialog() == DialogResult.OK)
                 {

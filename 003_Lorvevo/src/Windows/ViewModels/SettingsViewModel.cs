@@ -160,7 +160,7 @@ namespace Lorvevo.Windows.ViewModels
             {
                 await App.Database.Lock();
 
-                FolderBrowserDialog folderDialog = new FolderBrowserDialog();
+                using FolderBrowserDialog folderDialog = new FolderBrowserDialog();
                 folderDialog.ShowDialog();
 
                 if (!string.IsNullOrEmpty(folderDialog.SelectedPath))
