@@ -3,6 +3,7 @@
  * here. Only the members the program calls, as a folder picker; the dialog itself is WPF's own
  * OpenFolderDialog.
  */
+using System;
 using Microsoft.Win32;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
@@ -13,7 +14,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         Cancel = 2
     }
 
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : IDisposable
     {
         public bool IsFolderPicker { get; set; }
 
@@ -30,6 +31,11 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
             }
             FileName = folderDialog.FolderName;
             return CommonFileDialogResult.Ok;
+        }
+
+        // Disposable as the Code Pack's dialog is; WPF's dialog holds nothing to release.
+        public void Dispose()
+        {
         }
     }
 }

@@ -165,7 +165,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 await App.Database.Lock();
-                CommonOpenFileDialog dialog = new CommonOpenFileDialog();
+                using CommonOpenFileDialog dialog = new CommonOpenFileDialog();
                 dialog.IsFolderPicker = true;
                 dialog.Multiselect = false;
                 if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
