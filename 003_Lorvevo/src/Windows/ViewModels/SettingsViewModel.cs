@@ -244,7 +244,7 @@ namespace Lorvevo.Windows.ViewModels
                 prefs.DefaultDownload = DefaultDownload;
                 prefs.ShowIconStatus = ShowIconStatus;
                 prefs.LaunchStartup = LaunchStartup;
-                App.SaveCurrentUserPrefs().SafeFireAndForget();
+                await App.SaveCurrentUserPrefs();
 
                 HasChanges = false;
             }
