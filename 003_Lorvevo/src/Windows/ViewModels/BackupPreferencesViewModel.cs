@@ -89,6 +89,8 @@ namespace Lorvevo.Windows.ViewModels
                         return "";
 
                     var queue = App.TransfersService.FilesToTransfer.Where(x => App.TransfersService.TransferGroups?.FirstOrDefault(y => y.TaskId == x.TransferTaskId) != null);
+                    if (!queue.Any())
+                        return "";
                     progress = ((queue.Count(x => x.Status == (int)Constants.TransferFileStatus.Transferred)
                         + App.TransfersService.CurrentTransferProgress) / queue.Count());
                     if (Math.Sign(progress) < 0)
