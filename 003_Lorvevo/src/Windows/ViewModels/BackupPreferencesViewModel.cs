@@ -751,8 +751,9 @@ namespace Lorvevo.Windows.ViewModels
                     if (syncFolder != null)
                     {
                         await ((LorvevoCommonDatabase)App.Database).SaveSyncFolder(syncFolder);
+                        if (syncFolder.NewlyAdded)
+                            App.Analytics?.LogEvent("AddedSyncfolder");
                         syncFolder.NewlyAdded = false;
-                        App.Analytics?.LogEvent("AddedSyncfolder");
                         if (syncFolder.ChangedDestination)
                         {
                             RemoveAllLorvevoHiddenFolders(syncFolder.LocalId);
