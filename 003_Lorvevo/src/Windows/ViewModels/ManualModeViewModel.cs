@@ -245,8 +245,9 @@ namespace Lorvevo.Windows.ViewModels
                         };
                         await App.Database.AddFileToTransfer(transfer);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        App.Analytics.LogException("ManualModeViewModel.ChooseDestination", ex);
                     }
                 }
 
