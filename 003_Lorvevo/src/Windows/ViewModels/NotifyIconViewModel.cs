@@ -26,6 +26,9 @@ namespace Lorvevo.Windows.ViewModels
         [DllImport("gdi32.dll", EntryPoint = "CreateDC")]
         private static extern IntPtr CreateDC(string devicename, string driver, string output, IntPtr initData);
 
+        [DllImport("gdi32.dll", EntryPoint = "DeleteDC")]
+        private static extern bool DeleteDC(IntPtr hdc);
+
         #region Properties
         public bool TransfersPaused
         {
@@ -226,12 +229,16 @@ namespace Lorvevo.Windows.ViewModels
 
         float GetScalingFactorX(System.Windows.Forms.Screen hostingScreen)
         {
-            var dC = GetDeviceCaps(CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero), (int)DeviceCap.LOGPIXELSX);
+            IntPtr hdc = CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero);
+            var dC = GetDeviceCaps(hdc, (int)DeviceCap.LOGPIXELSX);
+            DeleteDC(hdc);
             return 96f / dC;
         }
         float GetScalingFactorY(System.Windows.Forms.Screen hostingScreen)
         {
-            var dC = GetDeviceCaps(CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero), (int)DeviceCap.LOGPIXELSY);
+            IntPtr hdc = CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero);
+            var dC = GetDeviceCaps(hdc, (int)DeviceCap.LOGPIXELSY);
+            DeleteDC(hdc);
             return 96f / dC;
         }
 
@@ -346,6 +353,7 @@ namespace Lorvevo.Windows.ViewModels
             IntPtr dC = CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero);
             int height = GetDeviceCaps(dC, (int)DeviceCap.DESKTOPVERTRES);
             int width = GetDeviceCaps(dC, (int)DeviceCap.DESKTOPHORZRES);
+            DeleteDC(dC);
             return new Size(width, height);
         }
 
