@@ -329,12 +329,12 @@ namespace Lorvevo.Windows.ViewModels
             NotifyIconViewModel.TaskBarLocation taskBarLocation = TaskBarLocation.BOTTOM;
             if (screen.WorkingArea.Width == screen.Bounds.Width)
             {
-                if (screen.WorkingArea.Top > 0)
+                if (screen.WorkingArea.Top > screen.Bounds.Top)
                 {
                     taskBarLocation = TaskBarLocation.TOP;
                 }
             }
-            else if (screen.WorkingArea.Left > 0)
+            else if (screen.WorkingArea.Left > screen.Bounds.Left)
             {
                 taskBarLocation = TaskBarLocation.LEFT;
             }
