@@ -308,7 +308,7 @@ namespace Lorvevo.Windows.ViewModels
                     }
                 }
 
-                spaceUsed = result.Result.TotalSpaceUsed / 1024d / 1024d / 1024d;
+                spaceUsed = (result?.Result?.TotalSpaceUsed ?? 0) / 1024d / 1024d / 1024d;
             });
 
             this.SpaceUsed = spaceUsed;
@@ -397,7 +397,7 @@ namespace Lorvevo.Windows.ViewModels
 
             try
             {
-                string exePath = Path.Combine(Path.GetTempPath(), "ZensabexCloud.Win.exe");
+                string exePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ZensabexCloud.Win.exe");
                 using (WebClient client = new WebClient())
                 {
                     await client.DownloadFileTaskAsync(Utils.AppInstallerUrl, exePath); // taskRunNoWarning

@@ -160,7 +160,7 @@ namespace Lorvevo.Windows.ViewModels
             {
                 await App.Database.Lock();
 
-                FolderBrowserDialog folderDialog = new FolderBrowserDialog();
+                using FolderBrowserDialog folderDialog = new FolderBrowserDialog();
                 folderDialog.ShowDialog();
 
                 if (!string.IsNullOrEmpty(folderDialog.SelectedPath))
@@ -244,7 +244,7 @@ namespace Lorvevo.Windows.ViewModels
                 prefs.DefaultDownload = DefaultDownload;
                 prefs.ShowIconStatus = ShowIconStatus;
                 prefs.LaunchStartup = LaunchStartup;
-                App.SaveCurrentUserPrefs().SafeFireAndForget();
+                await App.SaveCurrentUserPrefs();
 
                 HasChanges = false;
             }
