@@ -119,12 +119,13 @@ namespace Lorvevo.Tests
             Assert.Equal(downloads, (await AppDelegate.Database.GetUserPreferences(email)).DefaultDownload);
 
             // An edit not yet saved is asked about on leaving the page, also while the folder picker shows over it.
+            await Until(() => !((BaseViewController)settings).IsBusy);
             Click(settings, "cbStartup");
             Click(settings, "btnEditDefaultUpload");
             await Until(() => Page(tabs) is AlbumSelectionViewController);
-            Click(tabs, "btnAccount");
+            Click(tabs, "btnManualMode");
             Click(Screen.View.Subviews.OfType<Mac.CustomViews.ConfirmPopupView>().Single(), "_btnNo");
-            Assert.IsType<AccountViewController>(Page(tabs));
+            Assert.IsType<ManualModeViewController>(Page(tabs));
         }
 
         [Fact]
