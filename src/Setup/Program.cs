@@ -21,7 +21,7 @@ namespace Setup
         static void Main(string[] args)
         {
             // Get local appdata of the current user
-            string userProfile = Environment.GetEnvironmentVariable("LOCALAPPDATA");
+            string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
 
             // Create Log pathes
             string logTempDir = Path.GetTempPath();
@@ -29,10 +29,10 @@ namespace Setup
             installLogPath = Path.Combine(logTempDir, "LorvevoInstall.log");
 
             Log("Lorvevo Transfer - Installing...");
-            Log($"AppData current User : {userProfile}");
+            Log($"AppData current User : {localAppData}");
 
             // Declare Db pathes
-            string dbPath = Path.Combine(userProfile, @".lorvevo\lorvevo_transfer\" + dbName);
+            string dbPath = Path.Combine(localAppData, @".lorvevo\lorvevo_transfer\" + dbName);
             string dbBackup = Path.Combine(logTempDir, dbName + ".bak");
 
             // Local dir pathes
