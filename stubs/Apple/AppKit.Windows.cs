@@ -256,7 +256,7 @@ namespace AppKit
             Chosen = (Environment.GetEnvironmentVariable("NSOPENPANEL_PATHS") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
                 .Where(Accepts).Take(AllowsMany ? int.MaxValue : 1).Select(NSUrl.FromFilename).ToArray();
             Url = Chosen.FirstOrDefault();
-            return (nint)(long)(Url == null ? NSModalResponse.Cancel : NSModalResponse.OK);
+            return (nint)(Url == null ? NSModalResponse.Cancel : NSModalResponse.OK);
         }
 
         internal virtual bool AllowsMany => false;
