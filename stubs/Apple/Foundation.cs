@@ -271,7 +271,7 @@ namespace Foundation
 
         public virtual string PathForResource(string name, string ofType)
         {
-            var path = System.IO.Path.Combine(ResourcePath, string.IsNullOrEmpty(ofType) ? name : name + "." + ofType);
+            var path = Path.Combine(ResourcePath, string.IsNullOrEmpty(ofType) ? name : name + "." + ofType);
             return File.Exists(path) ? path : null;
         }
 
