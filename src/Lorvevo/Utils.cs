@@ -85,7 +85,6 @@ namespace Lorvevo
             try
             {
                 var md5 = MD5.Create();
-                new UTF8Encoding();
                 var hashBytes = md5.ComputeHash(stream);
                 var sb = new StringBuilder();
                 for (var i = 0; i < hashBytes.Length; i++)
