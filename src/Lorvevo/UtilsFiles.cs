@@ -58,7 +58,7 @@ namespace Lorvevo
                 {
                     foreach (var subdir in subf)
                     {
-                        CreateTransfersForFolder(subdir, folderRelativePath + "<-|#|->" + subdir.Name, transfers);
+                        CreateTransfersForFolder(subdir, folderRelativePath + UtilsDesktop.Separator + subdir.Name, transfers);
                     }
                 }
             }
