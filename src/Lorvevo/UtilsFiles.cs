@@ -53,10 +53,10 @@ namespace Lorvevo
                     };
                     transfers.Add(transfer);
                 }
-                var subf = di.GetDirectories();
-                if (subf != null && subf.Count() > 0)
+                var subDirectories = di.GetDirectories();
+                if (subDirectories != null && subDirectories.Count() > 0)
                 {
-                    foreach (var subdir in subf)
+                    foreach (var subdir in subDirectories)
                     {
                         CreateTransfersForFolder(subdir, folderRelativePath + UtilsDesktop.Separator + subdir.Name, transfers);
                     }
