@@ -22,6 +22,7 @@ using Lorvevo.Desktop.Resources;
 using Lorvevo.Mac.CustomViews;
 using System.Threading;
 using System.Linq;
+using System.Net;
 
 namespace Lorvevo.Mac
 {
@@ -351,7 +352,7 @@ namespace Lorvevo.Mac
                 // Any status other than 200, or a missing list, yields null, which skips the whole
                 // walk.
                 var subFolders = 
-                    (int)responseResult.StatusCode == 200 
+                    responseResult.StatusCode == HttpStatusCode.OK 
                         ? responseResult.Result?.List 
                         : null;
                 
@@ -374,7 +375,7 @@ namespace Lorvevo.Mac
                             if (cancelToken.IsCancellationRequested)
                                 return;
 							var nextSubFolders = 
-                                (int)responseResult.StatusCode == 200 
+                                responseResult.StatusCode == HttpStatusCode.OK 
                                     ? responseResult.Result?.List 
                                     : null;
 							// A failed child listing resets the working copy to the original
@@ -493,7 +494,7 @@ namespace Lorvevo.Mac
                     return false;
 
 				// Check response
-				if ((int)responseResult.StatusCode != 201 || responseResult.Result == null)
+				if (responseResult.StatusCode != HttpStatusCode.Created || responseResult.Result == null)
 				{
 					return false;
 				}
@@ -529,7 +530,7 @@ namespace Lorvevo.Mac
 					return false;
 
 				// Check response
-				if ((int)responseResult.StatusCode != 201 || responseResult.Result == null)
+				if (responseResult.StatusCode != HttpStatusCode.Created || responseResult.Result == null)
 				{
 					return false;
 				}
@@ -770,7 +771,7 @@ namespace Lorvevo.Mac
                 row.Columns.Add(new FolderColumn(DesktopStrings.new_folder, "", null, "", "", DateTime.MinValue, "", false, true, false));
 
 				// Parse result to create folder rows
-				if ((int)responseResult.StatusCode == 200 && responseResult.Result?.List != null)
+				if (responseResult.StatusCode == HttpStatusCode.OK && responseResult.Result?.List != null)
 				{
 					List <FolderDetail> folders = responseResult.Result.List;
 
@@ -806,7 +807,7 @@ namespace Lorvevo.Mac
 					// Same leading placeholder for albums, labelled new_album.
 					row2.Columns.Add(new AlbumColumn(DesktopStrings.new_album, "3", null, "", "", DateTime.MinValue, "", "", false, true, false));
 
-					if ((int)responseResult2.StatusCode == 200 && responseResult2.Result?.List != null)
+					if (responseResult2.StatusCode == HttpStatusCode.OK && responseResult2.Result?.List != null)
 					{
 						var albums = responseResult2.Result.List;
 
