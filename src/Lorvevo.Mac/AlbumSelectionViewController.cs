@@ -745,8 +745,8 @@ namespace Lorvevo.Mac
                 foreach (var album in _selectedAlbums)
                     album.IsSelected = false;
 
-                foreach (var folder2 in _selectedFolders)
-                    folder2.IsSelected = false;
+                foreach (var selectedFolder in _selectedFolders)
+                    selectedFolder.IsSelected = false;
 
                 _selectedAlbums?.Clear();
 				_selectedFolders?.Clear();
@@ -780,8 +780,8 @@ namespace Lorvevo.Mac
 					// after the loop.
 					for (int i = 0; i < folders.Count; i++)
 					{
-						FolderDetail folder2 = folders[i];
-                        FolderColumn fc = new FolderColumn(folder2.Label, folder2.FolderId, null, "", "", DateTime.MinValue, "", false, false, false);
+						FolderDetail folderDetail = folders[i];
+                        FolderColumn fc = new FolderColumn(folderDetail.Label, folderDetail.FolderId, null, "", "", DateTime.MinValue, "", false, false, false);
                         row.Columns.Add(fc);
                         if (row.Columns.Count == 3)
                         {
@@ -798,34 +798,34 @@ namespace Lorvevo.Mac
 				if (!_onlyFolders)
 				{
                     // Get albums, including one at the start to add a new one
-                    var responseResult2 = await AppDelegate.RestClient.GetLastAlbums(-1, folderId ?? string.Empty, null, FoldersSorting.Label, SortDirection.Asc, cancelToken);
+                    var albumsResult = await AppDelegate.RestClient.GetLastAlbums(-1, folderId ?? string.Empty, null, FoldersSorting.Label, SortDirection.Asc, cancelToken);
                     if (cancelToken.IsCancellationRequested)
 						return;
 
 					// Add "new album" button as first row
-					AlbumRow row2 = new AlbumRow();
+					AlbumRow albumRow = new AlbumRow();
 					// Same leading placeholder for albums, labelled new_album.
-					row2.Columns.Add(new AlbumColumn(DesktopStrings.new_album, "3", null, "", "", DateTime.MinValue, "", "", false, true, false));
+					albumRow.Columns.Add(new AlbumColumn(DesktopStrings.new_album, "3", null, "", "", DateTime.MinValue, "", "", false, true, false));
 
-					if (responseResult2.StatusCode == HttpStatusCode.OK && responseResult2.Result?.List != null)
+					if (albumsResult.StatusCode == HttpStatusCode.OK && albumsResult.Result?.List != null)
 					{
-						var albums = responseResult2.Result.List;
+						var albums = albumsResult.Result.List;
 
 						for (int i = 0; i < albums.Count; i++)
 						{
 							AlbumDetail album = albums[i];
 							// The publication date arrives as Unix time and is converted here.
-							AlbumColumn fc = new AlbumColumn(album.Label, album.Albumid, album.AccessRules, album.SortingKey, album.SortingType, album.PublicationDate.ToDateTimeFromUnix(), album.Covers?.Medium, album.SoundId, false, false, album.Shared);
-							row2.Columns.Add(fc);
-							if (row2.Columns.Count == 3)
+							AlbumColumn albumColumn = new AlbumColumn(album.Label, album.Albumid, album.AccessRules, album.SortingKey, album.SortingType, album.PublicationDate.ToDateTimeFromUnix(), album.Covers?.Medium, album.SoundId, false, false, album.Shared);
+							albumRow.Columns.Add(albumColumn);
+							if (albumRow.Columns.Count == 3)
 							{
-								albumRows.Add(row2);
-								row2 = new AlbumRow();
+								albumRows.Add(albumRow);
+								albumRow = new AlbumRow();
 							}
 						}
 					}
-					if (row2.Columns.Count > 0)
-						albumRows.Add(row2);
+					if (albumRow.Columns.Count > 0)
+						albumRows.Add(albumRow);
 				}
 
                 // The early return needs the row counts to match and every column in each row to
