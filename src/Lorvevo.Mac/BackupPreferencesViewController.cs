@@ -552,7 +552,7 @@ namespace Lorvevo.Mac
                             if (expectedFileCount > 0)
                             {
                                 // Entries with Status 5 are the ones counted as finished.
-                                var filesTransferred = ft.Count(x => x.Status == 5);
+                                var filesTransferred = ft.Count(x => x.Status == (int)Constants.TransferFileStatus.Transferred);
                                 var allUploadedButLast = filesTransferred >= expectedFileCount;
 
                                 fileCount = !allUploadedButLast ? filesTransferred + 1 : filesTransferred;
