@@ -386,7 +386,7 @@ namespace Lorvevo.Mac
 				CanChooseDirectories = false,
 				AllowsMultipleSelection = true
 			};
-			if (openPanel.RunModal() == 1)
+			if (openPanel.RunModal() == (int)NSModalResponse.OK)
 			{
 				var paths = new List<string>();
 				foreach (var url in openPanel.Urls)

@@ -762,7 +762,7 @@ namespace Lorvevo.Mac
                 };
 
                 // A result of 1 is the panel's OK response; cancelling adds nothing.
-                if (dlg.RunModal() == 1)
+                if (dlg.RunModal() == (int)NSModalResponse.OK)
                 {
                     // nsurl of our folder:
                     var url = dlg.Url;
