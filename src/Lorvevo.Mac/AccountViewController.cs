@@ -423,10 +423,10 @@ public partial class AccountViewController : BaseViewController
         {
             var ct = GetCancellationToken(true);
 
-            var rv = await AppDelegate.RestClient.GetLastestVersionXml(ct, "MacAppVersion.xml");
-            if (!ct.IsCancellationRequested && rv.StatusCode == HttpStatusCode.OK && rv.Result != null)
+            var response = await AppDelegate.RestClient.GetLastestVersionXml(ct, "MacAppVersion.xml");
+            if (!ct.IsCancellationRequested && response.StatusCode == HttpStatusCode.OK && response.Result != null)
             {
-                Utils.ProcessVersionXml(rv.Result);
+                Utils.ProcessVersionXml(response.Result);
             }
             // Also after a failed search, so the buttons hidden above show again.
             CheckUpToDate();
@@ -467,17 +467,17 @@ public partial class AccountViewController : BaseViewController
         try
         {
             // In a new temp folder that only this user can open, as in ForceUpdateWindow.
-            var exePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ZensabexCloud.Mac.pkg");
+            var installerPath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ZensabexCloud.Mac.pkg");
 
             using (var client = new WebClient())
             {
-                await client.DownloadFileTaskAsync(Utils.AppInstallerUrl, exePath);
+                await client.DownloadFileTaskAsync(Utils.AppInstallerUrl, installerPath);
             }
 
-            var info = new FileInfo(exePath);
+            var info = new FileInfo(installerPath);
             if (info.Exists)
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exePath) { UseShellExecute = true });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installerPath) { UseShellExecute = true });
 
                 NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Accessory;
                 NSApplication.SharedApplication.Terminate(this);

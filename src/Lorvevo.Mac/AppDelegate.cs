@@ -169,10 +169,10 @@ namespace Lorvevo.Mac
 		{
 			try
 			{
-				var rv = await RestClient.GetLastestVersionXml(CancellationToken.None, "MacAppVersion.xml");
+				var response = await RestClient.GetLastestVersionXml(CancellationToken.None, "MacAppVersion.xml");
 				VersionTrackingMac.Track();
 				int.TryParse(VersionTrackingMac.CurrentBuild, out var build);
-				if (rv.Result != null && Utils.ProcessVersionXml(rv.Result, build))
+				if (response.Result != null && Utils.ProcessVersionXml(response.Result, build))
 				{
 					var screen = NSScreen.MainScreen.Frame;
 					var window = new ForceUpdateWindow(new CGRect((screen.Width - 500) / 2, (screen.Height - 250) / 2, 500, 250), NSWindowStyle.Titled, NSBackingStore.Buffered, false);
