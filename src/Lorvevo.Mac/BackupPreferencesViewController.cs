@@ -547,12 +547,12 @@ namespace Lorvevo.Mac
                         {
                             // This is a lazy query, so each Count below runs the filter again over
                             // the current collections.
-                            var ft = AppDelegate.TransfersService.FilesToTransfer.Where(x => AppDelegate.TransfersService.TransferGroups?.FirstOrDefault(y => y.TaskId == x.TransferTaskId) != null);
-                            expectedFileCount = ft.Count();
+                            var groupFiles = AppDelegate.TransfersService.FilesToTransfer.Where(x => AppDelegate.TransfersService.TransferGroups?.FirstOrDefault(y => y.TaskId == x.TransferTaskId) != null);
+                            expectedFileCount = groupFiles.Count();
                             if (expectedFileCount > 0)
                             {
                                 // Entries with Status 5 are the ones counted as finished.
-                                var filesTransferred = ft.Count(x => x.Status == (int)Constants.TransferFileStatus.Transferred);
+                                var filesTransferred = groupFiles.Count(x => x.Status == (int)Constants.TransferFileStatus.Transferred);
                                 var allUploadedButLast = filesTransferred >= expectedFileCount;
 
                                 fileCount = !allUploadedButLast ? filesTransferred + 1 : filesTransferred;
