@@ -15,7 +15,7 @@ namespace Lorvevo.Mac.CustomViews
     {
         #region Attributes
 
-        private NSImage _imageTmp;
+        private NSImage _normalImage;
 
         #endregion
 
@@ -68,16 +68,16 @@ namespace Lorvevo.Mac.CustomViews
             {
                 base.MouseExited(theEvent);
             }
-            Image = _imageTmp;
+            Image = _normalImage;
         }
 
         private void UpdateImages()
         {
             // Only the first captured image is kept, so later hovers restore that image rather
             // than whatever Image was last set to.
-            if (_imageTmp == null)
+            if (_normalImage == null)
             {
-                _imageTmp = Image;
+                _normalImage = Image;
             }
         }
         #endregion
