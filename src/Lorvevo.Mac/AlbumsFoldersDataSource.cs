@@ -92,11 +92,11 @@ public class AlbumsFoldersDataSource : NSCollectionViewDataSource
         // AlbumFoldersHeaderView. Sections other than 0 and 1 get a header with no text set.
         var headerView = (AlbumFoldersHeaderView)collectionView.MakeSupplementaryView(kind, _headerCellId, indexPath);
 
-        if (indexPath.Section == (nint)0)
+        if (indexPath.Section == 0)
         {
             headerView.SetText(Desktop.Resources.DesktopStrings.album_selection_folders);
         }
-        else if (indexPath.Section == (nint)1)
+        else if (indexPath.Section == 1)
         {
             headerView.SetText(Desktop.Resources.DesktopStrings.album_selection_albums);
         }
@@ -119,7 +119,7 @@ public class AlbumsFoldersDataSource : NSCollectionViewDataSource
         // Section 0 reads FolderRows and any other section reads AlbumRows; for example, index
         // path (1, 3) gives AlbumRows[3]. The row must be set before returning, because the item
         // builds its buttons from it when its view loads.
-        if (indexPath.Section == (nint)0)
+        if (indexPath.Section == 0)
         {
             item.SetFolderRow(_navigationFolder.FolderRows[(int)indexPath.Item]);
         }

@@ -76,7 +76,7 @@ namespace Lorvevo.Mac.CustomViews
             // Float division keeps the fraction: value 250 with max 1000 gives 0.25, so a
             // 200-point track yields a 50-point strip; only the width changes, origin and height
             // stay as they are.
-            var progressPercentage = (float)value / (float)_maxValue;
+            var progressPercentage = (float)value / _maxValue;
         
             _lblProgress.Frame = new CGRect(_lblProgress.Frame.X, _lblProgress.Frame.Y, _lblTrack.Frame.Width * progressPercentage, _lblProgress.Frame.Height);
         }
