@@ -140,7 +140,7 @@ public class AlbumsFolderItem : NSCollectionViewItem
         // the closure assigns img, which is read after the await.
         await Task.Run(() =>
         {
-            img = new AppKit.NSImage(NSUrl.FromString(albumColumn.CoverUri));
+            img = new NSImage(NSUrl.FromString(albumColumn.CoverUri));
         });
 
         // An exception thrown while setting the cover is ignored, so the placeholder remains.

@@ -420,7 +420,7 @@ namespace Lorvevo.Mac
             // spacing between rows.
             var flowLayout = new NSCollectionViewFlowLayout
             {
-                ItemSize = new CoreGraphics.CGSize(colViewSyncFolders.Bounds.Width, 30),
+                ItemSize = new CGSize(colViewSyncFolders.Bounds.Width, 30),
                 MinimumInteritemSpacing = 0,
                 MinimumLineSpacing = 0,
             };
@@ -573,7 +573,7 @@ namespace Lorvevo.Mac
                         lblPercentage.StringValue = percentage;
                         tcs.SetResult(true);
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
                         tcs.TrySetException(ex);
                     }
@@ -717,7 +717,7 @@ namespace Lorvevo.Mac
                 var directoryInfo = new DirectoryInfo(folderPath);
                 if (directoryInfo.Exists)
                 {
-                    var hiddenFolderInfo = new DirectoryInfo(System.IO.Path.Combine(folderPath, ".lorvevo"));
+                    var hiddenFolderInfo = new DirectoryInfo(Path.Combine(folderPath, ".lorvevo"));
                     // The hidden folder is deleted with all its contents before descending, so the
                     // enumeration below no longer lists it.
                     if (hiddenFolderInfo.Exists)
