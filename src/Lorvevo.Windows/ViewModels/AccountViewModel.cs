@@ -260,7 +260,7 @@ namespace Lorvevo.Windows.ViewModels
 
             await Task.Run(async () => // taskRunNoWarning
             {
-                ResponseResultGeneric<SubscriptionResponse> result = await ((LorvevoRestClient)App.RestClient).GetSubscription(ct);
+                ResponseResultGeneric<SubscriptionResponse> result = await App.RestClient.GetSubscription(ct);
                 if (ct.IsCancellationRequested)
                     return;
 
@@ -271,7 +271,7 @@ namespace Lorvevo.Windows.ViewModels
 
                     if (Utils.IsInternetAvailable())
                     {
-                        result = await ((LorvevoRestClient)App.RestClient).GetSubscription(ct);
+                        result = await App.RestClient.GetSubscription(ct);
                         if (ct.IsCancellationRequested)
                             return;
                     }
@@ -291,7 +291,7 @@ namespace Lorvevo.Windows.ViewModels
 
             await Task.Run(async () => // taskRunNoWarning
             {
-                ResponseResultGeneric<StorageResponse> result = await ((LorvevoRestClient)App.RestClient).GetStorage(ct);
+                ResponseResultGeneric<StorageResponse> result = await App.RestClient.GetStorage(ct);
                 if (ct.IsCancellationRequested)
                     return;
 
@@ -302,7 +302,7 @@ namespace Lorvevo.Windows.ViewModels
 
                     if (Utils.IsInternetAvailable())
                     {
-                        result = await ((LorvevoRestClient)App.RestClient).GetStorage(ct);
+                        result = await App.RestClient.GetStorage(ct);
                         if (ct.IsCancellationRequested)
                             return;
                     }
@@ -431,7 +431,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 string sessionId = App.AppSettings.Get<string>("session_id");
-                App.OpenInShell(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/subscription?sessionid=" + sessionId);
+                App.OpenInShell(App.RestClient.GetBaseURL("account") + "v2/subscription?sessionid=" + sessionId);
             }
             catch (Exception e)
             {
@@ -492,7 +492,7 @@ namespace Lorvevo.Windows.ViewModels
             try
             {
                 string sessionId = App.AppSettings.Get<string>("session_id");
-                App.OpenInShell(((LorvevoRestClient)App.RestClient).GetBaseURL("account") + "v2/profile?sessionid=" + sessionId);
+                App.OpenInShell(App.RestClient.GetBaseURL("account") + "v2/profile?sessionid=" + sessionId);
             }
             catch (Exception e)
             {

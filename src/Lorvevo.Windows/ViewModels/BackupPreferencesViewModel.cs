@@ -292,7 +292,7 @@ namespace Lorvevo.Windows.ViewModels
         {
             await CheckLorvevoFolder();
             App.LogMessage($"Setting Sync folders!");
-            var syncFolders = await ((LorvevoCommonDatabase)App.Database).GetSyncFolders(userEmail);
+            var syncFolders = await App.Database.GetSyncFolders(userEmail);
             App.LogMessage($"{syncFolders.Count} Sync folders found!");
             
             if (ct.IsCancellationRequested)
@@ -309,14 +309,14 @@ namespace Lorvevo.Windows.ViewModels
                         folder.WasOnBeforeMissing = folder.SyncOn;
                         folder.SyncOn = false;
                         folder.SourceNotFound = true;
-                        await ((LorvevoCommonDatabase)App.Database).SaveSyncFolder(folder);
+                        await App.Database.SaveSyncFolder(folder);
                     }
                     else if (folder.SourceNotFound && Directory.Exists(folder.LocalId))
                     {
                         //set all back to normal if folder reappeared
                         folder.SyncOn = folder.WasOnBeforeMissing;
                         folder.SourceNotFound = false;
-                        await ((LorvevoCommonDatabase)App.Database).SaveSyncFolder(folder);
+                        await App.Database.SaveSyncFolder(folder);
                     }
                 }
                 SyncFolders = new ObservableCollection<SyncFolder>(syncFolders.OrderBy(x => x.AlbumType)
@@ -343,7 +343,7 @@ namespace Lorvevo.Windows.ViewModels
                     Directory.CreateDirectory(syncFolderPath);
                 }
 
-                var syncFolderDB = await ((LorvevoCommonDatabase)App.Database).GetSyncFolders(userPrefs.UserEmail);
+                var syncFolderDB = await App.Database.GetSyncFolders(userPrefs.UserEmail);
                 var existsDefault = syncFolderDB.FirstOrDefault(x => x.LocalId.Equals(syncFolderPathRest));
                 if (existsDefault == null)
                 {
@@ -357,7 +357,7 @@ namespace Lorvevo.Windows.ViewModels
                         Count = 0,
                         SyncOn = true
                     };
-                    await ((LorvevoCommonDatabase)App.Database).SaveSyncFolder(syncFolder);
+                    await App.Database.SaveSyncFolder(syncFolder);
                 }
             }
             catch (Exception ex)
@@ -705,7 +705,7 @@ namespace Lorvevo.Windows.ViewModels
             {
                 var ct = GetCancellationToken();
                 var userPrefs = await App.GetCurrentUserPrefs();
-                var syncFolders = await ((LorvevoCommonDatabase)App.Database).GetSyncFolders(userPrefs.UserEmail);
+                var syncFolders = await App.Database.GetSyncFolders(userPrefs.UserEmail);
                 if (ct.IsCancellationRequested)
                     return;
 
@@ -735,7 +735,7 @@ namespace Lorvevo.Windows.ViewModels
                                 await App.TransfersService.ClearTransfersForTask(task.Id, userPrefs.UserEmail);
                         }
                         RemoveAllLorvevoHiddenFolders(syncFolder.LocalId);
-                        ((LorvevoCommonDatabase)App.Database).DeleteSyncFolder(syncFolder).SafeFireAndForget();
+                        App.Database.DeleteSyncFolder(syncFolder).SafeFireAndForget();
                         App.Analytics?.LogEvent("RemovedSyncfolder");
 
                         if (syncFolder.AlbumType == 1)
@@ -750,7 +750,7 @@ namespace Lorvevo.Windows.ViewModels
                 {
                     if (syncFolder != null)
                     {
-                        await ((LorvevoCommonDatabase)App.Database).SaveSyncFolder(syncFolder);
+                        await App.Database.SaveSyncFolder(syncFolder);
                         if (syncFolder.NewlyAdded)
                             App.Analytics?.LogEvent("AddedSyncfolder");
                         syncFolder.NewlyAdded = false;
