@@ -566,13 +566,13 @@ namespace Lorvevo.Windows.ViewModels
 
 						for (int i = 0; i < folderRows.Count; i++)
 						{
-							var folderRow2 = folder.FolderRows[i];
+							var cachedFolderRow = folder.FolderRows[i];
 							var newRow = folderRows[i];
 
-							isDifferent |= !AreFolderColumnsEqual(folderRow2.First, newRow.First)
-										|| !AreFolderColumnsEqual(folderRow2.Second, newRow.Second)
-										|| !AreFolderColumnsEqual(folderRow2.Third, newRow.Third)
-										|| !AreFolderColumnsEqual(folderRow2.Fourth, newRow.Fourth);
+							isDifferent |= !AreFolderColumnsEqual(cachedFolderRow.First, newRow.First)
+										|| !AreFolderColumnsEqual(cachedFolderRow.Second, newRow.Second)
+										|| !AreFolderColumnsEqual(cachedFolderRow.Third, newRow.Third)
+										|| !AreFolderColumnsEqual(cachedFolderRow.Fourth, newRow.Fourth);
 
 							if (isDifferent)
 							{
