@@ -464,10 +464,10 @@ namespace Lorvevo.Windows.ViewModels
 						for (int i = 0; i < subFolders.Count; i++)
 						{
 							var subFolder = subFolders[i];
-							var label = new FolderColumn(
+							var column = new FolderColumn(
 								subFolder.Label, subFolder.FolderId, null, "", "", System.DateTime.MinValue, "", false, false, false);
 
-							folderRow.Columns.Add(label);
+							folderRow.Columns.Add(column);
 
 							if (folderRow.Columns.Count == 3)
 							{
@@ -508,10 +508,10 @@ namespace Lorvevo.Windows.ViewModels
 							for (int i = 0; i < albumList.Count; i++)
 							{
 								var album = albumList[i];
-								var label = new AlbumColumn(
+								var column = new AlbumColumn(
 									album.Label, album.Albumid, album.AccessRules, album.SortingKey, album.SortingType, album.PublicationDate.ToDateTimeFromUnix(), album.Covers?.Medium, album.SoundId, false, false, album.Shared);
 
-								newRow.Columns.Add(label);
+								newRow.Columns.Add(column);
 
 								if (newRow.Columns.Count == 3)
 								{
