@@ -230,16 +230,16 @@ namespace Lorvevo.Windows.ViewModels
         float GetScalingFactorX(System.Windows.Forms.Screen hostingScreen)
         {
             IntPtr hdc = CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero);
-            var dC = GetDeviceCaps(hdc, (int)DeviceCap.LOGPIXELSX);
+            var dpiX = GetDeviceCaps(hdc, (int)DeviceCap.LOGPIXELSX);
             DeleteDC(hdc);
-            return 96f / dC;
+            return 96f / dpiX;
         }
         float GetScalingFactorY(System.Windows.Forms.Screen hostingScreen)
         {
             IntPtr hdc = CreateDC(hostingScreen.DeviceName, "", "", IntPtr.Zero);
-            var dC = GetDeviceCaps(hdc, (int)DeviceCap.LOGPIXELSY);
+            var dpiY = GetDeviceCaps(hdc, (int)DeviceCap.LOGPIXELSY);
             DeleteDC(hdc);
-            return 96f / dC;
+            return 96f / dpiY;
         }
 
 
