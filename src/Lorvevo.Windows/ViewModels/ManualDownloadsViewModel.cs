@@ -132,11 +132,11 @@ namespace Lorvevo.Windows.ViewModels {
                 };
                 dlg.ShowDialog();
                 if(!string.IsNullOrEmpty(dlg.SelectedPath)) {
-                    var dl = dlg.SelectedPath;
-                    if(!System.IO.Directory.Exists(dl)) {
-                        dl = System.IO.Directory.GetParent(dl).GetDirectories().OrderByDescending(d => d.LastWriteTimeUtc).First().FullName;
+                    var chosenFolder = dlg.SelectedPath;
+                    if(!System.IO.Directory.Exists(chosenFolder)) {
+                        chosenFolder = System.IO.Directory.GetParent(chosenFolder).GetDirectories().OrderByDescending(d => d.LastWriteTimeUtc).First().FullName;
                     }
-                    DownloadFolder = dl;
+                    DownloadFolder = chosenFolder;
                 }
             }
             catch(Exception ex) {
