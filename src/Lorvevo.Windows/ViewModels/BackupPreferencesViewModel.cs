@@ -438,10 +438,10 @@ namespace Lorvevo.Windows.ViewModels
                         }
                     }
 
-                    var rootSyncFolder = IsFolderOnSyncFolder(di);
-                    if (!string.IsNullOrEmpty(rootSyncFolder))
+                    var syncDatabasePath = IsFolderOnSyncFolder(di);
+                    if (!string.IsNullOrEmpty(syncDatabasePath))
                     {
-                        var db = new SyncDatabase(rootSyncFolder);
+                        var db = new SyncDatabase(syncDatabasePath);
                         FolderToSync fts = null;
                         try
                         {
