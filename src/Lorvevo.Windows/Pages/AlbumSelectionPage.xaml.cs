@@ -32,7 +32,7 @@ namespace Lorvevo.Windows.Pages
             });
         }
 
-        private void AlbumSelectionPage_Closing(object sender, System.EventArgs e)
+        private void AlbumSelectionPage_Closing(object sender, EventArgs e)
         {
             ((AlbumSelectionViewModel)this.DataContext).Closing -= AlbumSelectionPage_Closing;
             WeakReferenceMessenger.Default.Unregister<SettingsWindowLocationChangedMessage>(this);

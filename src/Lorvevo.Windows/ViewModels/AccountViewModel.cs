@@ -341,7 +341,7 @@ namespace Lorvevo.Windows.ViewModels
                 };
                 NotifyIconViewModel.Instance?.ShowTransfersCommand.Execute(null);
 
-                string destinationPath = System.IO.Path.Combine(userPrefs.DefaultDownload, App.AppSettings.Get<string>("space_name"));
+                string destinationPath = Path.Combine(userPrefs.DefaultDownload, App.AppSettings.Get<string>("space_name"));
                 destinationPath = UtilsDesktop.GetUniqueFolderPath(destinationPath);
 
                 int taskId = await App.Database.AddTransferTask("", TransferType.DownloadAll, false, -1, userPrefs.UserEmail, null, null, null, destinationPath);

@@ -453,7 +453,7 @@ namespace Lorvevo.Windows.ViewModels
 				// The add-folder button takes the first cell. With 5 subfolders the rows are [add,
 				// f1, f2] and [f3, f4, f5]; with 4 subfolders they are [add, f1, f2] and [f3, f4].
 				folderRow.Columns.Add(new FolderColumn(
-					DesktopStrings.new_folder, "", null, "", "", System.DateTime.MinValue, "", false, true, false));
+					DesktopStrings.new_folder, "", null, "", "", DateTime.MinValue, "", false, true, false));
 
 				if (response.StatusCode == HttpStatusCode.OK)
 				{
@@ -465,7 +465,7 @@ namespace Lorvevo.Windows.ViewModels
 						{
 							var subFolder = subFolders[i];
 							var column = new FolderColumn(
-								subFolder.Label, subFolder.FolderId, null, "", "", System.DateTime.MinValue, "", false, false, false);
+								subFolder.Label, subFolder.FolderId, null, "", "", DateTime.MinValue, "", false, false, false);
 
 							folderRow.Columns.Add(column);
 
@@ -497,7 +497,7 @@ namespace Lorvevo.Windows.ViewModels
 					var newRow = new AlbumRow();
 
 					newRow.Columns.Add(new AlbumColumn(
-						DesktopStrings.new_album, "3", null, "", "", System.DateTime.MinValue, "", "", false, true, false));
+						DesktopStrings.new_album, "3", null, "", "", DateTime.MinValue, "", "", false, true, false));
 
 					if (albumResponse.StatusCode == HttpStatusCode.OK)
 					{
