@@ -142,7 +142,7 @@ namespace Lorvevo.Mac
         {
             foreach (FileToTransfer ftt2 in ErrorList!)
             {
-                if ((object)ftt2 != (object)ftt)
+                if (ftt2 != ftt)
                 {
                     ftt2.ExpandedError = false;
                 }
