@@ -140,11 +140,11 @@ namespace Lorvevo.Mac
         /// </summary>
         private void View_ErrorInfoTapped(object? sender, FileToTransfer ftt)
         {
-            foreach (FileToTransfer ftt2 in ErrorList!)
+            foreach (FileToTransfer errorFile in ErrorList!)
             {
-                if (ftt2 != ftt)
+                if (errorFile != ftt)
                 {
-                    ftt2.ExpandedError = false;
+                    errorFile.ExpandedError = false;
                 }
             }
             ErrorInfoTapped?.Invoke(sender, ftt);
