@@ -119,11 +119,11 @@ namespace Lorvevo.Mac
             // without a match the row keeps no cached image.
             if (_itemsCache != null && _itemsCache.Length != 0)
             {
-                foreach (TransferRow thumbed in _itemsCache)
+                foreach (TransferRow cachedRow in _itemsCache)
                 {
-                    if (thumbed.FileToTransfer.Id == ftt.Id)
+                    if (cachedRow.FileToTransfer.Id == ftt.Id)
                     {
-                        transferRow.SetImageFromCache(thumbed.Thumbnail);
+                        transferRow.SetImageFromCache(cachedRow.Thumbnail);
                         break;
                     }
                 }
