@@ -170,7 +170,7 @@ namespace Lorvevo.Mac
                 };
 
                 // A result of 1 is the OK response; Cancel leaves the screen unchanged.
-                if (openPanel.RunModal() == 1)
+                if (openPanel.RunModal() == (int)NSModalResponse.OK)
                 {
                     var url = openPanel.Url;
                     if (url != null)
@@ -383,7 +383,7 @@ namespace Lorvevo.Mac
                     AllowsMultipleSelection = true
                 };
 
-                if (openPanel.RunModal() == 1)
+                if (openPanel.RunModal() == (int)NSModalResponse.OK)
                 {
                     if (openPanel.Urls != null)
                     {

@@ -201,7 +201,7 @@ public class SettingsViewController : BaseViewController, ISettingsChanger
 
 			// RunModal blocks until the panel closes; 1 is the OK response, so cancelling changes
 			// nothing.
-			if (openPanel.RunModal() == 1)
+			if (openPanel.RunModal() == (int)NSModalResponse.OK)
 			{
 				var url = openPanel.Url;
 				if (url is not null)
