@@ -137,7 +137,7 @@ namespace Lorvevo.Mac
             View.AddSubview(_bbEdit);
 
             // Close button
-            _btnClose = new ImageButton(new CGRect(_width - 20, 5, 20, 20), 4);
+            _btnClose = new ImageButton(new CGRect(_width - 20, 5, 20, 20), (int)CloseButtonSize.Dim12);
             _btnClose.SetImage("close");
             _btnClose.Activated += BtnClose_Activated;
             View.AddSubview(_btnClose);
