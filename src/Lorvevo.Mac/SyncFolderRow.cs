@@ -159,7 +159,7 @@ namespace Lorvevo.Mac
             //Warning
 
             _ivWarning = new NSImageView(new CGRect(258, 7.5, 16, 15));
-            _ivWarning.Image = NSImage.ImageNamed("warning"); ;
+            _ivWarning.Image = NSImage.ImageNamed("warning");
             _ivWarning.ToolTip = DesktopStrings.desktop_preferences_missing_folder;
 
             View.AddSubview(_ivWarning);
