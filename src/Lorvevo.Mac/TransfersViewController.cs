@@ -439,7 +439,7 @@ namespace Lorvevo.Mac
 				else
 				{
 					await RemoveSection(iStatus, hasPendingFiles);
-					CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
+					WeakReferenceMessenger.Default.Send(new TransfersQueueUpdatedMessage());
 				}
 			}
 			catch (Exception ex)
