@@ -64,8 +64,8 @@ namespace Lorvevo.Mac {
 					var newFrameFromCalibratedStatusBar = calibratedStatusBar.ConvertRectToView (calibratedStatusBar.Bounds, null);
 					var newFrame = calibratedStatusBar.Window?.ConvertRectToScreen (newFrameFromCalibratedStatusBar) ?? CoreGraphics.CGRect.Empty;
 					var x = newFrame.X + newFrame.Width - width;
-					var screenFrame = calibratedStatusBar.Window?.Screen;
-					var y = screenFrame!.Frame.Y + screenFrame!.Frame.Height - _height;
+					var screen = calibratedStatusBar.Window?.Screen;
+					var y = screen!.Frame.Y + screen!.Frame.Height - _height;
 					Window?.SetFrame (new CoreGraphics.CGRect (x, y, Window.Frame.Width, newHeight), true, true);
 				}
 			}
