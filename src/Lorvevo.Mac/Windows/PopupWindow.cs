@@ -121,9 +121,9 @@ namespace Lorvevo.Mac.Windows
 			// Total width of the checkbox row is the label's natural width, plus a 5-point gap,
 			// plus the 27-point checkbox. For example, a 200-wide label in a 500-wide window gives
 			// 232, so the row starts at x = 134.
-			nfloat lblDontAskWidth = lblDontAsk.FittingSize.Width + 5 + 27;
+			nfloat dontAskRowWidth = lblDontAsk.FittingSize.Width + 5 + 27;
 
-			nfloat xforDontAsk = (Frame.Width - lblDontAskWidth) / 2;
+			nfloat xforDontAsk = (Frame.Width - dontAskRowWidth) / 2;
 			// The label starts after the checkbox and gap, at 134 + 32 = 166 in the example. Its
 			// 32-point height at H-166 roughly centres it on the 27-point checkbox at H-163.
 			lblDontAsk.Frame = new CGRect (xforDontAsk + 5 + 27, Frame.Height - 166, lblDontAsk.FittingSize.Width, 32);
