@@ -536,7 +536,7 @@ namespace Lorvevo.Mac
 		/// 2 = 493 and y = (900 − 238) / 2 = 331. ShowingPopup is raised on the window controller
 		/// before the popup takes key status.
 		/// </summary>
-		private void ShowConfirmPopup(PopupType popType, object popInfo, string text1, string text2)
+		private void ShowConfirmPopup(PopupType popType, object popInfo, string text, string itemName)
 		{
 			try
 			{
@@ -557,7 +557,7 @@ namespace Lorvevo.Mac
 					_popWindow = null;
 				}
 				_popWindow = new PopupWindow(new CGRect(x, y, width, height), NSWindowStyle.Closable, NSBackingStore.Buffered, false);
-				_popWindow.SetText(text1, text2);
+				_popWindow.SetText(text, itemName);
 				_popWindow.MakeKeyAndOrderFront(this);
 				_popWindow.Answered += PopWindow_Answered;
 				_popWindow.DidResignKey += PopWindow_DidResignKey;

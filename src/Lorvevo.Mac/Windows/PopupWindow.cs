@@ -22,7 +22,7 @@ namespace Lorvevo.Mac.Windows
 
 		private NSTextField _lblTitle;
 		private NSTextField _lblText;
-		private NSTextField _lblText2;
+		private NSTextField _lblItemName;
 		private BackgroundButton _btnYes;
 		private BackgroundButton _btnNo;
 		private CheckBoxButton _cbDontAsk;
@@ -87,7 +87,7 @@ namespace Lorvevo.Mac.Windows
 			};
 			contentView.AddSubview (_lblText);
 
-			_lblText2 = new NSTextField (new CGRect (30, Frame.Height - 130, Frame.Width - 60, 30))
+			_lblItemName = new NSTextField (new CGRect (30, Frame.Height - 130, Frame.Width - 60, 30))
 			{
 				Font = NSFont.FromFontName ("OpenSans-Regular", 18),
 				TextColor = LorvevoColors.OkColor,
@@ -100,7 +100,7 @@ namespace Lorvevo.Mac.Windows
 				LineBreakMode = NSLineBreakMode.ByWordWrapping,
 				UsesSingleLineMode = false
 			};
-			contentView.AddSubview (_lblText2);
+			contentView.AddSubview (_lblItemName);
 
 			var lblDontAsk = new NSTextField
 			{
@@ -181,11 +181,11 @@ namespace Lorvevo.Mac.Windows
 			}
 		}
 
-		public void SetText (string text, string text2)
+		public void SetText (string text, string itemName)
 		{
 			_lblText.StringValue = text;
 			// A null second line is shown as empty text, which also clears any earlier value.
-			_lblText2.StringValue = text2 ?? string.Empty;
+			_lblItemName.StringValue = itemName ?? string.Empty;
 		}
 	}
 
