@@ -354,8 +354,8 @@ namespace Lorvevo.Mac
         /// </summary>
         private void AlbumSelection_Closed(object sender, EventArgs e)
         {
-            var albumSelectionView = (AlbumSelectionViewController)sender;
-            albumSelectionView.Closed -= this.AlbumSelection_Closed;
+            var albumSelectionVc = (AlbumSelectionViewController)sender;
+            albumSelectionVc.Closed -= this.AlbumSelection_Closed;
             SettingsWindowController.PopViewController();
         }
 
