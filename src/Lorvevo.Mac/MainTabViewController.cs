@@ -226,7 +226,7 @@ namespace Lorvevo.Mac
                     // of 200 is capped to 156, giving posX 546.
                     nfloat maxSize = (nfloat)Math.Max(btnSpacename.TextLabel.Frame.Width, lblUserName.Frame.Width);
                     maxSize = (nfloat)Math.Min(156, maxSize);
-                    nfloat posX = (nfloat)(546f + (156f - maxSize));
+                    nfloat posX = 546f + (156f - maxSize);
 
                     // The space button is shifted 5 left of the name. When the name is empty, it
                     // also moves down 11 and no extra gap is left. Its width is capped at 166.
