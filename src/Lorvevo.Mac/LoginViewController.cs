@@ -193,7 +193,7 @@ namespace Lorvevo.Mac
 			{
 				var ctx = GetCancellationToken(false);
 
-				var result = await ((LorvevoRestClient)AppDelegate.RestClient).Login(
+				var result = await AppDelegate.RestClient.Login(
 					txtUsername.StringValue,
 					txtPassword.StringValue,
 					null,
