@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -206,7 +207,7 @@ namespace Lorvevo.Mac
                 // untouched and raises no event.
                 if (ct.IsCancellationRequested)
                     return;
-                if (resp?.Result is not null && (int)resp.StatusCode == 200)
+                if (resp?.Result is not null && resp.StatusCode == HttpStatusCode.OK)
                 {
                     var userinfo = resp.Result;
 
