@@ -216,7 +216,7 @@ namespace Lorvevo.Mac
                     try { dir.GetFiles(); }
                     catch (Exception) { return NSImage.ImageNamed("folder_status_error"); }
 
-                    var pathSyncDB = IsFolderOnSyncFolder(dir);
+                    var pathSyncDB = FindSyncDatabasePath(dir);
 
                     if (string.IsNullOrEmpty(pathSyncDB))
                         return null;
@@ -280,7 +280,7 @@ namespace Lorvevo.Mac
             }
         }
 
-        private string IsFolderOnSyncFolder(DirectoryInfo dir)
+        private string FindSyncDatabasePath(DirectoryInfo dir)
         {
             // Checks this folder, then each parent up to the root, for the sync database file. For
             // /Users/a/Photos/Trip it tries Trip, then Photos, then /Users/a, and so on. It
@@ -291,7 +291,7 @@ namespace Lorvevo.Mac
                 return path;
 
             if (dir.Parent != null)
-                return IsFolderOnSyncFolder(dir.Parent);
+                return FindSyncDatabasePath(dir.Parent);
 
             return null;
         }

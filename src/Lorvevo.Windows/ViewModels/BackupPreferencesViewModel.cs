@@ -438,7 +438,7 @@ namespace Lorvevo.Windows.ViewModels
                         }
                     }
 
-                    var syncDatabasePath = IsFolderOnSyncFolder(di);
+                    var syncDatabasePath = FindSyncDatabasePath(di);
                     if (!string.IsNullOrEmpty(syncDatabasePath))
                     {
                         var db = new SyncDatabase(syncDatabasePath);
@@ -490,13 +490,13 @@ namespace Lorvevo.Windows.ViewModels
             }
         }
 
-        string IsFolderOnSyncFolder(DirectoryInfo dir)
+        string FindSyncDatabasePath(DirectoryInfo dir)
         {
             var sqlitePath = Path.Combine(dir.FullName, ".lorvevo", "lorvevo_transfer", "syncDB.db3");
             if (File.Exists(sqlitePath))
                 return sqlitePath;
             if (dir.Parent != null)
-                return IsFolderOnSyncFolder(dir.Parent);
+                return FindSyncDatabasePath(dir.Parent);
             return null;
         }
 
