@@ -423,7 +423,7 @@ public partial class AccountViewController : BaseViewController
         {
             var ct = GetCancellationToken(true);
 
-            var response = await AppDelegate.RestClient.GetLastestVersionXml(ct, "MacAppVersion.xml");
+            var response = await AppDelegate.RestClient.GetLatestVersionXml(ct, "MacAppVersion.xml");
             if (!ct.IsCancellationRequested && response.StatusCode == HttpStatusCode.OK && response.Result != null)
             {
                 Utils.ProcessVersionXml(response.Result);

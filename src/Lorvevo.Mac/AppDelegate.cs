@@ -169,7 +169,7 @@ namespace Lorvevo.Mac
 		{
 			try
 			{
-				var response = await RestClient.GetLastestVersionXml(CancellationToken.None, "MacAppVersion.xml");
+				var response = await RestClient.GetLatestVersionXml(CancellationToken.None, "MacAppVersion.xml");
 				VersionTrackingMac.Track();
 				int.TryParse(VersionTrackingMac.CurrentBuild, out var build);
 				if (response.Result != null && Utils.ProcessVersionXml(response.Result, build))

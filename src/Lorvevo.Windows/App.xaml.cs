@@ -290,7 +290,7 @@ namespace Lorvevo.Windows
         {
             try
             {
-                var response = await RestClient.GetLastestVersionXml(CancellationToken.None, "AppVersion.xml");
+                var response = await RestClient.GetLatestVersionXml(CancellationToken.None, "AppVersion.xml");
                 if (response.StatusCode == HttpStatusCode.OK && response.Result != null && Utils.ProcessVersionXml(response.Result))
                 {
                     new ForceUpdateWindow().Show();

@@ -43,8 +43,8 @@ namespace Lorvevo.Tests
             var client = _server.NewClient(out var settings);
             Utils.Settings = settings;
 
-            var xml = await client.GetLastestVersionXml(_ct, "AppVersion.xml");
-            var missing = await client.GetLastestVersionXml(_ct, "MacAppVersion.xml");
+            var xml = await client.GetLatestVersionXml(_ct, "AppVersion.xml");
+            var missing = await client.GetLatestVersionXml(_ct, "MacAppVersion.xml");
 
             Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
             Assert.True(Utils.ProcessVersionXml(xml.Result, 39));

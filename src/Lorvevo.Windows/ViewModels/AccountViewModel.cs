@@ -372,7 +372,7 @@ namespace Lorvevo.Windows.ViewModels
             {
                 CancellationToken ct = GetCancellationToken();
 
-                ResponseResultGeneric<string> versionXmlResponse = await App.RestClient.GetLastestVersionXml(ct, "AppVersion.xml");
+                ResponseResultGeneric<string> versionXmlResponse = await App.RestClient.GetLatestVersionXml(ct, "AppVersion.xml");
                 if (!ct.IsCancellationRequested && versionXmlResponse.StatusCode == HttpStatusCode.OK && versionXmlResponse.Result != null)
                     Utils.ProcessVersionXml(versionXmlResponse.Result);
 

@@ -88,7 +88,7 @@ namespace Lorvevo.Services
         }
 
         /// <summary>Text of a version file the service publishes (e.g. "AppVersion.xml"), for Utils.ProcessVersionXml.</summary>
-        public Task<ResponseResultGeneric<string>> GetLastestVersionXml(CancellationToken ct, string fileName)
+        public Task<ResponseResultGeneric<string>> GetLatestVersionXml(CancellationToken ct, string fileName)
         {
             return Send(HttpMethod.Get, Utils.GetServerUrl(_settings) + "downloads/" + Uri.EscapeDataString(fileName), null, ct, (content, token) => content.ReadAsStringAsync(token));
         }
